@@ -74,11 +74,11 @@ public sealed class SentHistoryStore
             if (claim.ExecuteNonQuery() == 1) { using var cm = c.CreateCommand(); cm.Transaction = tx; cm.CommandText = "UPDATE talents SET legacy_sent_at=sent_at"; cm.ExecuteNonQuery(); } }
         tx.Commit(); }
     public string? GetSkipReason(string appid, SentSkipScope scope, string? shopId, bool includeLegacy = true) {
-        if (scope is not (SentSkipScope.Off or SentSkipScope.CurrentShop)) throw new ArgumentOutOfRangeException(nameof(scope));
+        if (scope is not (SentSkipScope.AllShops or SentSkipScope.CurrentShop)) throw new ArgumentOutOfRangeException(nameof(scope));
         if (scope == SentSkipScope.CurrentShop) ArgumentException.ThrowIfNullOrWhiteSpace(shopId);
         // A blank appid never gives a skip reason.
         if (string.IsNullOrWhiteSpace(appid)) return null; using var c = _db.OpenConnection(); using var cm = c.CreateCommand();
-        cm.CommandText = scope == SentSkipScope.Off
+        cm.CommandText = scope == SentSkipScope.AllShops
             ? "SELECT CASE WHEN\n EXISTS(SELECT 1 FROM talents WHERE talent_appid=$a AND sent_at IS NOT NULL AND sent_at<>'') OR\n EXISTS(SELECT 1 FROM bd_send_steps WHERE talent_appid=$a AND state='Confirmed')\n THEN 1 ELSE 0 END"
             : "SELECT CASE\n WHEN EXISTS(SELECT 1 FROM bd_send_steps WHERE talent_appid=$a AND shop_id=$shop AND state='Confirmed') THEN 2\n WHEN $legacy=1 AND (\n   EXISTS(SELECT 1 FROM talents WHERE talent_appid=$a AND legacy_sent_at IS NOT NULL AND legacy_sent_at<>'') OR\n   EXISTS(SELECT 1 FROM bd_send_steps WHERE talent_appid=$a AND (shop_id IS NULL OR shop_id='') AND state='Confirmed')) THEN 3\n ELSE 0 END";
         cm.Parameters.AddWithValue("$a", appid);

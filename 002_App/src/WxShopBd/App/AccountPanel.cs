@@ -5,10 +5,7 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Net.WebSockets;
 using WxShopBd.Core;
-using WxShopBd.Core.Collection;
 using WxShopBd.Core.Cloud;
-using WxShopBd.Core.Sale;
-using WxShopBd.Core.Settings;
 
 namespace WxShopBd.App;
 

@@ -1,6 +1,8 @@
 using WxShopBd.Core.Data;
 using WxShopBd.Core.Domain;
 using WxShopBd.Web;
+using WxShopBd.Core.Tasks;
+using StepKind = WxShopBd.Core.Domain.SendStepKind;
 
 namespace WxShopBd.App;
 
@@ -566,7 +568,7 @@ public sealed class BdRunner
 
                     if (flow is null)
                     {
-                        currentTargetState = SendTargetState.Sent;
+                        currentTargetState = SendTargetState.Completed;
                         currentTargetDetail = "已建会话，未配置发送序列";
                         var mark = "✓ 已建会话" + (contactShown.Length > 0 ? "·有联系方式" : "");
                         done++;
@@ -589,7 +591,7 @@ public sealed class BdRunner
                         detailRetried = false;
                         resultMark = (dryRun ? "✓[演练] " : "✓ ") + r.detail;
                         if (!dryRun) _talents.MarkSent(t.TalentAppid);
-                        currentTargetState = SendTargetState.Sent;
+                        currentTargetState = SendTargetState.Completed;
                         currentTargetDetail = r.detail;
                     }
                     else
@@ -601,7 +603,7 @@ public sealed class BdRunner
                         var reviewRequired = WxShopBd.Core.Recovery.ClientRecovery.Classify(r.detail) ==
                             WxShopBd.Core.Recovery.ClientFault.UnknownSendConfirmation;
                         currentTargetState = reviewRequired ? SendTargetState.PendingReview :
-                            ct.IsCancellationRequested ? SendTargetState.Stopped : SendTargetState.Failed;
+                            ct.IsCancellationRequested ? SendTargetState.Interrupted : SendTargetState.Failed;
                         currentTargetDetail = r.detail;
                         if (reviewRequired)
                         {
@@ -630,13 +632,13 @@ public sealed class BdRunner
                 catch (DailyExecutionBoundaryException boundary)
                 {
                     dailyResult = boundary.Result;
-                    currentTargetState = SendTargetState.Stopped;
+                    currentTargetState = SendTargetState.Interrupted;
                     currentTargetDetail = boundary.Result.Detail;
                     break;
                 }
                 catch (ActivationRequiredException ex)
                 {
-                    currentTargetState = SendTargetState.Stopped;
+                    currentTargetState = SendTargetState.Interrupted;
                     currentTargetDetail = ex.Message;
                     fault = WxShopBd.Core.Recovery.ClientFault.AuthorizationRequired;
                     RowUpdate?.Invoke(i, $"已停止：{ex.Message}", "");
@@ -645,7 +647,7 @@ public sealed class BdRunner
                 }
                 catch (Microsoft.Data.Sqlite.SqliteException ex)
                 {
-                    currentTargetState = SendTargetState.Stopped;
+                    currentTargetState = SendTargetState.Interrupted;
                     currentTargetDetail = "本地操作记录写入失败";
                     abortReason = "本地操作记录写入失败，已停止以保留可核验的发送状态";
                     fault = WxShopBd.Core.Recovery.ClientFault.LocalStorageError;
@@ -656,7 +658,7 @@ public sealed class BdRunner
                 {
                     if (ct.IsCancellationRequested)
                     {
-                        currentTargetState = SendTargetState.Stopped;
+                        currentTargetState = SendTargetState.Interrupted;
                         currentTargetDetail = "用户已停止本次执行";
                         break;
                     }
@@ -692,15 +694,15 @@ public sealed class BdRunner
                          fault == WxShopBd.Core.Recovery.ClientFault.UnknownSendConfirmation
                             ? SendTargetState.PendingReview
                             : fail > localStatsBefore.Failed ? SendTargetState.Failed
-                            : done > localStatsBefore.Processed ? SendTargetState.Sent
-                            : SendTargetState.Stopped);
+                            : done > localStatsBefore.Processed ? SendTargetState.Completed
+                            : SendTargetState.Interrupted);
                     var finalDetail = currentTargetDetail ?? (finalState != SendTargetState.Failed
                         ? abortReason ?? (ct.IsCancellationRequested ? "用户已停止本次执行" : "目标处理未完成")
                         : consecutiveFailureText);
                     // A Failed or Stopped target that still has an open ledger record is reported
                     // as PendingReview. If that record cannot be read, it is reported as Stopped
                     // with a note asking for a check.
-                    if (finalState is SendTargetState.Failed or SendTargetState.Stopped)
+                    if (finalState is SendTargetState.Failed or SendTargetState.Interrupted)
                     {
                         try
                         {
@@ -712,7 +714,7 @@ public sealed class BdRunner
                         }
                         catch (Exception e)
                         {
-                            finalState = SendTargetState.Stopped;
+                            finalState = SendTargetState.Interrupted;
                             finalDetail = "统计未能读取发送凭据，目标结果待核对";
                             LogStatisticsException(e);
                         }
@@ -887,7 +889,7 @@ public sealed class BdRunner
                     var mat = _materials.List().FirstOrDefault(m => m.Id == step.RefId);
                     if (mat is null) return (false, $"第{step.StepNo}步引用的文件素材已被删除，中止");
                     if (!File.Exists(mat.FilePath)) return (false, $"第{step.StepNo}步的文件不在了：{mat.FilePath}");
-                    await using (var stream = new FileStream(
+                    using (var stream = new FileStream(
                         mat.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         // The payload hash covers the file name and the SHA-256 of its content.

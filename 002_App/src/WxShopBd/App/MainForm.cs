@@ -1455,7 +1455,7 @@ public sealed class MainForm : Form
                     _oplog.Add("每日调度", value.ShopName,
                         value.Stage == DailyTaskLifecycleStage.Started ||
                         value.Stage == DailyTaskLifecycleStage.ResultRecorded &&
-                            value.Outcome is DailyWorkOutcome.Succeeded or DailyWorkOutcome.Verified,
+                            value.Outcome is DailyWorkOutcome.Progress or DailyWorkOutcome.TargetReached,
                         FormatDailyLifecycle(value));
                 }
                 catch { }
@@ -1478,17 +1478,17 @@ public sealed class MainForm : Form
         };
         var result = value.Outcome switch
         {
-            DailyWorkOutcome.Succeeded => "本轮处理结束",
-            DailyWorkOutcome.Verified => "目标已核验",
-            DailyWorkOutcome.WaitingForNextPass => "列表已遍历，等待下轮复查",
-            DailyWorkOutcome.Deferred => "等待退避重试",
+            DailyWorkOutcome.Progress => "本轮处理结束",
+            DailyWorkOutcome.TargetReached => "目标已核验",
+            DailyWorkOutcome.ListExhausted => "列表已遍历，等待下轮复查",
+            DailyWorkOutcome.Retry => "等待退避重试",
             DailyWorkOutcome.QuotaExhausted => "平台额度已用完",
-            DailyWorkOutcome.RepeatedRateLimited => "连续限频保护已停止",
+            DailyWorkOutcome.FrequencyStopped => "连续限频保护已停止",
             DailyWorkOutcome.NeedsAttention => "需要处理后重试",
             DailyWorkOutcome.Stopped => "已停止",
-            DailyWorkOutcome.PersistenceUnavailable => "本地记录暂不可写",
-            DailyWorkOutcome.AuthorizationUnavailable => "授权校验未通过",
-            DailyWorkOutcome.LeadQuotaExhausted => "已达本机查看上限",
+            DailyWorkOutcome.StorageFailure => "本地记录暂不可写",
+            DailyWorkOutcome.AuthorizationFailure => "授权校验未通过",
+            DailyWorkOutcome.LocalViewLimit => "已达本机查看上限",
             _ => "尚无本轮结果"
         };
         // A null page means progress cannot be read, and 0 means the list has not been entered
@@ -1502,17 +1502,17 @@ public sealed class MainForm : Form
         var state = value.State switch
         {
             DailyTaskState.Pending => "待执行", DailyTaskState.Running => "执行中",
-            DailyTaskState.Deferred => "等待重试", DailyTaskState.Completed => "已完成",
+            DailyTaskState.WaitingRetry => "等待重试", DailyTaskState.Completed => "已完成",
             DailyTaskState.QuotaExhausted => "平台额度已用完",
-            DailyTaskState.NeedsAttention => "需要处理", DailyTaskState.RepeatedRateLimited => "连续限频已停止",
-            DailyTaskState.Stopped => "已停止", DailyTaskState.LeadQuotaExhausted => "已达本机查看上限",
+            DailyTaskState.NeedsAttention => "需要处理", DailyTaskState.FrequencyStopped => "连续限频已停止",
+            DailyTaskState.Stopped => "已停止", DailyTaskState.LocalViewLimit => "已达本机查看上限",
             _ => "未知"
         };
         // This is a fixed UTC+8 offset, so the text is the same on any machine's time zone.
         var retryAt = value.RetryAtUtc is { } target
             ? target.ToOffset(TimeSpan.FromHours(8)).ToString("yyyy-MM-dd HH:mm:ss '北京时间'")
             : "无";
-        return $"业务日 {value.Day:yyyy-MM-dd} · {(value.Kind == DailyTaskKind.Contact ? "采集" : "真发")} · {stage}；结果：{result}；{position}；状态：{state}；连续无进展/失败：{value.FailureCount?.ToString() ?? "未知"}；下次重试：{retryAt}；事件时间：{value.AtUtc.ToOffset(TimeSpan.FromHours(8)):yyyy-MM-dd HH:mm:ss} 北京时间";
+        return $"业务日 {value.Day:yyyy-MM-dd} · {(value.Kind == DailyTaskKind.Contacts ? "采集" : "真发")} · {stage}；结果：{result}；{position}；状态：{state}；连续无进展/失败：{value.FailureCount?.ToString() ?? "未知"}；下次重试：{retryAt}；事件时间：{value.AtUtc.ToOffset(TimeSpan.FromHours(8)):yyyy-MM-dd HH:mm:ss} 北京时间";
     }
 
     private void SuspendDailyTasksForExit()
