@@ -28,4 +28,10 @@ public sealed class AccountStatisticsStore
 
     public bool RecordCollectedContact(long talentId, string? wechatId, string? phone, string? note,
         string eventId, string shopId, string shopName, DateTimeOffset? at) => throw new NotImplementedException("[core-stores]");
+
+    /// <summary>近 days 天（本机日期）每店每天采集到联系方式的达人数，新的在前。</summary>
+    public IReadOnlyList<CollectedContactDay> ReadCollectedByShopAndDay(int days) => throw new NotImplementedException("[core-stores]");
 }
+
+/// <summary>一家店一天（本机日期 yyyy-MM-dd）采集到联系方式的达人数。</summary>
+public sealed record CollectedContactDay(string ShopId, string ShopName, string Day, int Contacts);

@@ -61,6 +61,10 @@ public sealed class CloudService
 
     public Task PushOnceAsync(CancellationToken ct) => throw new NotImplementedException("[cloud]");
 
+    /// <summary>服务器去重：账号服务器是否已有这些达人的联系方式。</summary>
+    public Task<ContactPresenceResult> LookupContactsAsync(IReadOnlyCollection<string> appids, CancellationToken ct) =>
+        throw new NotImplementedException("[cloud]");
+
     public Task<UpdateInfo?> CheckUpdateAsync() => throw new NotImplementedException("[cloud]");
 }
 

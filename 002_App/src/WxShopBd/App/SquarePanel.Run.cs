@@ -1,6 +1,3 @@
-using WxShopBd.Core.Data;
-using WxShopBd.Core.Tasks;
-
 namespace WxShopBd.App;
 
 public sealed partial class SquarePanel
@@ -16,7 +13,4 @@ public sealed partial class SquarePanel
     public Task<string> RunPagedSelfTestAsync(int take) => throw new NotImplementedException("[square]");
     public Task<string> SeqAlignCheckAsync(int pages) => throw new NotImplementedException("[square]");
     public Task<string> TabCleanTestAsync() => throw new NotImplementedException("[square]");
-    public string CaptureDailyExecutionJson(long? flowId) => throw new NotImplementedException("[daily]");
-    public Task<DailyWorkResult> RunDailyWorkAsync(DailyWorkItem work, DailyTaskStore store, CancellationToken ct) =>
-        throw new NotImplementedException("[daily]");
 }
