@@ -24,7 +24,33 @@ public sealed record RecoveryResult(bool Recovered, ClientFault Fault, string De
 /// <summary>按错误文本的前缀归类客户端故障。</summary>
 public static class ClientRecovery
 {
-    public static ClientFault Classify(string? detail) => throw new NotImplementedException("[core-stores]");
+    // The prefixes the client operations write (DESIGN.md, "Error vocabulary").
+    private static readonly (string Prefix, ClientFault Fault)[] Prefixes =
+    [
+        ("CONNECTION_LOST:", ClientFault.ConnectionLost),
+        ("UNKNOWN:", ClientFault.UnknownSendConfirmation),
+        ("NEEDS_SHOP_OPEN:", ClientFault.NeedsShopOpen),
+        ("LIST_CHANGED:", ClientFault.ListChanged),
+        ("IDENTITY_UNCONFIRMED:", ClientFault.IdentityUnconfirmed),
+        ("LOCAL_STORAGE_ERROR:", ClientFault.LocalStorageError),
+        ("CONTACT_FREQUENCY_STOP:", ClientFault.ContactFrequencyStop),
+        ("QUOTA_EXHAUSTED:", ClientFault.QuotaExhausted),
+        ("CONVERSATION_NOT_READY:", ClientFault.ConversationNotReady),
+    ];
 
-    public static bool IsTerminalFault(ClientFault fault) => throw new NotImplementedException("[core-stores]");
+    /// <summary>null 或空白为 None；已知前缀为其故障；其他文本为 CanvasUnknown。</summary>
+    public static ClientFault Classify(string? detail)
+    {
+        if (string.IsNullOrWhiteSpace(detail)) return ClientFault.None;
+        foreach (var (prefix, fault) in Prefixes)
+            if (detail.StartsWith(prefix, StringComparison.Ordinal)) return fault;
+        return ClientFault.CanvasUnknown;
+    }
+
+    /// <summary>
+    /// CanvasUnknown fails only the current creator and None is no fault; every other fault stops
+    /// the run (BdRunner keeps their prefix and stops).
+    /// </summary>
+    public static bool IsTerminalFault(ClientFault fault) =>
+        fault is not (ClientFault.None or ClientFault.CanvasUnknown);
 }
