@@ -84,11 +84,12 @@ public sealed class SyncQueueStore
     }
 
     /// <summary>
-    /// 应用上传结果：结果列出的 ClientId 离开队列；批内其余记录 tries+1、记下 last_err，并退回队列等下一批。
+    /// 应用上传结果：成功结果列出的 ClientId 离开队列；批内其余记录 tries+1、记下 last_err，并退回队列等下一批。
+    /// 失败结果（如会话失效）也会列出整批 ClientId，这些记录留待重试。
     /// </summary>
     public void Apply(Batch batch, CloudClient.PushResult result)
     {
-        var done = new HashSet<string>(result.ClientIds ?? [], StringComparer.Ordinal);
+        var done = new HashSet<string>(result.Ok ? result.ClientIds ?? [] : [], StringComparer.Ordinal);
         using var c = _db.OpenConnection();
         using var tx = c.BeginTransaction();
         foreach (var item in batch.Items)
