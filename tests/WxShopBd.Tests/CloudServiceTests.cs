@@ -101,6 +101,36 @@ public sealed class CloudServiceTests
     }
 
     [Fact]
+    public async Task PushedBatchLeavesTheQueueOnlyWhenTheServerTakesIt()
+    {
+        using var temp = new TempDb();
+        var queue = new SyncQueueStore(temp.Db);
+        var answer = HttpStatusCode.InternalServerError;
+        var (cloud, handler) = await SignedIn(temp, _ => (answer, "{}"));
+        await cloud.PushOnceAsync(default);
+        Assert.DoesNotContain("/api/v1/software/wxstore-bd/legacy-import", handler.Paths);
+        queue.Enqueue("a1", "{\"appid\":\"a1\"}");
+        queue.Enqueue("a2", "{\"appid\":\"a2\"}");
+        await cloud.PushOnceAsync(default);
+        Assert.Equal([1L, 1L], Tries(temp.Db));
+        answer = HttpStatusCode.Gone;
+        await cloud.PushOnceAsync(default);
+        Assert.Empty(Tries(temp.Db));
+        Assert.Equal(2, handler.Paths.Count(p => p == "/api/v1/software/wxstore-bd/legacy-import"));
+    }
+
+    private static List<long> Tries(AppDatabase db)
+    {
+        using var c = db.OpenConnection();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "SELECT tries FROM sync_queue ORDER BY id";
+        using var r = cmd.ExecuteReader();
+        var tries = new List<long>();
+        while (r.Read()) tries.Add(r.GetInt64(0));
+        return tries;
+    }
+
+    [Fact]
     public async Task FirstRunIsReportedOncePerDatabase()
     {
         using var temp = new TempDb();

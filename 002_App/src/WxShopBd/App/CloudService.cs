@@ -27,6 +27,7 @@ public sealed class CloudService
     private const string FirstRunReportedKey = "account.first-run-reported";
     // The client's own text for a missing session; a service built without an account has none.
     private const string SignInAgain = "请重新登录 VeltaVel 账号。";
+    private const int PushBatchSize = 50;
     private const string DownloadUrl = "https://www.veltavel.com/software/wxstore-bd";
     private static readonly HttpClient DefaultHttp = new() { Timeout = TimeSpan.FromSeconds(20) };
 
@@ -128,7 +129,15 @@ public sealed class CloudService
         return true;
     }
 
-    public Task PushOnceAsync(CancellationToken ct) => throw new NotImplementedException("[cloud]");
+    /// <summary>登录时把上传队列的下一批交给账号服务器，并按结果处理这批记录。</summary>
+    public async Task PushOnceAsync(CancellationToken ct)
+    {
+        if (_account is not { SignedIn: true }) return;
+        var queue = new SyncQueueStore(_db);
+        var batch = queue.NextBatch(PushBatchSize);
+        if (batch is null || batch.Items.Count == 0) return;
+        queue.Apply(batch, await _account.PushAsync(batch, ct));
+    }
 
     /// <summary>服务器去重：账号服务器是否已有这些达人的联系方式。</summary>
     public Task<ContactPresenceResult> LookupContactsAsync(IReadOnlyCollection<string> appids, CancellationToken ct) =>
