@@ -66,13 +66,13 @@ public sealed class CoreStoreTests
         var batch = queue.NextBatch(2)!;
         Assert.Equal(["{\"n\":1}", "{\"n\":2}"], batch.Items.Select(i => i.Payload));
         Assert.Equal(batch, queue.NextBatch(2), new BatchComparer());
-        queue.Apply(batch, new CloudClient.PushResult(false, "稍后重试", [batch.Items[0].ClientId]));
-        Assert.Equal([("{\"n\":2}", 1L, "稍后重试"), ("{\"n\":3}", 0L, null)], Queue(tmp.Db));
+        queue.Apply(batch, new CloudClient.PushResult(false, "稍后重试", batch.Items.Select(i => i.ClientId).ToArray()));
+        Assert.Equal([("{\"n\":1}", 1L, "稍后重试"), ("{\"n\":2}", 1L, "稍后重试"), ("{\"n\":3}", 0L, null)], Queue(tmp.Db));
         var next = queue.NextBatch(1)!;
         Assert.NotEqual(batch.BatchId, next.BatchId);
         Assert.Equal(["{\"n\":3}"], next.Items.Select(i => i.Payload));
         queue.Apply(next, new CloudClient.PushResult(true, "ok", next.Items.Select(i => i.ClientId).ToArray()));
-        Assert.Equal(["{\"n\":2}"], Queue(tmp.Db).Select(q => q.Payload));
+        Assert.Equal(["{\"n\":1}", "{\"n\":2}"], Queue(tmp.Db).Select(q => q.Payload));
     }
 
     private sealed class BatchComparer : IEqualityComparer<SyncQueueStore.Batch>
