@@ -26,4 +26,37 @@ public sealed class ScriptStore
             list.Add(new ScriptItem { Id = r.GetInt64(0), Title = r.GetString(1), Body = r.GetString(2), SortNo = r.GetInt32(3) });
         return list;
     }
+
+    /// <summary>新增一条话术，返回 id。</summary>
+    public long Add(string title, string body)
+    {
+        using var c = _db.OpenConnection();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "INSERT INTO scripts(title,body,created_at,updated_at) VALUES(@title,@body,@now,@now); SELECT last_insert_rowid();";
+        cmd.Parameters.AddWithValue("@title", title);
+        cmd.Parameters.AddWithValue("@body", body);
+        cmd.Parameters.AddWithValue("@now", Time.TimeScope.NowIso());
+        return (long)cmd.ExecuteScalar()!;
+    }
+
+    public void Update(long id, string title, string body)
+    {
+        using var c = _db.OpenConnection();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "UPDATE scripts SET title=@title, body=@body, updated_at=@now WHERE id=@id";
+        cmd.Parameters.AddWithValue("@title", title);
+        cmd.Parameters.AddWithValue("@body", body);
+        cmd.Parameters.AddWithValue("@now", Time.TimeScope.NowIso());
+        cmd.Parameters.AddWithValue("@id", id);
+        cmd.ExecuteNonQuery();
+    }
+
+    public void Delete(long id)
+    {
+        using var c = _db.OpenConnection();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "DELETE FROM scripts WHERE id=@id";
+        cmd.Parameters.AddWithValue("@id", id);
+        cmd.ExecuteNonQuery();
+    }
 }
