@@ -1,8 +1,10 @@
 using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
+using XCell = DocumentFormat.OpenXml.Spreadsheet.Cell;
+using XRow = DocumentFormat.OpenXml.Spreadsheet.Row;
 using WxShopBd.App;
 using WxShopBd.Core.Data;
 using WxShopBd.Core.Domain;
+using WxShopBd.Core.Text;
 using Xunit;
 
 namespace WxShopBd.Tests;
@@ -13,8 +15,8 @@ public sealed class TabsTests
     {
         using var doc = SpreadsheetDocument.Open(path, false);
         var part = doc.WorkbookPart!.WorksheetParts.Single();
-        return part.Worksheet!.Descendants<Row>()
-            .Select(r => r.Elements<Cell>().Select(c => c.InlineString?.InnerText ?? c.CellValue?.Text ?? "").ToArray())
+        return part.Worksheet!.Descendants<XRow>()
+            .Select(r => r.Elements<XCell>().Select(c => c.InlineString?.InnerText ?? c.CellValue?.Text ?? "").ToArray())
             .ToList();
     }
 
@@ -58,5 +60,147 @@ public sealed class TabsTests
         Assert.Throws<OperationCanceledException>(() =>
             TalentExport.WriteXlsx(tmp.Db, cancelled, TalentExportScope.All, new CancellationToken(true)));
         Assert.False(File.Exists(cancelled));
+    }
+
+    /// <summary>Answers the modal dialogs the code shows while it runs, and remembers each one.</summary>
+    private sealed class DialogAnswerer : IDisposable
+    {
+        private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
+        public HashSet<Form> Seen { get; } = [];
+        public DialogResult Answer { get; set; } = DialogResult.No;
+
+        public DialogAnswerer()
+        {
+            _timer.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    if (Seen.Add(f)) f.DialogResult = Answer;
+            };
+            _timer.Start();
+        }
+
+        public void Dispose() => _timer.Dispose();
+    }
+
+    private static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
+
+    /// <summary>Brings the named page of the configuration tab to the front and clicks the button there.</summary>
+    private static void Click(ConfigPanel panel, string page, string button)
+    {
+        var tabs = Find<TabControl>(panel, "configTabs");
+        tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == page);
+        Application.DoEvents();
+        Descendants(tabs.SelectedTab).OfType<Button>().Single(b => b.Text == button).PerformClick();
+    }
+
+    private static IEnumerable<Control> Descendants(Control c) =>
+        c.Controls.Cast<Control>().SelectMany(x => Descendants(x).Prepend(x));
+
+    [Fact]
+    public void ConfigEditsAreSavedSurviveReloadAndUnsavedEditsAsk()
+    {
+        using var tmp = new TempDb();
+        using var form = new Form();
+        var panel = new ConfigPanel(tmp.Db) { Dock = DockStyle.Fill };
+        form.Controls.Add(panel);
+        form.Show();
+        using var dialogs = new DialogAnswerer();
+        panel.ReloadData();
+        Assert.True(panel.ConfirmDiscardChanges());
+        Assert.Empty(dialogs.Seen);
+
+        Find<TextBox>(panel, "configScriptTitle").Text = "开场";
+        Find<TextBox>(panel, "configScriptBody").Text = "你好，想邀请你合作";
+        Assert.False(panel.ConfirmDiscardChanges());
+        Assert.Single(dialogs.Seen);
+        panel.ReloadData();
+        Assert.Equal("开场", Find<TextBox>(panel, "configScriptTitle").Text);
+        Click(panel, "话术", "保存");
+        Assert.True(panel.ConfirmDiscardChanges());
+        Assert.Single(dialogs.Seen);
+        var script = Assert.Single(new ScriptStore(tmp.Db).List());
+        Assert.Equal("你好，想邀请你合作", script.Body);
+
+        Find<TextBox>(panel, "configMaterialTitle").Text = "报价单";
+        Find<TextBox>(panel, "configMaterialPath").Text = Path.Combine(tmp.Folder, "报价单.pdf");
+        Click(panel, "文件素材", "保存");
+        var material = Assert.Single(new MaterialStore(tmp.Db).List());
+
+        var kind = Find<ComboBox>(panel, "configStepKind");
+        Find<TextBox>(panel, "configFlowName").Text = "邀约";
+        kind.SelectedIndex = 0; Click(panel, "发送序列", "添加步骤");
+        kind.SelectedIndex = 2; Find<NumericUpDown>(panel, "configStepSeconds").Value = 5; Click(panel, "发送序列", "添加步骤");
+        kind.SelectedIndex = 1; Click(panel, "发送序列", "添加步骤");
+        Click(panel, "发送序列", "上移");
+        Click(panel, "发送序列", "保存");
+        var flow = Assert.Single(new SendFlowStore(tmp.Db).List());
+        Assert.Equal("邀约", flow.Name);
+        Assert.Equal(new[] { SendStepKind.Text, SendStepKind.File, SendStepKind.Wait }, flow.Steps.Select(x => x.Kind).ToArray());
+        Assert.Equal(new long?[] { script.Id, material.Id, null }, flow.Steps.Select(x => x.RefId));
+        Assert.Equal("5", flow.Steps[2].RefText);
+        using (var c = tmp.Db.OpenConnection())
+        using (var cmd = c.CreateCommand())
+        {
+            cmd.CommandText = "SELECT group_concat(kind) FROM (SELECT kind FROM send_flow_steps ORDER BY step_no)";
+            Assert.Equal("Text,File,Wait", cmd.ExecuteScalar());
+        }
+
+        // Removing the file step keeps the ids of the other steps, which the sent-step records key on.
+        Find<ListBox>(panel, "configSteps").SelectedIndex = 1;
+        Click(panel, "发送序列", "删除步骤");
+        Click(panel, "发送序列", "保存");
+        var edited = Assert.Single(new SendFlowStore(tmp.Db).List());
+        Assert.Equal(new[] { flow.Steps[0].Id, flow.Steps[2].Id }, edited.Steps.Select(x => x.Id));
+        Assert.Equal(new[] { 1, 2 }, edited.Steps.Select(x => x.StepNo));
+
+        // A script still used by a flow is not deleted, and no question is asked.
+        Find<ListBox>(panel, "configScripts").SelectedIndex = 0;
+        Click(panel, "话术", "删除");
+        Assert.Single(new ScriptStore(tmp.Db).List());
+        Assert.Single(dialogs.Seen);
+
+        // Picking another flow while the name is edited asks; answering no keeps the edit.
+        Find<TextBox>(panel, "configFlowName").Text = "邀约2";
+        Click(panel, "发送序列", "新建");
+        Assert.Equal(2, dialogs.Seen.Count);
+        Assert.Equal("邀约2", Find<TextBox>(panel, "configFlowName").Text);
+        form.Close();
+
+        using var again = new ConfigPanel(tmp.Db);
+        again.ReloadData();
+        Assert.Equal(new[] { "邀约" }, Find<ListBox>(again, "configFlows").Items.Cast<SendFlow>().Select(f => f.Name));
+        Assert.Equal(new[] { "报价单" }, Find<ListBox>(again, "configMaterials").Items.Cast<MaterialItem>().Select(m => m.Title));
+    }
+
+    [Fact]
+    public void BlacklistRulesAreAddedAsListsAndRemoved()
+    {
+        using var tmp = new TempDb();
+        using var form = new Form();
+        var panel = new ConfigPanel(tmp.Db) { Dock = DockStyle.Fill };
+        form.Controls.Add(panel);
+        form.Show();
+        using var dialogs = new DialogAnswerer { Answer = DialogResult.Yes };
+        panel.ReloadData();
+
+        Find<ComboBox>(panel, "configRuleKind").SelectedIndex = 1;
+        var values = Find<TextBox>(panel, "configRuleValues");
+        values.Text = "甲\r\n乙\r\n\r\n甲";
+        Assert.True(panel.ConfirmDiscardChanges());
+        Assert.Single(dialogs.Seen);
+        Click(panel, "黑名单", "添加");
+        Assert.Equal("", values.Text);
+        var rules = new BlacklistStore(tmp.Db).List();
+        Assert.Equal(new[] { "乙", "甲" }, rules.Select(r => r.Value));
+        Assert.All(rules, r => Assert.Equal(BlacklistKind.Nickname, r.Kind));
+
+        var grid = Find<DataGridView>(panel, "configBlacklist");
+        Assert.Equal(2, grid.Rows.Count);
+        grid.ClearSelection();
+        grid.Rows[0].Selected = true;
+        Click(panel, "黑名单", "删除所选");
+        Assert.Equal(new[] { "甲" }, new BlacklistStore(tmp.Db).List().Select(r => r.Value));
+        Assert.Equal(1, grid.Rows.Count);
+        Assert.Equal(2, dialogs.Seen.Count);
     }
 }

@@ -28,7 +28,8 @@ public sealed class ConfigPanel : UserControl
 
     private readonly ListBox _flowList = NewList("configFlows", nameof(SendFlow.Name));
     private readonly TextBox _flowName = new() { Name = "configFlowName", Dock = DockStyle.Fill };
-    private readonly ListBox _stepList = new() { Name = "configSteps", Dock = DockStyle.Fill, IntegralHeight = false };
+    // Mono throws when selecting an item in a list too short to show one row; keep room for a few.
+    private readonly ListBox _stepList = new() { Name = "configSteps", Dock = DockStyle.Fill, IntegralHeight = false, MinimumSize = new Size(0, Ui.Px(80)) };
     private readonly ComboBox _stepKind = new() { Name = "configStepKind", DropDownStyle = ComboBoxStyle.DropDownList, Width = Ui.Px(70) };
     private readonly ComboBox _stepRef = new() { Name = "configStepRef", DropDownStyle = ComboBoxStyle.DropDownList, Width = Ui.Px(220) };
     private readonly NumericUpDown _stepSeconds = new() { Name = "configStepSeconds", Minimum = 1, Maximum = 120, Value = 3, Width = Ui.Px(70), Visible = false };
@@ -224,9 +225,11 @@ public sealed class ConfigPanel : UserControl
 
     private void RenderSteps(int select)
     {
+        _stepList.BeginUpdate();
         _stepList.Items.Clear();
         for (var i = 0; i < _steps.Count; i++) _stepList.Items.Add($"{i + 1}. {StepText(_steps[i])}");
         if (select >= 0 && select < _steps.Count) _stepList.SelectedIndex = select;
+        _stepList.EndUpdate();
     }
 
     private string StepText(SendFlowStep step) => step.Kind switch
