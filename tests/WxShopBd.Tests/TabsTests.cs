@@ -203,4 +203,77 @@ public sealed class TabsTests
         Assert.Equal(1, grid.Rows.Count);
         Assert.Equal(2, dialogs.Seen.Count);
     }
+
+    private static void PumpUntil(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void StatisticsShowContactsPerShopAndDayAndTheChosenRun()
+    {
+        using var tmp = new TempDb();
+        var talents = new TalentStore(tmp.Db);
+        talents.Upsert([new Talent { TalentAppid = "wx-a", Nickname = "甲" }]);
+        var accounts = new AccountStatisticsStore(tmp.Db);
+        accounts.RecordCollectedContact(talents.GetByAppid("wx-a")!.Id, "wechat-a", null, null, "ev-1", "shop-1", "甲店", DateTimeOffset.Now);
+        var sends = new SendStatisticsStore(tmp.Db);
+        var first = sends.CreateRun("邀约", "粉丝1万+", 10, DateTimeOffset.UtcNow.AddMinutes(-5));
+        sends.RecordTarget(first, "wx-a", "甲", 1, 1, SendTargetState.Completed, "");
+        sends.RecordTarget(first, "wx-b", "乙", 1, 2, SendTargetState.Failed, "会话打不开");
+        var steps = new SendStepStore(tmp.Db);
+        foreach (var stepId in new long[] { 1, 2 })
+        {
+            var hash = SendStepStore.PayloadHash("话术" + stepId);
+            var key = SendStepStore.Key("wx-a", 1, stepId, "Text", hash);
+            Assert.True(steps.TryBegin(key, "wx-a", "room-a", 1, stepId, hash, first));
+            steps.Confirm(key);
+        }
+        sends.FinishRun(first, SendRunState.Completed, "完成");
+        sends.CreateRun("复访", "", 5);
+
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            using var form = new Form { Size = new Size(1000, 700) };
+            var strip = new SendStatisticsPanel(sends);
+            var panel = new AccountStatisticsPanel(accounts, sends);
+            form.Controls.Add(panel);
+            form.Controls.Add(strip);
+            form.Show();
+
+            var stripText = Find<Label>(strip, "sendStatisticsText");
+            Assert.StartsWith("执行「复访」进行中", stripText.Text);
+            Assert.Contains("本轮 0 个账号 0 条消息", stripText.Text);
+            Assert.Contains("累计 1 个账号 2 条", stripText.Text);
+            strip.ShowRun(first);
+            Assert.StartsWith("执行「邀约」已完成", stripText.Text);
+            Assert.Contains("已处理 2/10 · 失败 1", stripText.Text);
+            Assert.Contains("本轮 1 个账号 2 条消息｜今日 1 个账号 2 条", stripText.Text);
+
+            var refresh = panel.RefreshAsync();
+            PumpUntil(() => refresh.IsCompleted);
+            refresh.GetAwaiter().GetResult();
+            var contacts = Find<DataGridView>(panel, "statisticsContacts");
+            var contact = Assert.Single(contacts.Rows.Cast<DataGridViewRow>());
+            Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), contact.Cells[0].FormattedValue);
+            Assert.Equal("甲店", contact.Cells[1].FormattedValue);
+            Assert.Equal("1", contact.Cells[2].FormattedValue);
+            var runs = Find<DataGridView>(panel, "statisticsRuns");
+            Assert.Equal(2, runs.Rows.Count);
+            var targets = Find<DataGridView>(panel, "statisticsTargets");
+            Assert.Equal(0, targets.Rows.Count);
+
+            // Choosing the earlier run shows its targets and counts.
+            runs.CurrentCell = runs.Rows[1].Cells[0];
+            PumpUntil(() => targets.Rows.Count == 2);
+            Assert.Equal(new[] { "已完成", "失败" }, targets.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].FormattedValue));
+            Assert.Equal("2", targets.Rows[0].Cells[4].FormattedValue);
+            Assert.Contains("本轮 1 个账号 2 条消息", Find<Label>(panel, "statisticsSummary").Text);
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
 }

@@ -37,12 +37,12 @@ public sealed class SendStatisticsPanel : UserControl
         catch (Exception ex) { _text.Text = "发送统计读取失败：" + ex.Message; }
     }
 
-    /// <summary>两行：本轮的序列、状态与目标结果；本轮 / 今日 / 累计的账号与消息数。</summary>
+    /// <summary>两行：该轮的序列、状态与目标结果；该轮（本轮）/ 今日 / 累计的账号与消息数。</summary>
     internal static string Describe(SendStatisticsSnapshot s)
     {
         var run = s.Run is null
             ? "还没有发送记录"
-            : $"{(s.Run.State == SendRunState.Running ? "本轮" : "最近一轮")}「{s.Run.FlowName}」{RunStateText(s.Run.State)}" +
+            : $"执行「{s.Run.FlowName}」{RunStateText(s.Run.State)}" +
               $" {s.Run.StartedAtUtc.ToLocalTime():MM-dd HH:mm}｜已处理 {s.FinishedTargets}/{s.Run.Maximum}" +
               $" · 失败 {s.FailedTargets} · 待核验 {s.PendingReviewTargets} · 跳过 {s.SkippedTargets}";
         return run + "\r\n" +
