@@ -10,73 +10,73 @@ using Xunit;
 
 namespace WxShopBd.Tests;
 
-/// <summary>A headless Chromium on a free loopback port and a small site it can load, both stopped after the class.</summary>
-public sealed class ChromiumHost : IDisposable
+public sealed class CdpClientTests(CdpClientTests.Browser host) : IClassFixture<CdpClientTests.Browser>
 {
-    private readonly Process _browser;
-    private readonly HttpListener _site = new();
-    private readonly string _profile = Path.Combine(Path.GetTempPath(), "wxshopbd-chromium-" + Guid.NewGuid().ToString("N"));
-    public int Port { get; }
-    public string SiteUrl { get; }
-
-    public ChromiumHost()
+    /// <summary>A headless Chromium on a free loopback port and a small site it can load, both stopped after the class.</summary>
+    public sealed class Browser : IDisposable
     {
-        SiteUrl = $"http://127.0.0.1:{FreePort()}/";
-        _site.Prefixes.Add(SiteUrl);
-        _site.Start();
-        _ = ServeAsync();
-        Directory.CreateDirectory(_profile);
-        _browser = Process.Start(new ProcessStartInfo("chromium",
-            "--headless --remote-debugging-address=127.0.0.1 --remote-debugging-port=0 --no-sandbox --disable-gpu " +
-            $"--disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir={_profile} about:blank")
-        { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
-        _browser.BeginErrorReadLine();
-        _browser.BeginOutputReadLine();
-        var portFile = Path.Combine(_profile, "DevToolsActivePort");
-        for (int i = 0; i < 300 && Port == 0; i++)
+        private readonly Process _browser;
+        private readonly HttpListener _site = new();
+        private readonly string _profile = Path.Combine(Path.GetTempPath(), "wxshopbd-chromium-" + Guid.NewGuid().ToString("N"));
+        public int Port { get; }
+        public string SiteUrl { get; }
+
+        public Browser()
         {
-            Thread.Sleep(100);
-            try { if (int.TryParse(File.ReadAllLines(portFile).FirstOrDefault(), out var p)) Port = p; } catch (IOException) { }
+            SiteUrl = $"http://127.0.0.1:{FreePort()}/";
+            _site.Prefixes.Add(SiteUrl);
+            _site.Start();
+            _ = ServeAsync();
+            Directory.CreateDirectory(_profile);
+            _browser = Process.Start(new ProcessStartInfo("chromium",
+                "--headless --remote-debugging-address=127.0.0.1 --remote-debugging-port=0 --no-sandbox --disable-gpu " +
+                $"--disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir={_profile} about:blank")
+            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
+            _browser.BeginErrorReadLine();
+            _browser.BeginOutputReadLine();
+            var portFile = Path.Combine(_profile, "DevToolsActivePort");
+            for (int i = 0; i < 300 && Port == 0; i++)
+            {
+                Thread.Sleep(100);
+                try { if (int.TryParse(File.ReadAllLines(portFile).FirstOrDefault(), out var p)) Port = p; } catch (IOException) { }
+            }
+            if (Port == 0) { Dispose(); throw new InvalidOperationException("Chromium did not start"); }
         }
-        if (Port == 0) { Dispose(); throw new InvalidOperationException("Chromium did not start"); }
-    }
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_site.IsListening)
+        public static int FreePort()
         {
-            HttpListenerContext c;
-            try { c = await _site.GetContextAsync(); } catch { return; }
-            string path = c.Request.Url!.AbsolutePath;
-            string body = path.StartsWith("/api/")
-                ? "{\"path\":\"" + path + "\"}"
-                : "<html><head><title>测试页</title></head><body><input type=file id=f></body></html>";
-            c.Response.ContentType = path.StartsWith("/api/") ? "application/json" : "text/html; charset=utf-8";
-            var bytes = Encoding.UTF8.GetBytes(body);
-            c.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            c.Response.Close();
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private async Task ServeAsync()
+        {
+            while (_site.IsListening)
+            {
+                HttpListenerContext c;
+                try { c = await _site.GetContextAsync(); } catch { return; }
+                string path = c.Request.Url!.AbsolutePath;
+                string body = path.StartsWith("/api/")
+                    ? "{\"path\":\"" + path + "\"}"
+                    : "<html><head><title>测试页</title></head><body><input type=file id=f></body></html>";
+                c.Response.ContentType = path.StartsWith("/api/") ? "application/json" : "text/html; charset=utf-8";
+                var bytes = Encoding.UTF8.GetBytes(body);
+                c.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                c.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            try { _browser.Kill(); _browser.WaitForExit(5000); } catch (InvalidOperationException) { }
+            _site.Close();
+            try { Directory.Delete(_profile, true); } catch (IOException) { }
         }
     }
 
-    public void Dispose()
-    {
-        try { _browser.Kill(); _browser.WaitForExit(5000); } catch (InvalidOperationException) { }
-        _site.Close();
-        try { Directory.Delete(_profile, true); } catch (IOException) { }
-    }
-}
-
-public sealed class CdpClientTests(ChromiumHost host) : IClassFixture<ChromiumHost>
-{
     private async Task<CdpClient> OpenPageAsync()
     {
         var cdp = new CdpClient();
@@ -130,7 +130,7 @@ public sealed class CdpClientTests(ChromiumHost host) : IClassFixture<ChromiumHo
         await cdp.DisposeAsync();
         Assert.False(cdp.IsConnected);
         Assert.Null(await cdp.EvaluateAsync("1+1", 2000));
-        Assert.False((await new CdpClient().ConnectToTargetAsync(ChromiumHost.FreePort(), _ => true, default)).Ok);
+        Assert.False((await new CdpClient().ConnectToTargetAsync(Browser.FreePort(), _ => true, default)).Ok);
     }
 
     [Fact]
@@ -192,7 +192,7 @@ public sealed class CdpClientTests(ChromiumHost host) : IClassFixture<ChromiumHo
         }
         static string Status(ClientPanel p) => p.Controls.Find("clientStatus", true).Single().Text;
 
-        using (var down = Panel(ChromiumHost.FreePort()))
+        using (var down = Panel(Browser.FreePort()))
         {
             Assert.False(await down.EnsureConnectedAsync());
             Assert.Null(down.Cdp);
