@@ -1,0 +1,304 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using WxShopBd.App;
+using WxShopBd.Core.Data;
+using WxShopBd.Core.Domain;
+using WxShopBd.Core.Recovery;
+using WxShopBd.Web;
+using Xunit;
+
+namespace WxShopBd.Tests;
+
+/// <summary>
+/// A headless Chromium on a free loopback port, and a loopback server for its pages whose list
+/// and detail requests the test answers. Both are stopped at the end.
+/// </summary>
+public sealed class PageOpsBrowser : IDisposable
+{
+    private const string SquarePage = """
+        <!doctype html><meta charset="utf-8"><button id="next">下一页</button><script>
+        var page=1;
+        function load(){fetch('/api/getSquareTalentList',{method:'POST',headers:{'Content-Type':'application/json','X-Token':'t-1'},
+          body:JSON.stringify({pageNum:page,pageSize:20,filter:{cat:'美妆'}})});}
+        document.getElementById('next').onclick=function(){page++;load();};
+        load();
+        </script>
+        """;
+    private readonly Process _chromium;
+    private readonly string _profile = Path.Combine(Path.GetTempPath(), "wxshopbd-pageops-" + Guid.NewGuid().ToString("N"));
+    private readonly HttpListener _http = new();
+    private readonly string _pageId;
+    public int DevToolsPort { get; }
+    public string Origin { get; }
+    /// <summary>Answer to the list request, by the page number it asks for.</summary>
+    public Func<int, string> ListAnswer { get; set; } = _ => """{"list":[],"totalNum":0}""";
+    /// <summary>Answer to a detail request, by appid and card type.</summary>
+    public Func<string, string, string> DetailAnswer { get; set; } = (_, _) => "{}";
+    public List<(string Path, JsonElement Body, string? Token)> Requests { get; } = [];
+
+    public PageOpsBrowser()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        Origin = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}";
+        free.Stop();
+        _http.Prefixes.Add(Origin + "/");
+        _http.Start();
+        _ = Task.Run(ServeAsync);
+        Directory.CreateDirectory(_profile);
+        var start = new ProcessStartInfo("/usr/bin/chromium", "--remote-debugging-port=0 --headless --no-sandbox --disable-gpu " +
+            "--disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync " +
+            $"--user-data-dir={_profile} about:blank") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        _chromium = Process.Start(start)!;
+        _chromium.ErrorDataReceived += (_, _) => { };
+        _chromium.OutputDataReceived += (_, _) => { };
+        _chromium.BeginErrorReadLine();
+        _chromium.BeginOutputReadLine();
+        var file = Path.Combine(_profile, "DevToolsActivePort");
+        for (var sw = Stopwatch.StartNew(); DevToolsPort == 0; Thread.Sleep(100))
+        {
+            if (sw.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("Chromium did not open DevTools");
+            try { DevToolsPort = int.Parse(File.ReadAllLines(file)[0]); } catch (Exception e) when (e is IOException or FormatException or IndexOutOfRangeException) { }
+        }
+        _pageId = CdpClient.ListTargetsAsync(DevToolsPort, default).GetAwaiter().GetResult().First(t => t.Type == "page").Id;
+    }
+
+    /// <summary>Connects to the browser's first page and loads url in it.</summary>
+    public async Task<CdpClient> OpenAsync(string url)
+    {
+        var cdp = new CdpClient();
+        var (ok, error) = await cdp.ConnectToTargetAsync(DevToolsPort, t => t.Id == _pageId, default);
+        Assert.True(ok, error);
+        await cdp.NavigateAsync(url);
+        for (var sw = Stopwatch.StartNew(); await cdp.EvaluateAsync("location.href+' '+document.readyState", 3000) != url + " complete"; await Task.Delay(100))
+            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(15), "page did not load: " + url);
+        return cdp;
+    }
+
+    public int[] PagesAsked()
+    {
+        lock (Requests) return Requests.Where(r => r.Path.EndsWith("getSquareTalentList")).Select(r => r.Body.GetProperty("pageNum").GetInt32()).ToArray();
+    }
+
+    private async Task ServeAsync()
+    {
+        while (_http.IsListening)
+        {
+            HttpListenerContext c;
+            try { c = await _http.GetContextAsync(); } catch { return; }
+            var path = c.Request.Url!.AbsolutePath;
+            var text = new StreamReader(c.Request.InputStream).ReadToEnd();
+            var body = text.Length > 0 ? JsonDocument.Parse(text).RootElement.Clone() : default;
+            var token = c.Request.Headers["X-Token"];
+            if (text.Length > 0) lock (Requests) Requests.Add((path, body, token));
+            var (type, answer) = path switch
+            {
+                "/api/getSquareTalentList" => ("application/json", ListAnswer(body.GetProperty("pageNum").GetInt32())),
+                // Without the page's token the server refuses, as the platform would.
+                "/shop/fullusercard/get_list" => ("application/json", token != "t-1" ? """{"code":403}"""
+                    : DetailAnswer(body.GetProperty("talentAppid").GetString()!, body.GetProperty("cardType").GetString()!)),
+                "/findersquare" => ("text/html; charset=utf-8", SquarePage),
+                _ => ("text/html; charset=utf-8", "<!doctype html><title>page</title>"),
+            };
+            var bytes = Encoding.UTF8.GetBytes(answer);
+            c.Response.ContentType = type;
+            c.Response.ContentLength64 = bytes.Length;
+            c.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            c.Response.Close();
+        }
+    }
+
+    public void Dispose()
+    {
+        try { _chromium.Kill(); _chromium.WaitForExit(5000); } catch (InvalidOperationException) { }
+        _http.Close();
+        try { Directory.Delete(_profile, true); } catch (IOException) { }
+    }
+}
+
+public sealed class PageOpsTests(PageOpsBrowser browser) : IClassFixture<PageOpsBrowser>
+{
+    /// <summary>A list answer of size entries a{n} for the page, with the given total.</summary>
+    private static string List(int page, int total, int size = 20) => JsonSerializer.Serialize(new
+    {
+        totalNum = total,
+        list = Enumerable.Range((page - 1) * size + 1, size).Where(n => n <= total)
+            .Select(n => new { talentAppid = "a" + n, finderInfo = new { nickname = "达人" + n } })
+    });
+
+    [Fact]
+    public async Task ReaderReissuesThePagesOwnRequestPageByPageUntilAStopRule()
+    {
+        browser.ListAnswer = page => List(page, 45);
+        await using var cdp = await browser.OpenAsync(browser.Origin + "/findersquare");
+        var checks = 0;
+        var reader = new SquareReader(cdp) { CheckAuthorization = () => checks++ };
+        // The page's first request went out before the capture, so the list is reloaded once
+        // (its next page) and that request is the one kept.
+        var (ok, raw) = await reader.CaptureFilterAsync();
+        Assert.True(ok, raw);
+        Assert.Contains("\"pageNum\":2", raw);
+        Assert.Equal("t-1", reader.Headers["X-Token"]);
+        for (var sw = Stopwatch.StartNew(); !browser.PagesAsked().Contains(2); await Task.Delay(50))
+            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(10));
+
+        lock (browser.Requests) browser.Requests.Clear();
+        var checksBefore = checks;
+        var (some, total, error) = await reader.FetchTalentsAsync(22);
+        Assert.Null(error);
+        Assert.Equal(45, total);
+        Assert.Equal(Enumerable.Range(21, 22).Select(n => "a" + n), some.Select(t => t.TalentAppid));
+        Assert.Equal(new[] { 2, 3 }, browser.PagesAsked());
+        // Each re-issued request is the page's own: its filter, its header, only the page changed.
+        Assert.All(browser.Requests, r =>
+        {
+            Assert.Equal("美妆", r.Body.GetProperty("filter").GetProperty("cat").GetString());
+            Assert.Equal("t-1", r.Token);
+        });
+        Assert.Equal(2, checks - checksBefore);
+
+        // An empty page ends the reading.
+        lock (browser.Requests) browser.Requests.Clear();
+        var (all, _, _) = await reader.FetchTalentsAsync(100);
+        Assert.Equal(25, all.Count);
+        Assert.Equal(new[] { 2, 3, 4 }, browser.PagesAsked());
+
+        // A server that ignores the page number brings nobody new on the second page.
+        browser.ListAnswer = _ => List(1, 45);
+        lock (browser.Requests) browser.Requests.Clear();
+        (all, _, _) = await reader.FetchTalentsAsync(100);
+        Assert.Equal(20, all.Count);
+        Assert.Equal(new[] { 2, 3 }, browser.PagesAsked());
+
+        // An answer that is not a list stops with an error and keeps what was read.
+        browser.ListAnswer = page => page == 2 ? List(2, 45) : """{"errcode":-1}""";
+        (all, _, error) = await reader.FetchTalentsAsync(100);
+        Assert.Equal(20, all.Count);
+        Assert.StartsWith("第 3 页答复不是达人列表", error);
+    }
+
+    [Fact]
+    public async Task CollectorSavesTheThreeAnswersAskedWithTheCapturedHeaders()
+    {
+        using var temp = new TempDb();
+        var store = new TalentStore(temp.Db);
+        var log = new OpLogStore(temp.Db);
+        store.Upsert([new Talent { TalentAppid = "a1", Nickname = "甲", FinderUsername = "f1" },
+            new Talent { TalentAppid = "a2", Nickname = "乙", FinderUsername = "f2" }]);
+        browser.DetailAnswer = (appid, card) => appid != "a1" ? """{"code":0}""" : card switch
+        {
+            "core" => """{"code":0,"payUv":"321"}""",
+            "fans" => """{"fanFeatureInfo":{"featureSex":"女"}}""",
+            _ => """{"liveCnt":"7"}""",
+        };
+        await using var cdp = await browser.OpenAsync(browser.Origin + "/findersquare");
+        var collector = new DetailCollector(cdp, store, log) { CheckAuthorization = () => { } };
+        var (ok, failed, summary) = await collector.RunAsync(store.List(), true, default);
+
+        // The server answers only requests carrying the page's token, so a saved detail shows the
+        // captured headers went along; a creator whose answers hold nothing is not marked.
+        Assert.Equal((1, 1), (ok, failed));
+        Assert.Contains("成功 1 位", summary);
+        var a1 = store.GetByAppid("a1")!;
+        Assert.Equal(("321", "女", "7"), (a1.PayUv, a1.FansSex, a1.LiveCnt));
+        Assert.False(string.IsNullOrEmpty(a1.DetailCollectedAt));
+        Assert.True(string.IsNullOrEmpty(store.GetByAppid("a2")!.DetailCollectedAt));
+        lock (browser.Requests)
+            Assert.Equal(new[] { "core", "fans", "sales" }, browser.Requests.Where(r => r.Path.EndsWith("get_list")
+                && r.Body.GetProperty("talentAppid").GetString() == "a1").Select(r => r.Body.GetProperty("cardType").GetString()));
+
+        // A refused authorization stops before the page is asked for anything.
+        lock (browser.Requests) browser.Requests.Clear();
+        var refused = new DetailCollector(cdp, store, log) { CheckAuthorization = () => throw new ActivationRequiredException("未授权") };
+        await Assert.ThrowsAsync<ActivationRequiredException>(() => refused.RunAsync(store.List(), true, default));
+        Assert.Empty(browser.Requests);
+    }
+
+    [Fact]
+    public async Task OperationsOnAPlainPageAnswerWithTheirTextInsteadOfThrowing()
+    {
+        await using var cdp = await browser.OpenAsync("about:blank");
+        var ops = new ClientOps(cdp, (_, _, _) => Task.FromResult((false, "没有这个页签")), () => cdp);
+        Assert.Contains("不是达人广场列表", await ops.OpenTalentDetailByClickAsync("甲", "a1", default));
+        Assert.StartsWith("IDENTITY_UNCONFIRMED:", await ops.OpenTalentDetailByClickAsync("甲", "", default));
+        Assert.Equal((false, "当前页面不是达人广场列表，未翻页"), await ops.NextListPageAsync(default));
+        Assert.Equal("NEEDS_SHOP_OPEN:未能回到达人广场页：没有这个页签", await ops.BackToSquareAsync(default));
+        var (room, roomError) = await ops.CreateSessionAndGetRoomIdAsync(true, default, "a1");
+        Assert.Equal(((string?)null, "当前连接不在达人详情页，未建会话"), (room, roomError));
+        var health = await ClientOps.CheckSquareHealthAsync(cdp, default);
+        Assert.Equal((false, ClientFault.NeedsShopOpen), (health.Recovered, health.Fault));
+        // None of them moved the page.
+        Assert.Equal("about:blank", await cdp.EvaluateAsync("location.href", 3000));
+
+        // Without a connection each says so.
+        var lost = new ClientOps(new CdpClient(), null, () => null);
+        Assert.StartsWith("CONNECTION_LOST:", await lost.OpenTalentDetailByClickAsync("甲", "a1", default));
+        Assert.StartsWith("CONNECTION_LOST:", (await lost.NextListPageAsync(default)).detail);
+        Assert.StartsWith("NEEDS_SHOP_OPEN:", await lost.BackToSquareAsync(default));
+        Assert.StartsWith("CONNECTION_LOST:", (await lost.CreateSessionAndGetRoomIdAsync(true, default, "a1")).error);
+        Assert.Equal(ClientFault.ConnectionLost, (await ClientOps.CheckSquareHealthAsync(new CdpClient(), default)).Fault);
+    }
+
+    [Fact]
+    public async Task ExtraTabsAreClosedDetailFirstDownToTheBaseline()
+    {
+        await using var cdp = await browser.OpenAsync(browser.Origin + "/page");
+        using var http = new HttpClient();
+        string[] urls = [browser.Origin + "/shop/kf/collab/im?roomId=r1", browser.Origin + "/findersquare/finder-detail?talentAppid=a1"];
+        foreach (var url in urls)
+            (await http.PutAsync($"http://127.0.0.1:{browser.DevToolsPort}/json/new?{url}", null)).EnsureSuccessStatusCode();
+        async Task<string[]> Pages() => (await CdpClient.ListTargetsAsync(browser.DevToolsPort, default))
+            .Where(t => t.Type == "page").Select(t => t.Url).ToArray();
+        for (var sw = Stopwatch.StartNew(); urls.Except(await Pages()).Any(); await Task.Delay(100))
+            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(15));
+        var ops = new ClientOps(cdp, null, () => cdp);
+
+        Assert.StartsWith("无需清理", await ops.CloseExtraTabsAsync(default, 3));
+        Assert.StartsWith("已关闭 1 个", await ops.CloseExtraTabsAsync(default, 2));
+        Assert.Equal(new[] { browser.Origin + "/page", urls[0] }, (await Pages()).OrderBy(u => u.Length));
+        Assert.StartsWith("已关闭 1 个", await ops.CloseExtraTabsAsync(default, 1));
+        Assert.Equal(new[] { browser.Origin + "/page" }, await Pages());
+    }
+}
+
+public sealed class ContactFrequencyCooldownTests
+{
+    [Fact]
+    public async Task CooldownCountsRoundsResetsOnContactAndGivesUpAfterTen()
+    {
+        Assert.True(ContactFrequencyCooldown.IsLimited("联系操作频繁，平台要求稍后再试：操作过于频繁"));
+        Assert.False(ContactFrequencyCooldown.IsLimited("CONTACT_FREQUENCY_STOP:联系操作频繁，连续冷却 10 次（每次 3 分钟）后仍未恢复"));
+        Assert.False(ContactFrequencyCooldown.IsLimited(null));
+
+        var cooldown = new ContactFrequencyCooldown(8, TimeSpan.FromMilliseconds(30));
+        var pauses = new List<bool>();
+        var reports = new List<string>();
+        var checks = 0;
+        Assert.True(await cooldown.WaitBeforeRetryAsync(() => checks++, pauses.Add, reports.Add, default));
+        Assert.True(await cooldown.WaitBeforeRetryAsync(() => checks++, pauses.Add, reports.Add, default));
+        Assert.Equal(10, cooldown.ConsecutiveWaits);
+        // The per-creator timeout is paused during each wait and restored after it.
+        Assert.Equal(new[] { true, false, true, false }, pauses);
+        Assert.Equal(2, checks);
+        Assert.Contains("第 10/10 次冷却", reports.Last());
+        // The eleventh round in a row is refused at once, without waiting.
+        Assert.False(await cooldown.WaitBeforeRetryAsync(() => checks++, pauses.Add, reports.Add, default));
+        Assert.Equal(4, pauses.Count);
+
+        cooldown.MarkContactConfirmed();
+        Assert.Equal(0, cooldown.ConsecutiveWaits);
+
+        // The program's round is three minutes; a stop during it still restores the timeout.
+        using var stop = new CancellationTokenSource();
+        var program = new ContactFrequencyCooldown(0);
+        pauses.Clear();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => program.WaitBeforeRetryAsync(
+            () => checks++, pauses.Add, m => { reports.Add(m); stop.Cancel(); }, stop.Token));
+        Assert.Contains("第 1/10 次冷却，还剩 3:00", reports.Last());
+        Assert.Equal(new[] { true, false }, pauses);
+        Assert.Equal(2, checks);
+    }
+}
