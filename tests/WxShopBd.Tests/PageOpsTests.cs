@@ -57,13 +57,18 @@ public sealed class PageOpsBrowser : IDisposable
         _chromium.OutputDataReceived += (_, _) => { };
         _chromium.BeginErrorReadLine();
         _chromium.BeginOutputReadLine();
-        var file = Path.Combine(_profile, "DevToolsActivePort");
-        for (var sw = Stopwatch.StartNew(); DevToolsPort == 0; Thread.Sleep(100))
+        // xunit does not dispose a fixture whose constructor threw, so a failed start stops here.
+        try
         {
-            if (sw.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("Chromium did not open DevTools");
-            try { DevToolsPort = int.Parse(File.ReadAllLines(file)[0]); } catch (Exception e) when (e is IOException or FormatException or IndexOutOfRangeException) { }
+            var file = Path.Combine(_profile, "DevToolsActivePort");
+            for (var sw = Stopwatch.StartNew(); DevToolsPort == 0; Thread.Sleep(100))
+            {
+                if (sw.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("Chromium did not open DevTools");
+                try { DevToolsPort = int.Parse(File.ReadAllLines(file)[0]); } catch (Exception e) when (e is IOException or FormatException or IndexOutOfRangeException) { }
+            }
+            _pageId = CdpClient.ListTargetsAsync(DevToolsPort, default).GetAwaiter().GetResult().First(t => t.Type == "page").Id;
         }
-        _pageId = CdpClient.ListTargetsAsync(DevToolsPort, default).GetAwaiter().GetResult().First(t => t.Type == "page").Id;
+        catch { Dispose(); throw; }
     }
 
     /// <summary>Connects to the browser's first page and loads url in it.</summary>
@@ -115,7 +120,9 @@ public sealed class PageOpsBrowser : IDisposable
     {
         try { _chromium.Kill(); _chromium.WaitForExit(5000); } catch (InvalidOperationException) { }
         _http.Close();
-        try { Directory.Delete(_profile, true); } catch (IOException) { }
+        // Chromium's helpers may still be writing the profile for a moment after it exits.
+        for (var i = 0; i < 10 && Directory.Exists(_profile); i++)
+            try { Directory.Delete(_profile, true); } catch (IOException) { Thread.Sleep(200); }
     }
 }
 
