@@ -198,11 +198,13 @@ public sealed class ClientOps
 
     public async Task<string?> BackToSquareAsync(CancellationToken ct)
     {
-        if (Cdp.IsConnected && (await CheckSquareHealthAsync(Cdp, ct, 0)).Recovered) return null;
+        // Success means the connection the caller goes on with (the panel's) shows the list.
+        var current = _getCdp() ?? _cdp;
+        if (current.IsConnected && (await CheckSquareHealthAsync(current, ct, 0)).Recovered) return null;
         if (_switchTarget is null) return "NEEDS_SHOP_OPEN:当前连接不在达人广场列表，且无法切换页签";
         var (ok, error) = await _switchTarget(SquareUrlKeyword, DetailUrlKeyword, ct);
         if (!ok) return "NEEDS_SHOP_OPEN:未能回到达人广场页：" + error;
-        var health = await CheckSquareHealthAsync(Cdp, ct, 10000);
+        var health = await CheckSquareHealthAsync(_getCdp() ?? _cdp, ct, 10000);
         return health.Recovered ? null : health.Detail;
     }
 
