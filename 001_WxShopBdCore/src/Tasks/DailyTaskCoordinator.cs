@@ -22,5 +22,10 @@ public sealed class DailyTaskCoordinator
 
     public Task RunAsync(CancellationToken ct) => throw new NotImplementedException("[daily]");
 
-    public void Stop(bool disableResume) => throw new NotImplementedException("[daily]");
+    public void Stop(bool disableResume)
+    {
+        // Nothing runs yet: the exit path calls Stop(false) on an idle coordinator.
+        if (!IsRunning && !disableResume) return;
+        throw new NotImplementedException("[daily]");
+    }
 }
