@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using WxShopBd.App;
 using WxShopBd.Core.Data;
 using WxShopBd.Core.Tasks;
@@ -7,6 +8,134 @@ namespace WxShopBd.Tests;
 
 public sealed class DailyTests
 {
+    private static readonly TimeSpan Long = TimeSpan.FromMinutes(5);
+
+    private static DailyTaskStore Plans(TempDb temp, params DailyShopPlan[] plans)
+    {
+        var store = new DailyTaskStore(temp.Db);
+        store.SavePlans(plans);
+        store.SetConfiguration(true, false, DateTimeOffset.UtcNow);
+        return store;
+    }
+
+    private static DailyTaskProgress Row(DailyTaskStore store, string shop, DailyTaskKind kind) =>
+        store.ReadProgress(DateTimeOffset.UtcNow).Single(p => p.ShopName == shop && p.Kind == kind);
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 500 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task CoordinatorRunsDueWorkInStoreOrderAndRecordsResults()
+    {
+        using var temp = new TempDb();
+        var store = Plans(temp, new DailyShopPlan("B店", 1, 0, 50, true, "{}"), new DailyShopPlan("A店", 3, 2, 50, true, "{}"));
+        var seen = new List<string>();
+        var coordinator = new DailyTaskCoordinator(store, (work, _) =>
+        {
+            seen.Add($"{work.Plan.ShopName}/{work.Kind}");
+            return Task.FromResult(seen.Count switch
+            {
+                1 => new DailyWorkResult(DailyWorkOutcome.Progress, "没有新增", 2, 5),
+                2 => new DailyWorkResult(DailyWorkOutcome.QuotaExhausted, "平台额度已用完"),
+                _ => new DailyWorkResult(DailyWorkOutcome.NeedsAttention, "需要核实店铺")
+            });
+        });
+        var run = coordinator.RunAsync(default);
+        Assert.True(coordinator.IsRunning);
+        await Until(() => Row(store, "B店", DailyTaskKind.Contacts).State == DailyTaskState.NeedsAttention);
+        coordinator.Stop(true);
+        await run;
+
+        // B店's message target is 0, so it is never due.
+        Assert.Equal(["A店/Contacts", "A店/Messages", "B店/Contacts"], seen);
+        // A slice that reports progress without raising the day's count backs off 30 s.
+        var backedOff = Row(store, "A店", DailyTaskKind.Contacts);
+        Assert.Equal((DailyTaskState.WaitingRetry, 1, 2, 5), (backedOff.State, backedOff.FailureCount, backedOff.Page, backedOff.Position));
+        Assert.InRange((backedOff.RetryAtUtc!.Value - DateTimeOffset.UtcNow).TotalSeconds, 15, 31);
+        Assert.Equal(DailyTaskState.QuotaExhausted, Row(store, "A店", DailyTaskKind.Messages).State);
+        Assert.Equal("需要核实店铺", Row(store, "B店", DailyTaskKind.Contacts).Detail);
+        Assert.False(coordinator.IsRunning);
+        Assert.False(store.ReadConfiguration().Enabled);
+    }
+
+    [Fact]
+    public async Task StopCancelsRunningWorkAndHungWorkIsCancelledByTheTimeLimit()
+    {
+        using var temp = new TempDb();
+        var store = Plans(temp, new DailyShopPlan("A店", 3, 0, 50, true, "{}"));
+        var started = new TaskCompletionSource<bool>();
+        var stages = new List<DailyTaskLifecycleStage>();
+        var coordinator = new DailyTaskCoordinator(store, async (_, ct) =>
+        {
+            started.TrySetResult(true);
+            await Task.Delay(Timeout.Infinite, ct);
+            return new DailyWorkResult(DailyWorkOutcome.Progress, "");
+        }, Long, Long, Long);
+        coordinator.LifecycleChanged += e => { lock (stages) stages.Add(e.Stage); };
+        var run = coordinator.RunAsync(default);
+        await started.Task;
+        coordinator.Stop(true);
+        await run;
+        Assert.Contains(DailyTaskLifecycleStage.StopCancelling, stages);
+        Assert.Equal("已停止，进度保留", Row(store, "A店", DailyTaskKind.Contacts).Detail);
+        Assert.False(store.ReadConfiguration().Enabled);
+        coordinator.Stop(false);
+
+        // An execute that never returns on its own is cancelled when its slice time is up.
+        store.SetConfiguration(true, false, DateTimeOffset.UtcNow);
+        stages.Clear();
+        var hung = new DailyTaskCoordinator(store, async (_, ct) =>
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            return new DailyWorkResult(DailyWorkOutcome.Progress, "");
+        }, TimeSpan.FromMilliseconds(200), Long, Long);
+        hung.LifecycleChanged += e => { lock (stages) stages.Add(e.Stage); };
+        run = hung.RunAsync(default);
+        await Until(() => stages.Contains(DailyTaskLifecycleStage.ResultRecorded));
+        hung.Stop(false);
+        await run;
+        Assert.Equal([DailyTaskLifecycleStage.Started, DailyTaskLifecycleStage.TimedOutCancelling, DailyTaskLifecycleStage.ResultRecorded], stages);
+        var row = Row(store, "A店", DailyTaskKind.Contacts);
+        Assert.Equal((DailyTaskState.WaitingRetry, 1), (row.State, row.FailureCount));
+        Assert.True(store.ReadConfiguration().Enabled);
+    }
+
+    [Fact]
+    public void SnapshotParsesWhatIsSavedAndValidatesTheFlow()
+    {
+        using var temp = new TempDb();
+        var snapshot = DailyExecutionSnapshot.Parse("""{"MinimumWan":5,"Categories":["美妆"],"FlowId":null}""");
+        Assert.Equal((5m, "美妆", (long?)null), (snapshot.Options.MinimumWan, snapshot.Options.Categories.Single(), snapshot.FlowId));
+        Assert.Throws<InvalidOperationException>(() => DailyExecutionSnapshot.Parse("not json"));
+        Assert.Throws<InvalidOperationException>(() => DailyExecutionSnapshot.Parse("null"));
+        snapshot.ValidateFlow(temp.Db, false);
+        Assert.Contains("必须选择发送序列", Assert.Throws<InvalidOperationException>(() => snapshot.ValidateFlow(temp.Db, true)).Message);
+
+        var flowId = new DailyShopMessageStore(temp.Db).Save("A店", "你好 {昵称}");
+        DailyExecutionSnapshot.Parse($$"""{"FlowId":{{flowId}}}""").ValidateFlow(temp.Db, true);
+        Assert.Contains("不存在", Assert.Throws<InvalidOperationException>(() =>
+            DailyExecutionSnapshot.Parse($$"""{"FlowId":{{flowId + 1}}}""").ValidateFlow(temp.Db, true)).Message);
+        Execute(temp, "INSERT INTO materials(title,file_path,created_at,updated_at) VALUES('册子',$path,'','')", ("$path", Path.Combine(temp.Folder, "gone.pdf")));
+        Execute(temp, "INSERT INTO send_flow_steps(flow_id,step_no,kind,ref_id) VALUES($flow,2,'File',last_insert_rowid())", ("$flow", flowId));
+        Assert.Contains("文件不在了", Assert.Throws<InvalidOperationException>(() =>
+            DailyExecutionSnapshot.Parse($$"""{"FlowId":{{flowId}}}""").ValidateFlow(temp.Db, true)).Message);
+        Execute(temp, "DELETE FROM scripts");
+        Assert.Contains("话术已被删除", Assert.Throws<InvalidOperationException>(() =>
+            DailyExecutionSnapshot.Parse($$"""{"FlowId":{{flowId}}}""").ValidateFlow(temp.Db, true)).Message);
+    }
+
+    private static void Execute(TempDb temp, string sql, params (string, object)[] args)
+    {
+        using var c = temp.Db.OpenConnection();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
+        cmd.ExecuteNonQuery();
+    }
+
     [Fact]
     public void PanelPlansSurviveSaveAndReadShopsKeepsTypedRows()
     {
