@@ -1,5 +1,8 @@
 using WxShopBd.App;
 using WxShopBd.Core.Data;
+using WxShopBd.Core.Domain;
+using WxShopBd.Core.Recovery;
+using WxShopBd.Core.Text;
 using Xunit;
 
 namespace WxShopBd.Tests;
@@ -50,5 +53,144 @@ public sealed class SquareTests
         Assert.Equal(30, Find<NumericUpDown>(reopened, "squareContactShopLimit").Value);
         Assert.False(Find<CheckBox>(reopened, "squareSendUntilQuota").Checked);
         Assert.Equal("类目：不限", Find<Button>(reopened, "squareCategories").Text);
+    }
+    [Fact]
+    public async Task EachActionStopsAtTheLicenceCheckWithItsMessage()
+    {
+        using var temp = new TempDb();
+        using var panel = Panel(temp);
+        var status = panel.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom);
+        foreach (var mode in new[] { "read", "collect", "collectcontacts", "send_only" })
+        {
+            status.Text = "";
+            await panel.RunAsync(mode, 0);
+            Assert.Equal("已停止：使用权限待确认", status.Text);
+            Assert.False(panel.IsExecuting);
+        }
+        Assert.Null(new SendStatisticsStore(temp.Db).GetLatestRun());
+    }
+
+    [Fact]
+    public void RangeTextsTheListUsesReadAsWan()
+    {
+        Assert.Equal((1m, (decimal?)5m), SquareConditions.ParseRangeWan("1万-5万"));
+        Assert.Equal((10m, (decimal?)25m), SquareConditions.ParseRangeWan("10w~25W"));
+        Assert.Equal((1m, (decimal?)5m), SquareConditions.ParseRangeWan("1-5万"));
+        Assert.Equal((0.5m, (decimal?)1m), SquareConditions.ParseRangeWan("5000-1万"));
+        Assert.Equal((100m, (decimal?)null), SquareConditions.ParseRangeWan("100万+"));
+        Assert.Equal((1000m, (decimal?)null), SquareConditions.ParseRangeWan("1000万以上"));
+        Assert.Equal((1m, (decimal?)null), SquareConditions.ParseRangeWan("≥1万"));
+        Assert.Equal((0m, (decimal?)1m), SquareConditions.ParseRangeWan("<1万"));
+        Assert.Equal((0m, (decimal?)1m), SquareConditions.ParseRangeWan("1万以下"));
+        Assert.Equal((1.5m, (decimal?)1.5m), SquareConditions.ParseRangeWan("1.5万"));
+        Assert.Equal((0.8m, (decimal?)0.8m), SquareConditions.ParseRangeWan("8,000元"));
+        Assert.Equal((10000m, (decimal?)null), SquareConditions.ParseRangeWan("1亿+"));
+        Assert.Null(SquareConditions.ParseRangeWan("-"));
+        Assert.Null(SquareConditions.ParseRangeWan(""));
+    }
+
+    private static string Creator(string appid, string nick, string gmv, string? live, string? video, int? contact, string cats)
+    {
+        var promo = "\"gmv\":\"" + gmv + "\"" + (live is null ? "" : ",\"liveGmv\":\"" + live + "\"")
+            + (video is null ? "" : ",\"videoGmv\":\"" + video + "\"");
+        return "{\"talentAppid\":\"" + appid + "\",\"finderInfo\":{\"nickname\":\"" + nick + "\",\"hasContact\":"
+            + (contact?.ToString() ?? "null") + ",\"topCatList\":" + cats + "},\"promotionInfo\":{" + promo + "}}";
+    }
+
+    [Fact]
+    public void ConditionsAdmitParsedCreatorsByTypeSalesContactAndCategory()
+    {
+        var (list, _) = TalentListParser.Parse("{\"totalNum\":4,\"list\":[" + string.Join(",",
+            Creator("a", "直播甲", "5万-10万", "5万-10万", null, 1, "[{\"catId\":\"1\",\"catName\":\"美妆护肤\"}]"),
+            Creator("b", "视频乙", "10万-25万", null, "10万-25万", 0, "[\"食品饮料\"]"),
+            Creator("c", "双栖丙", "100万+", "50万-100万", "1万-5万", null, "[\"服饰内衣\",\"鞋靴\"]"),
+            Creator("d", "未知丁", "", null, null, 1, "[]")) + "]}");
+        string[] Admitted(SquareFilterOptions o) => list.Where(t => SquareConditions.Reject(t, o) is null).Select(t => t.TalentAppid).ToArray();
+
+        Assert.Equal(["a", "b", "c", "d"], Admitted(new SquareFilterOptions()));
+        Assert.Equal(["a", "c"], Admitted(new SquareFilterOptions { CreatorType = SquareCreatorType.Live }));
+        Assert.Equal(["b", "c"], Admitted(new SquareFilterOptions { CreatorType = SquareCreatorType.Video }));
+        // A range's top meets a minimum only above it; a maximum excludes ranges starting above it.
+        Assert.Equal(["b", "c"], Admitted(new SquareFilterOptions { MinimumWan = 10 }));
+        Assert.Equal(["a", "b"], Admitted(new SquareFilterOptions { MinimumWan = 5, UnlimitedMaximum = false, MaximumWan = 20 }));
+        Assert.Equal(["c"], Admitted(new SquareFilterOptions { SalesMetric = SquareSalesMetric.Live, MinimumWan = 20 }));
+        Assert.Equal("销售额未知", SquareConditions.Reject(list[3], new SquareFilterOptions { MinimumWan = 1 }));
+        // An unknown platform flag is neither 有 nor 无.
+        Assert.Equal(["a", "d"], Admitted(new SquareFilterOptions { PlatformContact = SquareContactFilter.RequireYes }));
+        Assert.Equal(["b"], Admitted(new SquareFilterOptions { PlatformContact = SquareContactFilter.RequireNo }));
+        Assert.Equal(["a", "c"], Admitted(new SquareFilterOptions { Categories = ["美妆护肤", "鞋靴"] }));
+    }
+
+    [Fact]
+    public void SkipRulesCoverBlacklistAndTheSentScope()
+    {
+        using var temp = new TempDb();
+        var talents = new TalentStore(temp.Db);
+        var blacklist = new BlacklistStore(temp.Db);
+        var sent = new SentHistoryStore(temp.Db);
+        Talent T(string appid, string nick) => new() { TalentAppid = appid, Nickname = nick };
+        var (listed, named, other, fresh) = (T("a1", "甲"), T("a2", "广告号乙"), T("a3", "丙"), T("a4", "丁"));
+        talents.Upsert([listed, named, other, fresh]);
+        SquareConditions.SetBlacklist(talents, blacklist, listed, true);
+        blacklist.Add(BlacklistKind.Nickname, "广告号乙");
+        var steps = new SendStepStore(temp.Db);
+        Assert.True(steps.TryBegin("k1", "a3", "room", 1, 1, "h", null, "shop-1"));
+        steps.Confirm("k1");
+
+        string? Reason(Talent t, SentSkipScope scope, string? shop = "shop-2") =>
+            SquareConditions.SkipReason(t, blacklist.LoadMatcher(), talents, sent, scope, shop);
+        Assert.StartsWith("黑名单", Reason(listed, SentSkipScope.AllShops));
+        Assert.StartsWith("黑名单", Reason(named, SentSkipScope.AllShops));
+        Assert.Equal("已发送过（本机所有店铺）", Reason(other, SentSkipScope.AllShops));
+        Assert.Null(Reason(other, SentSkipScope.CurrentShop));
+        Assert.Equal("已发送过（当前店铺）", Reason(other, SentSkipScope.CurrentShop, "shop-1"));
+        Assert.Null(Reason(fresh, SentSkipScope.AllShops));
+        // 取消拉黑 clears both the creator's flag and the appid rule.
+        SquareConditions.SetBlacklist(talents, blacklist, listed, false);
+        Assert.Null(Reason(listed, SentSkipScope.AllShops));
+        Assert.Single(blacklist.List());
+    }
+
+    [Fact]
+    public void ShopQueueStartsAtTheStartShopAndFollowsTheClientOrder()
+    {
+        LoggedInShop S(string id, bool selected = false) => new() { Id = id, Name = "店" + id, Selected = selected };
+        var shops = new[] { S("A"), S("B", true), S("C") };
+        string?[] Order(string? start, bool auto) => new ShopRotationQueue(shops, start, auto).Order.Select(s => s?.Id).ToArray();
+        Assert.Equal(["B", "A", "C"], Order(null, true));
+        Assert.Equal(["C", "A", "B"], Order("C", true));
+        Assert.Equal(["C"], Order("C", false));
+        Assert.Equal([null], new ShopRotationQueue([], null, true).Order.Select(s => s?.Id).ToArray());
+        var queue = new ShopRotationQueue(shops, "A", true);
+        Assert.True(queue.MoveNext() && queue.MoveNext());
+        Assert.Equal("C", queue.Current!.Id);
+        Assert.False(queue.MoveNext());
+    }
+
+    [Fact]
+    public async Task SendRunStatisticsFollowTheRunnersTargets()
+    {
+        using var temp = new TempDb();
+        var talents = new TalentStore(temp.Db);
+        var steps = new SendStepStore(temp.Db);
+        var store = new SendStatisticsStore(temp.Db);
+        // "p" has an unconfirmed step from before; "q" is reached with no client connected.
+        Assert.True(steps.TryBegin("old", "p", "room", 7, 1, "h"));
+        var statistics = new SquareSendStatistics(store, store.CreateRun("序列", "全部", 2)) { Total = 2 };
+        var runner = new BdRunner(() => null, talents, new OpLogStore(temp.Db), new ScriptStore(temp.Db),
+            new MaterialStore(temp.Db), sendSteps: steps) { CheckAuthorization = () => { } };
+        statistics.Attach(runner);
+        var flow = new SendFlow { Id = 7, Name = "序列" };
+        var result = await runner.RunAsync([new Talent { TalentAppid = "p", Nickname = "甲" }, new Talent { TalentAppid = "q", Nickname = "乙" }],
+            true, flow, false, CancellationToken.None);
+        Assert.Equal(ClientFault.ConnectionLost, result.Fault);
+        statistics.Finish(SendRunState.Interrupted, result.AbortReason!);
+
+        var targets = store.ListTargets(statistics.RunId).Items.ToDictionary(t => t.TalentAppid);
+        Assert.Equal(SendTargetState.PendingReview, targets["p"].State);
+        Assert.Equal(SendTargetState.Interrupted, targets["q"].State);
+        Assert.Equal((0, 1), (targets["q"].Page, targets["q"].Position));
+        var run = store.GetLatestRun()!;
+        Assert.Equal((SendRunState.Interrupted, 1, 1), (run.State, run.PagePosition, run.TotalPages));
     }
 }
