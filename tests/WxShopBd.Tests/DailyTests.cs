@@ -127,6 +127,39 @@ public sealed class DailyTests
             DailyExecutionSnapshot.Parse($$"""{"FlowId":{{flowId}}}""").ValidateFlow(temp.Db, true)).Message);
     }
 
+    [Fact]
+    public async Task DailySliceEndsWithTheStoreOutcomeBeforeAnyPageIsNeeded()
+    {
+        using var temp = new TempDb();
+        var store = new DailyTaskStore(temp.Db);
+        var talents = new TalentStore(temp.Db);
+        using var panel = new SquarePanel(temp.Db, talents, new OpLogStore(temp.Db), () => null!,
+            cloud: new CloudService(temp.Db, talents, "1.0.0", null));
+        var day = DailyTaskClock.Day(DateTimeOffset.UtcNow);
+        Task<DailyWorkResult> Run(DailyTaskKind kind, int target, string json, CancellationToken ct = default)
+        {
+            var plan = new DailyShopPlan("A店", target, target, 50, true, json);
+            return panel.RunDailyWorkAsync(new DailyWorkItem(day, plan, kind,
+                new DailyTaskProgress(day, "A店", kind, target, 0, 0, DailyTaskState.Running, 0, null, "", 0, 0, 0, 0, "", null)), store, ct);
+        }
+        var json = panel.CaptureDailyExecutionJson(null);
+        Assert.Null(DailyExecutionSnapshot.Parse(json).FlowId);
+        var cases = new (DailyWorkResult Result, DailyWorkOutcome Outcome, string Detail)[]
+        {
+            (await Run(DailyTaskKind.Contacts, 3, json, new CancellationToken(true)), DailyWorkOutcome.Stopped, "已停止"),
+            (await Run(DailyTaskKind.Contacts, 3, "{"), DailyWorkOutcome.NeedsAttention, "无法读取"),
+            (await Run(DailyTaskKind.Messages, 3, json), DailyWorkOutcome.NeedsAttention, "必须选择发送序列"),
+            (await Run(DailyTaskKind.Contacts, 0, json), DailyWorkOutcome.TargetReached, "目标已完成"),
+            (await Run(DailyTaskKind.Contacts, 3, json), DailyWorkOutcome.AuthorizationFailure, "使用权限待确认"),
+        };
+        foreach (var (result, outcome, detail) in cases)
+        {
+            Assert.Equal(outcome, result.Outcome);
+            Assert.Contains(detail, result.Detail);
+        }
+        Assert.False(panel.IsExecuting);
+    }
+
     private static void Execute(TempDb temp, string sql, params (string, object)[] args)
     {
         using var c = temp.Db.OpenConnection();
