@@ -169,27 +169,37 @@ public sealed class DailyTests
         cmd.ExecuteNonQuery();
     }
 
+    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
     [Fact]
-    public void PanelPlansSurviveSaveAndReadShopsKeepsTypedRows()
+    public void PlansSavedInTheMainWindowComeBackAfterARestart()
     {
         using var temp = new TempDb();
         var store = new DailyTaskStore(temp.Db);
-        store.SavePlans([new DailyShopPlan("A店", 5, 2, 30, true, """{"FlowId":7}""")]);
-        using (var panel = new DailyTasksPanel())
+        store.SavePlans([new DailyShopPlan("A店", 5, 0, 30, true, "{}")]);
+        var flowId = new DailyShopMessageStore(temp.Db).Save("B店", "你好 {昵称}");
+        using (var form = new MainForm(temp.Db, new TalentStore(temp.Db), null))
         {
-            panel.SetFlowChoices([new DailyFlowChoice(7, "话术 A"), new DailyFlowChoice(8, "话术 B")]);
-            panel.LoadPlans(store.ReadPlans(), [], new DailyRunConfiguration(false, true, default));
-            Assert.False(panel.HasUnsavedChanges);
-            Assert.True(panel.RepeatDaily);
+            // A click reaches only a button that can be seen.
+            form.Show();
+            var tabs = All(form).OfType<TabControl>().Single(t => t.Name == "mainNavigation");
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "每日任务");
+            var panel = All(form).OfType<DailyTasksPanel>().Single();
+            // A read of logged-in shops hands their names over; the typed A店 row stays as it was.
             panel.UpsertShops([" A店 ", "B店"]);
+            panel.SelectShopFlow("B店", flowId);
+            All(panel).OfType<DataGridView>().Single().Rows[1].Cells[3].Value = 2;
             Assert.True(panel.HasUnsavedChanges);
-            panel.SelectShopFlow("B店", 8);
-            var captured = new List<(string, long?)>();
-            store.SavePlans(panel.GetEditedPlans((shop, flow) => { captured.Add((shop, flow)); return $$"""{"FlowId":{{flow?.ToString() ?? "null"}}}"""; }));
-            Assert.Equal([("A店", (long?)7), ("B店", 8)], captured);
+            All(panel).OfType<Button>().Single(b => b.Text == "保存计划").PerformClick();
+            Assert.False(panel.HasUnsavedChanges, All(panel).OfType<Label>().Single(l => l.Dock == DockStyle.Bottom).Text);
         }
         var plans = new DailyTaskStore(temp.Db).ReadPlans();
-        Assert.Equal(new DailyShopPlan("A店", 5, 2, 30, true, """{"FlowId":7}"""), plans[0]);
-        Assert.Equal(new DailyShopPlan("B店", 0, 0, 50, true, """{"FlowId":8}"""), plans[1]);
+        Assert.Equal([("A店", 5, 0, 30, (long?)null), ("B店", 0, 2, 50, flowId)],
+            plans.Select(p => (p.ShopName, p.ContactTarget, p.MessageTarget, p.ViewLimit, DailyExecutionSnapshot.Parse(p.ExecutionJson).FlowId)));
+        Assert.False(new DailyTaskStore(temp.Db).ReadConfiguration().Enabled);
+        using var reopened = new MainForm(temp.Db, new TalentStore(temp.Db), null);
+        var grid = All(All(reopened).OfType<DailyTasksPanel>().Single()).OfType<DataGridView>().Single();
+        Assert.Equal(["A店", "B店"], grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value));
+        Assert.Equal(flowId, Assert.IsType<DailyFlowChoice>(grid.Rows[1].Cells[5].Value).Id);
     }
 }
