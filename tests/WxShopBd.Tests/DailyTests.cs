@@ -194,8 +194,8 @@ public sealed class DailyTests
             Assert.False(panel.HasUnsavedChanges, All(panel).OfType<Label>().Single(l => l.Dock == DockStyle.Bottom).Text);
         }
         var plans = new DailyTaskStore(temp.Db).ReadPlans();
-        Assert.Equal([("A店", 5, 0, 30, (long?)null), ("B店", 0, 2, 50, flowId)],
-            plans.Select(p => (p.ShopName, p.ContactTarget, p.MessageTarget, p.ViewLimit, DailyExecutionSnapshot.Parse(p.ExecutionJson).FlowId)));
+        Assert.Equal([("A店", 5, 0, 30, true, (long?)null), ("B店", 0, 2, 50, true, flowId)],
+            plans.Select(p => (p.ShopName, p.ContactTarget, p.MessageTarget, p.ViewLimit, p.Enabled, DailyExecutionSnapshot.Parse(p.ExecutionJson).FlowId)));
         Assert.False(new DailyTaskStore(temp.Db).ReadConfiguration().Enabled);
         using var reopened = new MainForm(temp.Db, new TalentStore(temp.Db), null);
         var grid = All(All(reopened).OfType<DailyTasksPanel>().Single()).OfType<DataGridView>().Single();

@@ -19,8 +19,7 @@ public sealed class DailyTasksPanel : UserControl
     {
         Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
         AutoGenerateColumns = false, RowHeadersVisible = false, BackgroundColor = Color.White,
-        BorderStyle = BorderStyle.None, SelectionMode = DataGridViewSelectionMode.CellSelect,
-        EditMode = DataGridViewEditMode.EditOnEnter
+        BorderStyle = BorderStyle.None, SelectionMode = DataGridViewSelectionMode.CellSelect
     };
     private readonly DataGridViewCheckBoxColumn _enabled = new() { HeaderText = "启用", Width = Ui.Px(44) };
     private readonly DataGridViewTextBoxColumn _shop = new() { HeaderText = "店铺", Width = Ui.Px(150), ReadOnly = true };
@@ -164,7 +163,7 @@ public sealed class DailyTasksPanel : UserControl
                 string.Join("；", items.Select(p => text(p) is { Length: > 0 } t ? $"{KindName(p.Kind)} {t}" : null).Where(t => t is not null));
             row.Cells[_state.Index].Value = items.Count > 0 ? Join(p => StateName(p.State))
                 : row.Cells[_enabled.Index].Value is not true ? "未启用"
-                : Convert.ToString(row.Cells[_contactTarget.Index].Value) == "0" && Convert.ToString(row.Cells[_messageTarget.Index].Value) == "0" ? "未设目标" : "";
+                : row.Cells[_contactTarget.Index].Value is 0 && row.Cells[_messageTarget.Index].Value is 0 ? "未设目标" : "";
             row.Cells[_done.Index].Value = Join(p => p.Kind == DailyTaskKind.Contacts
                 ? $"{p.Completed}/{p.Target}（查看 {p.Views}）" : $"{p.Completed}/{p.Target}");
             row.Cells[_place.Index].Value = Join(p => p.Page <= 0 ? null
