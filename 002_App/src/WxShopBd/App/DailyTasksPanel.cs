@@ -98,7 +98,7 @@ public sealed class DailyTasksPanel : UserControl
         var hint = new Label
         {
             Dock = DockStyle.Top, AutoSize = false, Height = Ui.Px(40), Padding = new Padding(Ui.Px(8), Ui.Px(4), 0, 0),
-            Text = "每店一行：采集目标为当天新增联系方式人数，真发目标为当天确认发送人数，每轮查看上限到达后先轮到其他店。"
+            Text = "每店一行：采集目标为当天新增联系方式人数，真发目标为当天确认发出的消息条数，每轮查看上限到达后先轮到其他店。"
                 + "筛选条件在保存计划时取自达人广场的当前配置。"
         };
         Dock = DockStyle.Fill;
@@ -137,6 +137,8 @@ public sealed class DailyTasksPanel : UserControl
 
     public void SetFlowChoices(IEnumerable<DailyFlowChoice> choices)
     {
+        // An open drop-down is committed first (and counts as an edit) before its items are replaced.
+        _grid.EndEdit();
         _loading = true;
         try
         {
