@@ -47,7 +47,12 @@ public sealed partial class SquarePanel
                 : await DailyMessagesAsync(work, store, snapshot, shop, cdp, ct);
         }
         catch (DailyExecutionBoundaryException boundary) { return boundary.Result; }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return DailyEnd(DailyWorkOutcome.Stopped, "已停止，进度保留"); }
+        // Without a stop, a cancellation is some client operation's own time limit: try again later.
+        catch (OperationCanceledException)
+        {
+            return ct.IsCancellationRequested ? DailyEnd(DailyWorkOutcome.Stopped, "已停止，进度保留")
+                : DailyEnd(DailyWorkOutcome.Retry, "客户端操作超时，稍后重试");
+        }
         catch (ActivationRequiredException ex) { return DailyEnd(DailyWorkOutcome.AuthorizationFailure, ex.Message); }
         catch (Microsoft.Data.Sqlite.SqliteException ex) { return DailyEnd(DailyWorkOutcome.StorageFailure, "本地记录暂不可写：" + ex.Message); }
         catch (RunStopException ex) { return DailyFault(ex.Message, ClientRecovery.Classify(ex.Message)); }
