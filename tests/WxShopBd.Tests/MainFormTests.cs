@@ -23,8 +23,8 @@ public sealed class MainFormTests
         talents.UpdateContact(talents.GetByAppid("wx-b")!.Id, "wechat-b", null, null);
 
         using var form = new MainForm(temp.Db, talents, null);
-        _ = form.Handle;
         var tabs = All(form).OfType<TabControl>().Single(t => t.Name == "mainNavigation");
+        form.Show();
         Assert.Equal(["达人广场", "每日任务", "客户端", "达人库", "配置", "操作日志", "数据统计"],
             tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
         Assert.Contains(All(form).OfType<Label>(), l => l.Text == "使用权限待确认");
