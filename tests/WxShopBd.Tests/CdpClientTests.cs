@@ -178,18 +178,12 @@ public sealed class CdpClientTests(CdpClientTests.Browser host) : IClassFixture<
     }
 
     [Fact]
-    public async Task ClientPanelConnectsReadsNoShopAndSaysWhenUnreachable()
+    public Task ClientPanelConnectsReadsNoShopAndSaysWhenUnreachable() => UiThread.Run(async () =>
     {
         using var temp = new TempDb();
         var talents = new TalentStore(temp.Db);
-        ClientPanel Panel(int port)
-        {
-            // A new control installs a WinForms context that nothing pumps here; awaits keep the test's own.
-            var context = SynchronizationContext.Current;
-            var panel = new ClientPanel(talents, new OpLogStore(temp.Db), new CloudService(temp.Db, talents, "1.0.0", null), new SettingsStore(temp.Db)) { Port = port };
-            SynchronizationContext.SetSynchronizationContext(context);
-            return panel;
-        }
+        ClientPanel Panel(int port) =>
+            new(talents, new OpLogStore(temp.Db), new CloudService(temp.Db, talents, "1.0.0", null), new SettingsStore(temp.Db)) { Port = port };
         static string Status(ClientPanel p) => p.Controls.Find("clientStatus", true).Single().Text;
 
         using (var down = Panel(Browser.FreePort()))
@@ -213,5 +207,5 @@ public sealed class CdpClientTests(CdpClientTests.Browser host) : IClassFixture<
         Assert.Equal(ClientFault.NeedsShopOpen, square.Fault);
         Assert.Contains("达人广场", square.Detail);
         await up.Cdp.DisposeAsync();
-    }
+    });
 }

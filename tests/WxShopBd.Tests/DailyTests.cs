@@ -128,7 +128,7 @@ public sealed class DailyTests
     }
 
     [Fact]
-    public async Task DailySliceEndsWithTheStoreOutcomeBeforeAnyPageIsNeeded()
+    public Task DailySliceEndsWithTheStoreOutcomeBeforeAnyPageIsNeeded() => UiThread.Run(async () =>
     {
         using var temp = new TempDb();
         var store = new DailyTaskStore(temp.Db);
@@ -158,7 +158,7 @@ public sealed class DailyTests
             Assert.Contains(detail, result.Detail);
         }
         Assert.False(panel.IsExecuting);
-    }
+    });
 
     private static void Execute(TempDb temp, string sql, params (string, object)[] args)
     {
@@ -172,7 +172,7 @@ public sealed class DailyTests
     private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     [Fact]
-    public void PlansSavedInTheMainWindowComeBackAfterARestart()
+    public void PlansSavedInTheMainWindowComeBackAfterARestart() => UiThread.Run(() =>
     {
         using var temp = new TempDb();
         var store = new DailyTaskStore(temp.Db);
@@ -201,5 +201,5 @@ public sealed class DailyTests
         var grid = All(All(reopened).OfType<DailyTasksPanel>().Single()).OfType<DataGridView>().Single();
         Assert.Equal(["A店", "B店"], grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value));
         Assert.Equal(flowId, Assert.IsType<DailyFlowChoice>(grid.Rows[1].Cells[5].Value).Id);
-    }
+    });
 }

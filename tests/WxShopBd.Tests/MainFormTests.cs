@@ -11,7 +11,7 @@ public sealed class MainFormTests
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     [Fact]
-    public void TalentLibraryTabListsTheCreatorsWithTheirCounts()
+    public void TalentLibraryTabListsTheCreatorsWithTheirCounts() => UiThread.Run(() =>
     {
         using var temp = new TempDb();
         var talents = new TalentStore(temp.Db);
@@ -35,5 +35,5 @@ public sealed class MainFormTests
         Assert.Equal(["丙", "乙", "甲"], grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value));
         Assert.Contains(All(library).OfType<Label>(), l => l.Text.StartsWith("达人 3｜有联系方式 1｜有会话 0｜已采详情 0"));
         Assert.Contains(All(library).OfType<Label>(), l => l.Text == "第 1 / 1 页 · 1–3 / 3 条");
-    }
+    });
 }

@@ -97,7 +97,7 @@ public sealed class TabsTests
         c.Controls.Cast<Control>().SelectMany(x => Descendants(x).Prepend(x));
 
     [Fact]
-    public void ConfigEditsAreSavedSurviveReloadAndUnsavedEditsAsk()
+    public void ConfigEditsAreSavedSurviveReloadAndUnsavedEditsAsk() => UiThread.Run(() =>
     {
         using var tmp = new TempDb();
         using var form = new Form();
@@ -170,10 +170,10 @@ public sealed class TabsTests
         again.ReloadData();
         Assert.Equal(new[] { "邀约" }, Find<ListBox>(again, "configFlows").Items.Cast<SendFlow>().Select(f => f.Name));
         Assert.Equal(new[] { "报价单" }, Find<ListBox>(again, "configMaterials").Items.Cast<MaterialItem>().Select(m => m.Title));
-    }
+    });
 
     [Fact]
-    public void BlacklistRulesAreAddedAsListsAndRemoved()
+    public void BlacklistRulesAreAddedAsListsAndRemoved() => UiThread.Run(() =>
     {
         using var tmp = new TempDb();
         using var form = new Form();
@@ -202,7 +202,7 @@ public sealed class TabsTests
         Assert.Equal(new[] { "甲" }, new BlacklistStore(tmp.Db).List().Select(r => r.Value));
         Assert.Equal(1, grid.Rows.Count);
         Assert.Equal(2, dialogs.Seen.Count);
-    }
+    });
 
     private static void PumpUntil(Func<bool> done)
     {
@@ -212,7 +212,7 @@ public sealed class TabsTests
     }
 
     [Fact]
-    public void StatisticsShowContactsPerShopAndDayAndTheChosenRun()
+    public void StatisticsShowContactsPerShopAndDayAndTheChosenRun() => UiThread.Run(() =>
     {
         using var tmp = new TempDb();
         var talents = new TalentStore(tmp.Db);
@@ -234,46 +234,40 @@ public sealed class TabsTests
         sends.FinishRun(first, SendRunState.Completed, "完成");
         sends.CreateRun("复访", "", 5);
 
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try
-        {
-            using var form = new Form { Size = new Size(1000, 700) };
-            var strip = new SendStatisticsPanel(sends);
-            var panel = new AccountStatisticsPanel(accounts, sends);
-            form.Controls.Add(panel);
-            form.Controls.Add(strip);
-            form.Show();
+        using var form = new Form { Size = new Size(1000, 700) };
+        var strip = new SendStatisticsPanel(sends);
+        var panel = new AccountStatisticsPanel(accounts, sends);
+        form.Controls.Add(panel);
+        form.Controls.Add(strip);
+        form.Show();
 
-            var stripText = Find<Label>(strip, "sendStatisticsText");
-            Assert.StartsWith("执行「复访」进行中", stripText.Text);
-            Assert.Contains("本轮 0 个账号 0 条消息", stripText.Text);
-            Assert.Contains("累计 1 个账号 2 条", stripText.Text);
-            strip.ShowRun(first);
-            Assert.StartsWith("执行「邀约」已完成", stripText.Text);
-            Assert.Contains("已处理 2/10 · 失败 1", stripText.Text);
-            Assert.Contains("本轮 1 个账号 2 条消息｜今日 1 个账号 2 条", stripText.Text);
+        var stripText = Find<Label>(strip, "sendStatisticsText");
+        Assert.StartsWith("执行「复访」进行中", stripText.Text);
+        Assert.Contains("本轮 0 个账号 0 条消息", stripText.Text);
+        Assert.Contains("累计 1 个账号 2 条", stripText.Text);
+        strip.ShowRun(first);
+        Assert.StartsWith("执行「邀约」已完成", stripText.Text);
+        Assert.Contains("已处理 2/10 · 失败 1", stripText.Text);
+        Assert.Contains("本轮 1 个账号 2 条消息｜今日 1 个账号 2 条", stripText.Text);
 
-            var refresh = panel.RefreshAsync();
-            PumpUntil(() => refresh.IsCompleted);
-            refresh.GetAwaiter().GetResult();
-            var contacts = Find<DataGridView>(panel, "statisticsContacts");
-            var contact = Assert.Single(contacts.Rows.Cast<DataGridViewRow>());
-            Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), contact.Cells[0].FormattedValue);
-            Assert.Equal("甲店", contact.Cells[1].FormattedValue);
-            Assert.Equal("1", contact.Cells[2].FormattedValue);
-            var runs = Find<DataGridView>(panel, "statisticsRuns");
-            Assert.Equal(2, runs.Rows.Count);
-            var targets = Find<DataGridView>(panel, "statisticsTargets");
-            Assert.Equal(0, targets.Rows.Count);
+        var refresh = panel.RefreshAsync();
+        PumpUntil(() => refresh.IsCompleted);
+        refresh.GetAwaiter().GetResult();
+        var contacts = Find<DataGridView>(panel, "statisticsContacts");
+        var contact = Assert.Single(contacts.Rows.Cast<DataGridViewRow>());
+        Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), contact.Cells[0].FormattedValue);
+        Assert.Equal("甲店", contact.Cells[1].FormattedValue);
+        Assert.Equal("1", contact.Cells[2].FormattedValue);
+        var runs = Find<DataGridView>(panel, "statisticsRuns");
+        Assert.Equal(2, runs.Rows.Count);
+        var targets = Find<DataGridView>(panel, "statisticsTargets");
+        Assert.Equal(0, targets.Rows.Count);
 
-            // Choosing the earlier run shows its targets and counts.
-            runs.CurrentCell = runs.Rows[1].Cells[0];
-            PumpUntil(() => targets.Rows.Count == 2);
-            Assert.Equal(new[] { "已完成", "失败" }, targets.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].FormattedValue));
-            Assert.Equal("2", targets.Rows[0].Cells[4].FormattedValue);
-            Assert.Contains("本轮 1 个账号 2 条消息", Find<Label>(panel, "statisticsSummary").Text);
-        }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
-    }
+        // Choosing the earlier run shows its targets and counts.
+        runs.CurrentCell = runs.Rows[1].Cells[0];
+        PumpUntil(() => targets.Rows.Count == 2);
+        Assert.Equal(new[] { "已完成", "失败" }, targets.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].FormattedValue));
+        Assert.Equal("2", targets.Rows[0].Cells[4].FormattedValue);
+        Assert.Contains("本轮 1 个账号 2 条消息", Find<Label>(panel, "statisticsSummary").Text);
+    });
 }

@@ -28,3 +28,40 @@ public sealed class FakeAccountHandler(Func<HttpRequestMessage, (HttpStatusCode 
         return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
     }
 }
+
+/// <summary>
+/// One pumping thread for every test that makes controls: Mono's WinForms synchronization context
+/// posts continuations to the first thread that made it, so forms tests share that thread.
+/// </summary>
+public static class UiThread
+{
+    private static readonly Lazy<Control> Invoker = new(() =>
+    {
+        Control? invoker = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            invoker = new Control();
+            invoker.CreateControl();
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return invoker!;
+    });
+
+    public static void Run(Action body) => Run(() => { body(); return Task.CompletedTask; }).GetAwaiter().GetResult();
+
+    public static Task Run(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Invoker.Value.BeginInvoke(new Action(async () =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+        }));
+        return done.Task;
+    }
+}
