@@ -15,10 +15,9 @@ public sealed class CdpClientTests(CdpClientTests.Browser host) : IClassFixture<
     /// <summary>A headless Chromium on a free loopback port and a small site it can load, both stopped after the class.</summary>
     public sealed class Browser : IDisposable
     {
-        private readonly Process _browser;
+        private readonly TestChromium _browser = new();
         private readonly HttpListener _site = new();
-        private readonly string _profile = Path.Combine(Path.GetTempPath(), "wxshopbd-chromium-" + Guid.NewGuid().ToString("N"));
-        public int Port { get; }
+        public int Port => _browser.Port;
         public string SiteUrl { get; }
 
         public Browser()
@@ -27,30 +26,9 @@ public sealed class CdpClientTests(CdpClientTests.Browser host) : IClassFixture<
             _site.Prefixes.Add(SiteUrl);
             _site.Start();
             _ = ServeAsync();
-            Directory.CreateDirectory(_profile);
-            _browser = Process.Start(new ProcessStartInfo("chromium",
-                "--headless --remote-debugging-address=127.0.0.1 --remote-debugging-port=0 --no-sandbox --disable-gpu " +
-                $"--disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir={_profile} about:blank")
-            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
-            _browser.BeginErrorReadLine();
-            _browser.BeginOutputReadLine();
-            var portFile = Path.Combine(_profile, "DevToolsActivePort");
-            for (int i = 0; i < 300 && Port == 0; i++)
-            {
-                Thread.Sleep(100);
-                try { if (int.TryParse(File.ReadAllLines(portFile).FirstOrDefault(), out var p)) Port = p; } catch (IOException) { }
-            }
-            if (Port == 0) { Dispose(); throw new InvalidOperationException("Chromium did not start"); }
         }
 
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
+        public static int FreePort() => TestChromium.FreePort();
 
         private async Task ServeAsync()
         {
@@ -71,9 +49,8 @@ public sealed class CdpClientTests(CdpClientTests.Browser host) : IClassFixture<
 
         public void Dispose()
         {
-            try { _browser.Kill(); _browser.WaitForExit(5000); } catch (InvalidOperationException) { }
+            _browser.Dispose();
             _site.Close();
-            try { Directory.Delete(_profile, true); } catch (IOException) { }
         }
     }
 

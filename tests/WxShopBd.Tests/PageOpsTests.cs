@@ -27,11 +27,10 @@ public sealed class PageOpsBrowser : IDisposable
         load();
         </script>
         """;
-    private readonly Process _chromium;
-    private readonly string _profile = Path.Combine(Path.GetTempPath(), "wxshopbd-pageops-" + Guid.NewGuid().ToString("N"));
+    private readonly TestChromium _chromium = new();
     private readonly HttpListener _http = new();
     private readonly string _pageId;
-    public int DevToolsPort { get; }
+    public int DevToolsPort => _chromium.Port;
     public string Origin { get; }
     /// <summary>Answer to the list request, by the page number it asks for.</summary>
     public Func<int, string> ListAnswer { get; set; } = _ => """{"list":[],"totalNum":0}""";
@@ -41,33 +40,12 @@ public sealed class PageOpsBrowser : IDisposable
 
     public PageOpsBrowser()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        Origin = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}";
-        free.Stop();
+        Origin = $"http://127.0.0.1:{TestChromium.FreePort()}";
         _http.Prefixes.Add(Origin + "/");
         _http.Start();
         _ = Task.Run(ServeAsync);
-        Directory.CreateDirectory(_profile);
-        var start = new ProcessStartInfo("/usr/bin/chromium", "--remote-debugging-port=0 --headless --no-sandbox --disable-gpu " +
-            "--disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync " +
-            $"--user-data-dir={_profile} about:blank") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
-        _chromium = Process.Start(start)!;
-        _chromium.ErrorDataReceived += (_, _) => { };
-        _chromium.OutputDataReceived += (_, _) => { };
-        _chromium.BeginErrorReadLine();
-        _chromium.BeginOutputReadLine();
         // xunit does not dispose a fixture whose constructor threw, so a failed start stops here.
-        try
-        {
-            var file = Path.Combine(_profile, "DevToolsActivePort");
-            for (var sw = Stopwatch.StartNew(); DevToolsPort == 0; Thread.Sleep(100))
-            {
-                if (sw.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("Chromium did not open DevTools");
-                try { DevToolsPort = int.Parse(File.ReadAllLines(file)[0]); } catch (Exception e) when (e is IOException or FormatException or IndexOutOfRangeException) { }
-            }
-            _pageId = CdpClient.ListTargetsAsync(DevToolsPort, default).GetAwaiter().GetResult().First(t => t.Type == "page").Id;
-        }
+        try { _pageId = CdpClient.ListTargetsAsync(DevToolsPort, default).GetAwaiter().GetResult().First(t => t.Type == "page").Id; }
         catch { Dispose(); throw; }
     }
 
@@ -118,11 +96,8 @@ public sealed class PageOpsBrowser : IDisposable
 
     public void Dispose()
     {
-        try { _chromium.Kill(); _chromium.WaitForExit(5000); } catch (InvalidOperationException) { }
+        _chromium.Dispose();
         _http.Close();
-        // Chromium's helpers may still be writing the profile for a moment after it exits.
-        for (var i = 0; i < 10 && Directory.Exists(_profile); i++)
-            try { Directory.Delete(_profile, true); } catch (IOException) { Thread.Sleep(200); }
     }
 }
 

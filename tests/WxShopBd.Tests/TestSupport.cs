@@ -65,3 +65,46 @@ public static class UiThread
         return done.Task;
     }
 }
+
+/// <summary>A headless Chromium on a free loopback DevTools port with a fresh profile; stopped and removed on Dispose.</summary>
+public sealed class TestChromium : IDisposable
+{
+    private readonly System.Diagnostics.Process _process;
+    private readonly string _profile = Path.Combine(Path.GetTempPath(), "wxshopbd-chromium-" + Guid.NewGuid().ToString("N"));
+    public int Port { get; }
+
+    public TestChromium()
+    {
+        Directory.CreateDirectory(_profile);
+        _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/chromium",
+            "--headless --remote-debugging-address=127.0.0.1 --remote-debugging-port=0 --no-sandbox --disable-gpu --disable-quic " +
+            $"--no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir={_profile} about:blank")
+        { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
+        _process.BeginErrorReadLine();
+        _process.BeginOutputReadLine();
+        var portFile = Path.Combine(_profile, "DevToolsActivePort");
+        for (int i = 0; i < 300 && Port == 0; i++)
+        {
+            Thread.Sleep(100);
+            try { if (int.TryParse(File.ReadAllLines(portFile).FirstOrDefault(), out var p)) Port = p; } catch (IOException) { }
+        }
+        if (Port == 0) { Dispose(); throw new InvalidOperationException("Chromium did not open DevTools"); }
+    }
+
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        try { _process.Kill(); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
+        // Chromium's helpers may still be writing the profile for a moment after it exits.
+        for (var i = 0; i < 10 && Directory.Exists(_profile); i++)
+            try { Directory.Delete(_profile, true); } catch (IOException) { Thread.Sleep(200); }
+    }
+}
