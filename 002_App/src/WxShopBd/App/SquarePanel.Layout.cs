@@ -245,11 +245,15 @@ public sealed partial class SquarePanel
         _categoryTip.SetToolTip(_categoryButton, names.Count == 0 ? "未限定平台一级类目" : string.Join("、", names));
     }
 
-    /// <summary>面板变宽变窄时，让序列下拉框与店铺说明随之伸缩（按面板宽度算，不随区块自身尺寸来回变）。</summary>
+    /// <summary>
+    /// 面板变宽变窄时，序列下拉框与店铺说明随之伸缩。只按面板自身宽度算：按控件位置算会在
+    /// 换行与不换行之间来回触发 SizeChanged。
+    /// </summary>
     private void AdjustContactControlWidths()
     {
-        _flowBox.Width = Math.Max(Ui.Px(160), Math.Min(Ui.Px(320), Width / 5));
-        var shops = Math.Max(Ui.Px(200), Math.Min(Ui.Px(600), Width - _shopsText.Left - Ui.Px(40)));
+        var flow = Math.Max(Ui.Px(160), Math.Min(Ui.Px(320), Width / 5));
+        if (_flowBox.Width != flow) _flowBox.Width = flow;
+        var shops = Math.Max(Ui.Px(200), Math.Min(Ui.Px(600), Width - Ui.Px(820)));
         if (_shopsText.Width != shops) _shopsText.Width = shops;
     }
 }

@@ -471,9 +471,8 @@ public sealed partial class SquarePanel
         var (wx, phone, content, fail) = await chat.ReadContactAsync(ct, onViewClicked: () => viewed = true);
         // A view the platform counted uses up the shop's allowance even when nothing came back.
         if (fail is not null) return Failed(candidate, "联系方式", fail) with { Counted = viewed };
-        var recorded = _talents.SaveCollectedContact(talent.Id, wx, phone, content, Guid.NewGuid().ToString("N"), shop.Id, shop.Name);
-        UpdateRow(candidate.Row, recorded ? "✓ 已采集联系方式" : "✓ 已采集（此前已记录）",
-            string.Join(" ", new[] { wx, phone }.Where(v => !string.IsNullOrWhiteSpace(v))));
+        _talents.SaveCollectedContact(talent.Id, wx, phone, content, Guid.NewGuid().ToString("N"), shop.Id, shop.Name);
+        UpdateRow(candidate.Row, "✓ 已采集联系方式", string.Join(" ", new[] { wx, phone }.Where(v => !string.IsNullOrWhiteSpace(v))));
         _log.Add("采联系方式", t.Nickname, true, $"[{shop.Name}] 已采集");
         return new(true, true);
     }
