@@ -16,6 +16,8 @@ public sealed partial class SquarePanel
     private sealed record Candidate(int Row, int ReadIndex, Talent Talent);
 
     private IReadOnlyList<LoggedInShop> _loggedInShops = [];
+    // How far into the read list the current run got; a resumed run starts after it.
+    private int _consumed;
 
     private void TryHold(Action action)
     {
@@ -87,7 +89,7 @@ public sealed partial class SquarePanel
         // Without an explicit start, an interrupted run of the same action and conditions resumes
         // after the creators it already went through.
         var offset = startOffset ?? (_lastRunInterrupted && _lastFilterJson == filterKey ? _lastStartOffset : 0);
-        var consumed = 0;
+        _consumed = 0;
         var interrupted = true;
         _activeFilterOptions = options;
         _cts = new CancellationTokenSource();
@@ -101,14 +103,14 @@ public sealed partial class SquarePanel
             _activeShopQueue = new ShopRotationQueue(_loggedInShops, SelectedStartShopId,
                 _autoSwitchShops.Checked && mode is "collectcontacts" or "send_only");
             ShowStatus($"正在准备达人广场（{StartShopDescription}）…");
-            consumed = mode switch
+            await (mode switch
             {
-                "read" => await ReadOnlyAsync(options, offset, ct),
-                "collect" => await CollectDetailsAsync(options, offset, ct),
-                "collectcontacts" => await CollectContactsAsync(options, offset, ct),
-                "send_only" => await SendAsync(options, offset, ct),
-                _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, "未知动作")
-            };
+                "read" => ReadOnlyAsync(options, offset, ct),
+                "collect" => CollectDetailsAsync(options, offset, ct),
+                "collectcontacts" => CollectContactsAsync(options, offset, ct),
+                "send_only" => SendAsync(options, offset, ct),
+                _ => Task.FromException(new ArgumentOutOfRangeException(nameof(mode), mode, "未知动作"))
+            });
             interrupted = ct.IsCancellationRequested;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { ShowStatus("已急停；已保存的数据保留。"); }
@@ -126,7 +128,7 @@ public sealed partial class SquarePanel
         {
             _lastFilterJson = filterKey;
             _lastRunInterrupted = interrupted;
-            _lastStartOffset = offset + consumed;
+            _lastStartOffset = offset + _consumed;
             _activeShopQueue = null;
             _cts.Dispose();
             _cts = null;
@@ -208,7 +210,7 @@ public sealed partial class SquarePanel
         return last - offset;
     }
 
-    private async Task<int> ReadOnlyAsync(SquareFilterOptions options, int offset, CancellationToken ct)
+    private async Task ReadOnlyAsync(SquareFilterOptions options, int offset, CancellationToken ct)
     {
         var cdp = await PrepareSquareAsync(SelectedStartShopId, ct);
         var read = await ReadSquareAsync(cdp, FetchCount(offset, options.Want), ct);
@@ -218,7 +220,7 @@ public sealed partial class SquarePanel
         var text = $"读取 {read.Count} 位，符合条件 {candidates.Count} 位，已登记（新增 {inserted}，更新 {updated}）。";
         ShowStatus(text);
         _log.Add("达人广场", null, true, text);
-        return candidates.Count == 0 ? 0 : candidates[candidates.Count - 1].ReadIndex + 1 - offset;
+        _consumed = candidates.Count == 0 ? 0 : candidates[candidates.Count - 1].ReadIndex + 1 - offset;
     }
 
     private Func<string, string?, CancellationToken, Task<(bool ok, string error)>>? RunnerSwitch =>
@@ -238,7 +240,7 @@ public sealed partial class SquarePanel
         return runner;
     }
 
-    private async Task<int> CollectDetailsAsync(SquareFilterOptions options, int offset, CancellationToken ct)
+    private async Task CollectDetailsAsync(SquareFilterOptions options, int offset, CancellationToken ct)
     {
         var cdp = await PrepareSquareAsync(SelectedStartShopId, ct);
         var read = await ReadSquareAsync(cdp, FetchCount(offset, options.Want), ct);
@@ -246,9 +248,9 @@ public sealed partial class SquarePanel
         var runner = NewRunner(candidates);
         runner.DetailHeaders = _lastHeaders;
         var result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), false, null, false, ct);
+        _consumed = Consumed(candidates, result.ProcessedAppids, offset);
         ShowStatus(Flat(result.Summary));
         if (result.AbortReason is not null) throw new RunStopException(result.AbortReason);
-        return Consumed(candidates, result.ProcessedAppids, offset);
     }
 
     private static string Flat(string text) => text.Replace("\r\n\r\n", "  ").Replace("\r\n", " ");
@@ -268,7 +270,7 @@ public sealed partial class SquarePanel
         OnUi(() => _statisticsPanel.ShowRun(_statisticsRunId));
     }
 
-    private async Task<int> SendAsync(SquareFilterOptions options, int offset, CancellationToken ct)
+    private async Task SendAsync(SquareFilterOptions options, int offset, CancellationToken ct)
     {
         SendFlow? flow = null;
         if (options.FlowId is { } flowId)
@@ -286,7 +288,6 @@ public sealed partial class SquarePanel
         ShowStatistics();
         var state = SendRunState.Interrupted;
         var detail = "";
-        var consumed = 0;
         try
         {
             var shopId = SelectedStartShopId;
@@ -306,7 +307,7 @@ public sealed partial class SquarePanel
                 statistics.Attach(runner);
                 var result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), true, flow, false, ct);
                 ShowStatus(Flat(result.Summary));
-                consumed = Consumed(candidates, result.ProcessedAppids, offset);
+                _consumed = Consumed(candidates, result.ProcessedAppids, offset);
                 if (remaining != int.MaxValue) remaining -= result.Done;
                 startPosition += candidates.Count;
                 detail = result.AbortReason ?? result.Summary;
@@ -336,18 +337,17 @@ public sealed partial class SquarePanel
             try { statistics.Finish(state, detail); }
             catch (Exception ex) { _log.Add("发送统计", null, false, "本轮统计收尾失败：" + ex.Message); }
         }
-        return consumed;
     }
 
     /// <summary>一位达人的联系方式采集结果：是否计入本店人数，以及需要换店或停下时的文本。</summary>
     private sealed record ContactOutcome(bool Counted, bool Collected, string? Quota = null, string? Stop = null);
 
-    private async Task<int> CollectContactsAsync(SquareFilterOptions options, int offset, CancellationToken ct)
+    private async Task CollectContactsAsync(SquareFilterOptions options, int offset, CancellationToken ct)
     {
         var queue = _activeShopQueue!;
         var perShop = (int)_contactShopLimit.Value;
         var cooldown = new ContactFrequencyCooldown(0);
-        int counted = 0, collected = 0, consumed = 0;
+        int counted = 0, collected = 0;
         var shopId = SelectedStartShopId;
         while (true)
         {
@@ -368,7 +368,7 @@ public sealed partial class SquarePanel
                 ct.ThrowIfCancellationRequested();
                 ShowStatus($"[{shop.Name}] {candidate.Talent.Nickname}：采集联系方式（本店 {inShop}/{perShop}，共 {counted}/{options.Want}）…");
                 var outcome = await CollectContactAsync(candidate, shop, cooldown, ct);
-                consumed = candidate.ReadIndex + 1 - offset;
+                _consumed = candidate.ReadIndex + 1 - offset;
                 if (outcome.Counted) { inShop++; counted++; }
                 if (outcome.Collected) collected++;
                 if (outcome.Stop is not null) throw new RunStopException(outcome.Stop);
@@ -383,7 +383,7 @@ public sealed partial class SquarePanel
                 offset = 0;
                 continue;
             }
-            return consumed;
+            return;
         }
     }
 
