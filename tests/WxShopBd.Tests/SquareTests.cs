@@ -1,4 +1,6 @@
+using System.Net;
 using WxShopBd.App;
+using WxShopBd.Core.Cloud;
 using WxShopBd.Core.Data;
 using WxShopBd.Core.Domain;
 using WxShopBd.Core.Recovery;
@@ -87,6 +89,55 @@ public sealed class SquareTests
         Assert.Equal((10000m, (decimal?)null), SquareConditions.ParseRangeWan("1亿+"));
         Assert.Null(SquareConditions.ParseRangeWan("-"));
         Assert.Null(SquareConditions.ParseRangeWan(""));
+    }
+
+    /// <summary>A service licensed by the test's own account server answers.</summary>
+    private static async Task<CloudService> Licensed(TempDb temp)
+    {
+        var until = DateTimeOffset.UtcNow.AddDays(5).ToString("O");
+        var http = new HttpClient(new FakeAccountHandler(r => (HttpStatusCode.OK, r.RequestUri!.AbsolutePath == "/api/v1/auth/login"
+            ? "{\"ok\":true,\"userId\":42,\"token\":\"s\"}"
+            : "{\"ok\":true,\"userId\":42,\"points\":0,\"serverTime\":\"" + DateTimeOffset.UtcNow.ToString("O")
+              + "\",\"items\":[{\"product\":\"wxstore-bd\",\"active\":true,\"trialAvailable\":false,\"expiresAt\":\"" + until
+              + "\",\"trialClaimedAt\":null,\"monthlyPoints\":100}]}")));
+        var account = new SoftwareAccountClient(http);
+        Assert.Null(await account.SignInAsync("a@b.c", "x", default));
+        var cloud = new CloudService(temp.Db, new TalentStore(temp.Db), "1.0.0", account, http);
+        Assert.True((await cloud.RefreshLicenseAsync()).Ok);
+        return cloud;
+    }
+
+    /// <summary>Waits on the test thread while pumping its messages: the panel's awaits resume on it.</summary>
+    private static T Pump<T>(Task<T> task)
+    {
+        while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+        return task.GetAwaiter().GetResult();
+    }
+
+    [Fact]
+    public void ReadRegistersTheAdmittedCreatorsAndTheSelfTestReportsEachStep()
+    {
+        using var temp = new TempDb();
+        var talents = new TalentStore(temp.Db);
+        var list = "{\"totalNum\":3,\"list\":[" + string.Join(",",
+            Creator("r1", "有联系", "1万-5万", null, null, 1, "[]"), Creator("r2", "无联系", "1万-5万", null, null, 0, "[]"),
+            Creator("r3", "被拉黑", "1万-5万", null, null, 1, "[]")) + "]}";
+        using var browser = new PageOpsBrowser { ListAnswer = page => page <= 2 ? list : "{\"list\":[],\"totalNum\":3}" };
+        var cdp = Pump(browser.OpenAsync(browser.Origin + "/findersquare"));
+        new BlacklistStore(temp.Db).Add(BlacklistKind.Appid, "r3");
+        using var panel = new SquarePanel(temp.Db, talents, new OpLogStore(temp.Db), () => cdp, cloud: Pump(Licensed(temp)));
+        Find<ComboBox>(panel, "squarePlatformContact").SelectedIndex = 1;
+        var status = panel.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom);
+
+        Pump(panel.RunAsync("read", 0).ContinueWith(_ => 0));
+        Assert.Equal("读取 3 位，符合条件 1 位，已登记（新增 1，更新 0）。", status.Text);
+        Assert.Equal(["r1"], talents.List().Select(t => t.TalentAppid).ToArray());
+        var report = Pump(panel.SelfTestAsync(3));
+        Assert.Contains("✅ 读取 3 位", report);
+        Assert.Contains("无联系（r2）销售额 1万-5万，平台联系方式 0 → 平台未标记有联系方式", report);
+        Assert.Contains("被拉黑（r3）销售额 1万-5万，平台联系方式 1 → 黑名单：r3", report);
+        Assert.False(panel.IsExecuting);
+        Pump(cdp.DisposeAsync().AsTask().ContinueWith(_ => 0));
     }
 
     private static string Creator(string appid, string nick, string gmv, string? live, string? video, int? contact, string cats)
