@@ -11,7 +11,7 @@ public sealed class MainFormTests
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     [Fact]
-    public void TalentLibraryTabListsTheCreatorsWithTheirCounts()
+    public void TalentLibraryTabListsTheCreatorsWithTheirCounts() => UiThread.Run(() =>
     {
         using var temp = new TempDb();
         var talents = new TalentStore(temp.Db);
@@ -23,8 +23,8 @@ public sealed class MainFormTests
         talents.UpdateContact(talents.GetByAppid("wx-b")!.Id, "wechat-b", null, null);
 
         using var form = new MainForm(temp.Db, talents, null);
-        _ = form.Handle;
         var tabs = All(form).OfType<TabControl>().Single(t => t.Name == "mainNavigation");
+        form.Show();
         Assert.Equal(["达人广场", "每日任务", "客户端", "达人库", "配置", "操作日志", "数据统计"],
             tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
         Assert.Contains(All(form).OfType<Label>(), l => l.Text == "使用权限待确认");
@@ -35,5 +35,5 @@ public sealed class MainFormTests
         Assert.Equal(["丙", "乙", "甲"], grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value));
         Assert.Contains(All(library).OfType<Label>(), l => l.Text.StartsWith("达人 3｜有联系方式 1｜有会话 0｜已采详情 0"));
         Assert.Contains(All(library).OfType<Label>(), l => l.Text == "第 1 / 1 页 · 1–3 / 3 条");
-    }
+    });
 }
