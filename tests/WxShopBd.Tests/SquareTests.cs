@@ -21,7 +21,7 @@ public sealed class SquareTests
     private static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
 
     [Fact]
-    public void OptionsSurviveARestartThroughSettings()
+    public void OptionsSurviveARestartThroughSettings() => UiThread.Run(() =>
     {
         using var temp = new TempDb();
         using (var panel = Panel(temp))
@@ -55,9 +55,9 @@ public sealed class SquareTests
         Assert.Equal(30, Find<NumericUpDown>(reopened, "squareContactShopLimit").Value);
         Assert.False(Find<CheckBox>(reopened, "squareSendUntilQuota").Checked);
         Assert.Equal("类目：不限", Find<Button>(reopened, "squareCategories").Text);
-    }
+    });
     [Fact]
-    public async Task EachActionStopsAtTheLicenceCheckWithItsMessage()
+    public Task EachActionStopsAtTheLicenceCheckWithItsMessage() => UiThread.Run(async () =>
     {
         using var temp = new TempDb();
         using var panel = Panel(temp);
@@ -70,7 +70,7 @@ public sealed class SquareTests
             Assert.False(panel.IsExecuting);
         }
         Assert.Null(new SendStatisticsStore(temp.Db).GetLatestRun());
-    }
+    });
 
     [Fact]
     public void RangeTextsTheListUsesReadAsWan()
@@ -107,15 +107,8 @@ public sealed class SquareTests
         return cloud;
     }
 
-    /// <summary>Waits on the test thread while pumping its messages: the panel's awaits resume on it.</summary>
-    private static T Pump<T>(Task<T> task)
-    {
-        while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
-        return task.GetAwaiter().GetResult();
-    }
-
     [Fact]
-    public void ReadRegistersTheAdmittedCreatorsAndTheSelfTestReportsEachStep()
+    public async Task ReadRegistersTheAdmittedCreatorsAndTheSelfTestReportsEachStep()
     {
         using var temp = new TempDb();
         var talents = new TalentStore(temp.Db);
@@ -123,21 +116,24 @@ public sealed class SquareTests
             Creator("r1", "有联系", "1万-5万", null, null, 1, "[]"), Creator("r2", "无联系", "1万-5万", null, null, 0, "[]"),
             Creator("r3", "被拉黑", "1万-5万", null, null, 1, "[]")) + "]}";
         using var browser = new PageOpsBrowser { ListAnswer = page => page <= 2 ? list : "{\"list\":[],\"totalNum\":3}" };
-        var cdp = Pump(browser.OpenAsync(browser.Origin + "/findersquare"));
+        await using var cdp = await browser.OpenAsync(browser.Origin + "/findersquare");
         new BlacklistStore(temp.Db).Add(BlacklistKind.Appid, "r3");
-        using var panel = new SquarePanel(temp.Db, talents, new OpLogStore(temp.Db), () => cdp, cloud: Pump(Licensed(temp)));
-        Find<ComboBox>(panel, "squarePlatformContact").SelectedIndex = 1;
-        var status = panel.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom);
+        var cloud = await Licensed(temp);
+        await UiThread.Run(async () =>
+        {
+            using var panel = new SquarePanel(temp.Db, talents, new OpLogStore(temp.Db), () => cdp, cloud: cloud);
+            Find<ComboBox>(panel, "squarePlatformContact").SelectedIndex = 1;
+            var status = panel.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom);
 
-        Pump(panel.RunAsync("read", 0).ContinueWith(_ => 0));
-        Assert.Equal("读取 3 位，符合条件 1 位，已登记（新增 1，更新 0）。", status.Text);
-        Assert.Equal(["r1"], talents.List().Select(t => t.TalentAppid).ToArray());
-        var report = Pump(panel.SelfTestAsync(3));
-        Assert.Contains("✅ 读取 3 位", report);
-        Assert.Contains("无联系（r2）销售额 1万-5万，平台联系方式 0 → 平台未标记有联系方式", report);
-        Assert.Contains("被拉黑（r3）销售额 1万-5万，平台联系方式 1 → 黑名单：r3", report);
-        Assert.False(panel.IsExecuting);
-        Pump(cdp.DisposeAsync().AsTask().ContinueWith(_ => 0));
+            await panel.RunAsync("read", 0);
+            Assert.Equal("读取 3 位，符合条件 1 位，已登记（新增 1，更新 0）。", status.Text);
+            Assert.Equal(["r1"], talents.List().Select(t => t.TalentAppid).ToArray());
+            var report = await panel.SelfTestAsync(3);
+            Assert.Contains("✅ 读取 3 位", report);
+            Assert.Contains("无联系（r2）销售额 1万-5万，平台联系方式 0 → 平台未标记有联系方式", report);
+            Assert.Contains("被拉黑（r3）销售额 1万-5万，平台联系方式 1 → 黑名单：r3", report);
+            Assert.False(panel.IsExecuting);
+        });
     }
 
     private static string Creator(string appid, string nick, string gmv, string? live, string? video, int? contact, string cats)
