@@ -70,6 +70,22 @@ public sealed class SquareTests
             Assert.False(panel.IsExecuting);
         }
         Assert.Null(new SendStatisticsStore(temp.Db).GetLatestRun());
+
+        // While the daily tasks own the panel, manual runs stay out and 急停 asks the daily tasks to stop.
+        var stopRequests = 0;
+        panel.DailyStopRequested += () => stopRequests++;
+        panel.BeginDailyOwnership();
+        await panel.RunAsync("read", 0);
+        Assert.Equal("每日任务正在使用达人广场，手动动作暂不可用。", status.Text);
+        Assert.False(Find<Button>(panel, "squareRead").Enabled);
+        Assert.True(Find<Button>(panel, "squareStop").Enabled);
+        panel.Stop();
+        Assert.Equal(1, stopRequests);
+        panel.EndDailyOwnership();
+        await panel.RunAsync("read", 0);
+        Assert.Equal("已停止：使用权限待确认", status.Text);
+        panel.Stop();
+        Assert.Equal(1, stopRequests);
     });
 
     [Fact]

@@ -281,11 +281,8 @@ public sealed partial class SquarePanel
         var remaining = untilQuota ? int.MaxValue : options.Want;
         var queue = _activeShopQueue!;
         var cooldown = new ContactFrequencyCooldown(0);
-        var statistics = new SquareSendStatistics(_sendStatistics,
-            _sendStatistics.CreateRun(flow?.Name ?? "仅建会话", FilterSummary(options), untilQuota ? 0 : options.Want));
-        _statisticsRunId = statistics.RunId;
-        statistics.Changed += ShowStatistics;
-        ShowStatistics();
+        // The statistics run starts once the first list is read, so a square that is not ready leaves no empty run.
+        SquareSendStatistics? statistics = null;
         var state = SendRunState.Interrupted;
         var detail = "";
         try
@@ -300,6 +297,14 @@ public sealed partial class SquarePanel
                     throw new RunStopException("NEEDS_SHOP_OPEN:未确认当前店铺身份，无法按“仅当前店铺”跳过已发送");
                 var read = await ReadSquareAsync(cdp, untilQuota ? offset + 2000 : FetchCount(offset, remaining), ct);
                 var candidates = ShowCandidates(read, offset, options, remaining, options.SkipSent ? _sentHistory : null, boundShop);
+                if (statistics is null)
+                {
+                    statistics = new SquareSendStatistics(_sendStatistics,
+                        _sendStatistics.CreateRun(flow?.Name ?? "仅建会话", FilterSummary(options), untilQuota ? 0 : options.Want));
+                    _statisticsRunId = statistics.RunId;
+                    statistics.Changed += ShowStatistics;
+                    ShowStatistics();
+                }
                 statistics.StartPosition = startPosition;
                 statistics.Total = candidates.Count;
                 statistics.ShopId = boundShop;
@@ -334,7 +339,7 @@ public sealed partial class SquarePanel
         catch (Exception ex) { detail = ex.Message; throw; }
         finally
         {
-            try { statistics.Finish(state, detail); }
+            try { statistics?.Finish(state, detail); }
             catch (Exception ex) { _log.Add("发送统计", null, false, "本轮统计收尾失败：" + ex.Message); }
         }
     }
@@ -555,7 +560,7 @@ public sealed partial class SquarePanel
         var baseline = (await ReadSquareAsync(cdp, want, ct)).Select(t => t.TalentAppid).ToList();
         _selfLog.Add($"基准：{baseline.Count} 位");
         var ops = new ClientOps(cdp, RunnerSwitch, () => _getCdp());
-        var aligned = true;
+        bool aligned = true, compared = false;
         for (var page = 2; page <= pages && aligned; page++)
         {
             RequireAuthorization();
@@ -564,12 +569,14 @@ public sealed partial class SquarePanel
             var again = (await ReadSquareAsync(_getCdp() ?? cdp, want, ct)).Select(t => t.TalentAppid).ToList();
             var same = baseline.Zip(again, (a, b) => a == b).TakeWhile(x => x).Count();
             aligned = same == Math.Min(baseline.Count, again.Count);
+            compared = true;
             _selfLog.Add(aligned ? $"✅ 第 {page} 页：列表顺序与基准一致" : $"✗ 第 {page} 页：自第 {same + 1} 位起与基准不一致");
         }
         RequireAuthorization();
         var back = await ops.BackToSquareAsync(ct);
         _selfLog.Add("回到列表：" + (back is null ? "✅" : "✗ " + back));
-        _selfLog.Add(aligned ? "结论：列表保持对齐" : "结论：列表发生变化，执行时会停下重新对齐");
+        _selfLog.Add(!aligned ? "结论：列表发生变化，执行时会停下重新对齐"
+            : compared ? "结论：列表保持对齐" : "结论：没有翻到下一页，未能核对对齐");
     });
 
     public Task<string> TabCleanTestAsync() => DiagnoseAsync("标签页清理自检（不发送）", async ct =>
