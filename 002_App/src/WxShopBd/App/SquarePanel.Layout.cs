@@ -188,6 +188,7 @@ public sealed partial class SquarePanel
         FlowId = Selected<long?>(_flowBox, null)
     };
 
+    [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(_activeFilterOptions), nameof(_selectedCategories))]
     private void LoadSavedOptions()
     {
         _loadingSettings = true;
