@@ -1,4 +1,6 @@
+using System.Net;
 using WxShopBd.App;
+using WxShopBd.Core.Cloud;
 using WxShopBd.Core.Data;
 using WxShopBd.Core.Domain;
 using WxShopBd.Core.Recovery;
@@ -19,7 +21,7 @@ public sealed class SquareTests
     private static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
 
     [Fact]
-    public void OptionsSurviveARestartThroughSettings()
+    public void OptionsSurviveARestartThroughSettings() => UiThread.Run(() =>
     {
         using var temp = new TempDb();
         using (var panel = Panel(temp))
@@ -53,9 +55,9 @@ public sealed class SquareTests
         Assert.Equal(30, Find<NumericUpDown>(reopened, "squareContactShopLimit").Value);
         Assert.False(Find<CheckBox>(reopened, "squareSendUntilQuota").Checked);
         Assert.Equal("类目：不限", Find<Button>(reopened, "squareCategories").Text);
-    }
+    });
     [Fact]
-    public async Task EachActionStopsAtTheLicenceCheckWithItsMessage()
+    public Task EachActionStopsAtTheLicenceCheckWithItsMessage() => UiThread.Run(async () =>
     {
         using var temp = new TempDb();
         using var panel = Panel(temp);
@@ -68,7 +70,23 @@ public sealed class SquareTests
             Assert.False(panel.IsExecuting);
         }
         Assert.Null(new SendStatisticsStore(temp.Db).GetLatestRun());
-    }
+
+        // While the daily tasks own the panel, manual runs stay out and 急停 asks the daily tasks to stop.
+        var stopRequests = 0;
+        panel.DailyStopRequested += () => stopRequests++;
+        panel.BeginDailyOwnership();
+        await panel.RunAsync("read", 0);
+        Assert.Equal("每日任务正在使用达人广场，手动动作暂不可用。", status.Text);
+        Assert.False(Find<Button>(panel, "squareRead").Enabled);
+        Assert.True(Find<Button>(panel, "squareStop").Enabled);
+        panel.Stop();
+        Assert.Equal(1, stopRequests);
+        panel.EndDailyOwnership();
+        await panel.RunAsync("read", 0);
+        Assert.Equal("已停止：使用权限待确认", status.Text);
+        panel.Stop();
+        Assert.Equal(1, stopRequests);
+    });
 
     [Fact]
     public void RangeTextsTheListUsesReadAsWan()
@@ -87,6 +105,51 @@ public sealed class SquareTests
         Assert.Equal((10000m, (decimal?)null), SquareConditions.ParseRangeWan("1亿+"));
         Assert.Null(SquareConditions.ParseRangeWan("-"));
         Assert.Null(SquareConditions.ParseRangeWan(""));
+    }
+
+    /// <summary>A service licensed by the test's own account server answers.</summary>
+    private static async Task<CloudService> Licensed(TempDb temp)
+    {
+        var until = DateTimeOffset.UtcNow.AddDays(5).ToString("O");
+        var http = new HttpClient(new FakeAccountHandler(r => (HttpStatusCode.OK, r.RequestUri!.AbsolutePath == "/api/v1/auth/login"
+            ? "{\"ok\":true,\"userId\":42,\"token\":\"s\"}"
+            : "{\"ok\":true,\"userId\":42,\"points\":0,\"serverTime\":\"" + DateTimeOffset.UtcNow.ToString("O")
+              + "\",\"items\":[{\"product\":\"wxstore-bd\",\"active\":true,\"trialAvailable\":false,\"expiresAt\":\"" + until
+              + "\",\"trialClaimedAt\":null,\"monthlyPoints\":100}]}")));
+        var account = new SoftwareAccountClient(http);
+        Assert.Null(await account.SignInAsync("a@b.c", "x", default));
+        var cloud = new CloudService(temp.Db, new TalentStore(temp.Db), "1.0.0", account, http);
+        Assert.True((await cloud.RefreshLicenseAsync()).Ok);
+        return cloud;
+    }
+
+    [Fact]
+    public async Task ReadRegistersTheAdmittedCreatorsAndTheSelfTestReportsEachStep()
+    {
+        using var temp = new TempDb();
+        var talents = new TalentStore(temp.Db);
+        var list = "{\"totalNum\":3,\"list\":[" + string.Join(",",
+            Creator("r1", "有联系", "1万-5万", null, null, 1, "[]"), Creator("r2", "无联系", "1万-5万", null, null, 0, "[]"),
+            Creator("r3", "被拉黑", "1万-5万", null, null, 1, "[]")) + "]}";
+        using var browser = new PageOpsBrowser { ListAnswer = page => page <= 2 ? list : "{\"list\":[],\"totalNum\":3}" };
+        await using var cdp = await browser.OpenAsync(browser.Origin + "/findersquare");
+        new BlacklistStore(temp.Db).Add(BlacklistKind.Appid, "r3");
+        var cloud = await Licensed(temp);
+        await UiThread.Run(async () =>
+        {
+            using var panel = new SquarePanel(temp.Db, talents, new OpLogStore(temp.Db), () => cdp, cloud: cloud);
+            Find<ComboBox>(panel, "squarePlatformContact").SelectedIndex = 1;
+            var status = panel.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom);
+
+            await panel.RunAsync("read", 0);
+            Assert.Equal("读取 3 位，符合条件 1 位，已登记（新增 1，更新 0）。", status.Text);
+            Assert.Equal(["r1"], talents.List().Select(t => t.TalentAppid).ToArray());
+            var report = await panel.SelfTestAsync(3);
+            Assert.Contains("✅ 读取 3 位", report);
+            Assert.Contains("无联系（r2）销售额 1万-5万，平台联系方式 0 → 平台未标记有联系方式", report);
+            Assert.Contains("被拉黑（r3）销售额 1万-5万，平台联系方式 1 → 黑名单：r3", report);
+            Assert.False(panel.IsExecuting);
+        });
     }
 
     private static string Creator(string appid, string nick, string gmv, string? live, string? video, int? contact, string cats)
