@@ -212,7 +212,7 @@ public sealed class TabsTests
     }
 
     [Fact]
-    public void StatisticsShowContactsPerShopAndDayAndTheChosenRun() => UiThread.Run(() =>
+    public void StatisticsShowContactsPerShopAndDayAndARunWithItsTargets() => UiThread.Run(() =>
     {
         using var tmp = new TempDb();
         var talents = new TalentStore(tmp.Db);
@@ -220,6 +220,7 @@ public sealed class TabsTests
         var accounts = new AccountStatisticsStore(tmp.Db);
         accounts.RecordCollectedContact(talents.GetByAppid("wx-a")!.Id, "wechat-a", null, null, "ev-1", "shop-1", "甲店", DateTimeOffset.Now);
         var sends = new SendStatisticsStore(tmp.Db);
+        var revisit = sends.CreateRun("复访", "", 5, DateTimeOffset.UtcNow.AddMinutes(-10));
         var first = sends.CreateRun("邀约", "粉丝1万+", 10, DateTimeOffset.UtcNow.AddMinutes(-5));
         sends.RecordTarget(first, "wx-a", "甲", 1, 1, SendTargetState.Completed, "");
         sends.RecordTarget(first, "wx-b", "乙", 1, 2, SendTargetState.Failed, "会话打不开");
@@ -232,7 +233,6 @@ public sealed class TabsTests
             steps.Confirm(key);
         }
         sends.FinishRun(first, SendRunState.Completed, "完成");
-        sends.CreateRun("复访", "", 5);
 
         using var form = new Form { Size = new Size(1000, 700) };
         var strip = new SendStatisticsPanel(sends);
@@ -242,13 +242,13 @@ public sealed class TabsTests
         form.Show();
 
         var stripText = Find<Label>(strip, "sendStatisticsText");
-        Assert.StartsWith("执行「复访」进行中", stripText.Text);
-        Assert.Contains("本轮 0 个账号 0 条消息", stripText.Text);
-        Assert.Contains("累计 1 个账号 2 条", stripText.Text);
-        strip.ShowRun(first);
         Assert.StartsWith("执行「邀约」已完成", stripText.Text);
         Assert.Contains("已处理 2/10 · 失败 1", stripText.Text);
         Assert.Contains("本轮 1 个账号 2 条消息｜今日 1 个账号 2 条", stripText.Text);
+        strip.ShowRun(revisit);
+        Assert.StartsWith("执行「复访」进行中", stripText.Text);
+        Assert.Contains("本轮 0 个账号 0 条消息", stripText.Text);
+        Assert.Contains("累计 1 个账号 2 条", stripText.Text);
 
         var refresh = panel.RefreshAsync();
         PumpUntil(() => refresh.IsCompleted);
@@ -260,12 +260,8 @@ public sealed class TabsTests
         Assert.Equal("1", contact.Cells[2].FormattedValue);
         var runs = Find<DataGridView>(panel, "statisticsRuns");
         Assert.Equal(2, runs.Rows.Count);
+        // The latest run is shown with its targets.
         var targets = Find<DataGridView>(panel, "statisticsTargets");
-        Assert.Equal(0, targets.Rows.Count);
-
-        // Choosing the earlier run shows its targets and counts.
-        runs.CurrentCell = runs.Rows[1].Cells[0];
-        PumpUntil(() => targets.Rows.Count == 2);
         Assert.Equal(new[] { "已完成", "失败" }, targets.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].FormattedValue));
         Assert.Equal("2", targets.Rows[0].Cells[4].FormattedValue);
         Assert.Contains("本轮 1 个账号 2 条消息", Find<Label>(panel, "statisticsSummary").Text);

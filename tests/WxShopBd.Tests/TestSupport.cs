@@ -41,6 +41,8 @@ public static class UiThread
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
+            // Without a handler, Mono shows a modal error dialog for a late exception and the thread stops pumping.
+            Application.ThreadException += (_, e) => Console.Error.WriteLine("UI thread: " + e.Exception);
             invoker = new Control();
             invoker.CreateControl();
             ready.Set();
