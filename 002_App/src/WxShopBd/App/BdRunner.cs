@@ -688,7 +688,7 @@ public sealed class BdRunner
                     // When no handler set an explicit state, it is worked out from what changed in
                     // the counters since the snapshot. A new pending review wins over a new
                     // failure, a failure wins over a processed talent, and anything else counts as
-                    // Stopped.
+                    // Interrupted.
                     var finalState = currentTargetState ??
                         (pendingReviews > localStatsBefore.Pending ||
                          fault == WxShopBd.Core.Recovery.ClientFault.UnknownSendConfirmation
@@ -699,8 +699,8 @@ public sealed class BdRunner
                     var finalDetail = currentTargetDetail ?? (finalState != SendTargetState.Failed
                         ? abortReason ?? (ct.IsCancellationRequested ? "用户已停止本次执行" : "目标处理未完成")
                         : consecutiveFailureText);
-                    // A Failed or Stopped target that still has an open ledger record is reported
-                    // as PendingReview. If that record cannot be read, it is reported as Stopped
+                    // A Failed or Interrupted target that still has an open ledger record is reported
+                    // as PendingReview. If that record cannot be read, it is reported as Interrupted
                     // with a note asking for a check.
                     if (finalState is SendTargetState.Failed or SendTargetState.Interrupted)
                     {

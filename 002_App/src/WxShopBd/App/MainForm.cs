@@ -1451,7 +1451,7 @@ public sealed class MainForm : Form
                 {
                     // The ok flag relies on && binding tighter than ||. A Started event always
                     // counts as success, and a ResultRecorded event counts only when the outcome
-                    // is Succeeded or Verified.
+                    // is Progress or TargetReached.
                     _oplog.Add("每日调度", value.ShopName,
                         value.Stage == DailyTaskLifecycleStage.Started ||
                         value.Stage == DailyTaskLifecycleStage.ResultRecorded &&
