@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using WxShopBd.Core.Recovery;
+using WxShopBd.Core.Text;
 using WxShopBd.Web;
 
 namespace WxShopBd.App;
@@ -22,8 +23,9 @@ public sealed class ClientOps
     private const string RoomIdParam = "roomId";
     /// <summary>推定：列表里每位达人由一个 Vue 组件渲染，其 props 里有一项是带 talentAppid 的列表条目。</summary>
     private const string ListItemKey = "talentAppid";
-    /// <summary>推定：列表分页的“下一页”控件，文字或 title 为此。</summary>
+    /// <summary>推定：列表分页的“下一页”“上一页”控件，文字或 title 为此。</summary>
     internal const string NextPageText = "下一页";
+    internal const string PreviousPageText = "上一页";
     /// <summary>推定：详情页上打开商务会话的入口文字（不含 SafeClickGuard 的危险词）。</summary>
     private const string ContactEntryText = "联系达人";
     /// <summary>推定：点联系后平台提示里表示限频、额度用完的词。</summary>
@@ -161,11 +163,11 @@ public sealed class ClientOps
         next[0].click();return reply({state:'clicked',sig:sig});
         """;
 
-    public async Task<(bool ok, string? detail)> NextListPageAsync(CancellationToken ct)
+    public async Task<(bool ok, string? detail)> NextListPageAsync(CancellationToken ct, string word = NextPageText)
     {
         var cdp = Cdp;
         if (!cdp.IsConnected) return (false, "CONNECTION_LOST:与客户端的连接已断开，未翻页");
-        var click = Script(NextClickBody.Replace("__NEXT__", JsonSerializer.Serialize(NextPageText)));
+        var click = Script(NextClickBody.Replace("__NEXT__", JsonSerializer.Serialize(word)));
         var timer = Stopwatch.StartNew();
         string? old;
         while (true)
@@ -176,7 +178,7 @@ public sealed class ClientOps
             if (state == "clicked") { old = r.Value.GetProperty("sig").GetString(); break; }
             if (state == "scope") return (false, "当前页面不是达人广场列表，未翻页");
             if (state == "end") return (false, "已经是最后一页");
-            if (state == "ambiguous") return (false, "“下一页”控件不唯一，未翻页");
+            if (state == "ambiguous") return (false, $"“{word}”控件不唯一，未翻页");
             if (state != "pending") return (false, "CONNECTION_LOST:达人广场页应答无效，未翻页");
             if (timer.ElapsedMilliseconds > 6000) return (false, "达人广场列表没有加载出达人，未翻页");
             await Task.Delay(400, ct);
@@ -296,6 +298,7 @@ public sealed class ClientOps
         // conversation whose address carries a roomId not seen before the click.
         var watch = Fill("""
             var fresh=notices().filter(function(e){return !e.__wxbdSeen;});
+            if(fresh.length)fresh[0].__wxbdSeen=true;
             return reply({state:'watch',url:location.href,notice:fresh.length?text(fresh[0]).slice(0,120):''});
             """);
         timer.Restart();
@@ -304,10 +307,10 @@ public sealed class ClientOps
             await Task.Delay(500, ct);
             var r = cdp.IsConnected ? await EvalAsync(cdp, watch, 3000, ct) : null;
             var notice = r?.GetProperty("notice").GetString();
-            if (!string.IsNullOrEmpty(notice))
-                return notice!.Contains(FrequencyNoticeWord)
-                    ? (null, ContactFrequencyCooldown.LimitedText + "：" + notice)
-                    : (null, "QUOTA_EXHAUSTED:建会话额度已用完：" + notice);
+            if (!string.IsNullOrEmpty(notice) && notice!.Contains(FrequencyNoticeWord))
+                return (null, ContactFrequencyCooldown.LimitedText + "：" + notice);
+            if (ContactSessionResponse.ExplicitContactQuota(notice))
+                return (null, "QUOTA_EXHAUSTED:建会话额度已用完：" + notice);
             List<CdpTarget> targets;
             try { targets = await CdpClient.ListTargetsAsync(port, ct); }
             catch (Exception e) when (!ct.IsCancellationRequested) { return (null, "CONNECTION_LOST:建会话后读取页签失败：" + e.Message); }

@@ -43,7 +43,8 @@ public sealed class SendStatisticsPanel : UserControl
         var run = s.Run is null
             ? "还没有发送记录"
             : $"执行「{s.Run.FlowName}」{RunStateText(s.Run.State)}" +
-              $" {s.Run.StartedAtUtc.ToLocalTime():MM-dd HH:mm}｜已处理 {s.FinishedTargets}/{s.Run.Maximum}" +
+              $" {s.Run.StartedAtUtc.ToLocalTime():MM-dd HH:mm}｜已处理 {s.FinishedTargets}" +
+              (s.Run.Maximum > 0 ? "/" + s.Run.Maximum : "") +
               $" · 失败 {s.FailedTargets} · 待核验 {s.PendingReviewTargets} · 跳过 {s.SkippedTargets}";
         return run + "\r\n" +
                $"本轮 {s.Session.Accounts} 个账号 {s.Session.Messages} 条消息｜今日 {s.Today.Accounts} 个账号 {s.Today.Messages} 条" +

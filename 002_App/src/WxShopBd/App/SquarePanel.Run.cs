@@ -145,6 +145,12 @@ public sealed partial class SquarePanel
         RequireAuthorization();
         var ready = shopId is not null && _selectShop is not null ? await _selectShop(shopId, ct)
             : _ensureSquareReady is not null ? await _ensureSquareReady(ct) : null;
+        // A square page that is there but not ready (in the shop asked for) gets the client's
+        // recovery before the run stops.
+        if (ready is { Recovered: false } && _pinSquare is not null && _recoverSquare is not null
+            && (shopId is null || _getCdp() is { } bound && ShopTargetScope.Get(bound)?.Shop.Id == shopId)
+            && (await _pinSquare(ct)).ok)
+            ready = await _recoverSquare(ct);
         if (ready is { Recovered: false }) throw new RunStopException(ready.Detail);
         return _getCdp() is { IsConnected: true } cdp ? cdp
             : throw new RunStopException("CONNECTION_LOST:未连接小店客户端，请到「客户端」页连接");
@@ -285,9 +291,10 @@ public sealed partial class SquarePanel
         SquareSendStatistics? statistics = null;
         var state = SendRunState.Interrupted;
         var detail = "";
+        int done = 0, contacts = 0, sessions = 0, sent = 0, failed = 0;
         try
         {
-            var shopId = SelectedStartShopId;
+            var shopId = queue.Current?.Id;
             var startPosition = 0;
             while (true)
             {
@@ -312,6 +319,8 @@ public sealed partial class SquarePanel
                 statistics.Attach(runner);
                 var result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), true, flow, false, ct);
                 ShowStatus(Flat(result.Summary));
+                (done, contacts, sessions, sent, failed) = (done + result.Done, contacts + result.ContactGot,
+                    sessions + result.SessionMade, sent + result.Sent, failed + result.Failed);
                 _consumed = Consumed(candidates, result.ProcessedAppids, offset);
                 if (remaining != int.MaxValue) remaining -= result.Done;
                 startPosition += candidates.Count;
@@ -334,6 +343,7 @@ public sealed partial class SquarePanel
                 state = SendRunState.Completed;
                 break;
             }
+            ShowStatus($"本轮合计：处理 {done} 位｜联系方式 {contacts}｜建会话 {sessions}｜发送 {sent}｜失败 {failed}");
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { state = SendRunState.Stopped; detail = "用户已停止本次执行"; throw; }
         catch (Exception ex) { detail = ex.Message; throw; }
@@ -353,7 +363,7 @@ public sealed partial class SquarePanel
         var perShop = (int)_contactShopLimit.Value;
         var cooldown = new ContactFrequencyCooldown(0);
         int counted = 0, collected = 0;
-        var shopId = SelectedStartShopId;
+        var shopId = queue.Current?.Id;
         while (true)
         {
             var cdp = await PrepareSquareAsync(shopId, ct);

@@ -20,6 +20,7 @@ public sealed class SquareReader(CdpClient cdp)
     private string _method = "POST";
     private JsonObject? _body;
     private Dictionary<string, string> _headers = new();
+    private int _firstPage;
 
     public event Action<string>? Progress;
     public Action? CheckAuthorization { get; init; }
@@ -64,26 +65,13 @@ public sealed class SquareReader(CdpClient cdp)
         })();
         """;
 
-    /// <summary>点一次“下一页”让页面重新发列表请求（用户提示里已说明准备期间可能翻页）。</summary>
-    private const string ReloadScript = """
-        (function(){
-          function text(e){return(e&&e.textContent||'').trim();}
-          function visible(e){var b=e.getBoundingClientRect();return b.width>0&&b.height>0&&getComputedStyle(e).visibility!=='hidden';}
-          var w=__NEXT__;
-          var next=Array.from(document.querySelectorAll('body *')).filter(function(e){
-            return visible(e)&&(text(e)===w||e.getAttribute('title')===w)&&!Array.from(e.children).some(function(c){return text(c)===w||c.getAttribute('title')===w;});});
-          if(next.length!==1)return JSON.stringify({state:next.length?'ambiguous':'missing'});
-          for(var p=next[0],i=0;p&&i<4;p=p.parentElement,i++)if(p.disabled||/disabled/.test(String(p.className)))return JSON.stringify({state:'missing'});
-          next[0].click();return JSON.stringify({state:'clicked'});
-        })();
-        """;
-
     public async Task<(bool ok, string? rawOrError)> CaptureFilterAsync()
     {
         RequireAuthorization();
         var script = CaptureScript.Replace("__SQUARE__", JsonSerializer.Serialize(ClientOps.SquareUrlKeyword))
             .Replace("__DETAIL__", JsonSerializer.Serialize(ClientOps.DetailUrlKeyword))
             .Replace("__KEYS__", JsonSerializer.Serialize(ListApiKeywords));
+        var ops = new ClientOps(_cdp, null, () => _cdp);
         var timer = Stopwatch.StartNew();
         bool reloaded = false;
         while (true)
@@ -92,16 +80,25 @@ public sealed class SquareReader(CdpClient cdp)
             if (r is null) return (false, "达人广场页没有应答，未能取得列表请求");
             var state = r.Value.GetProperty("state").GetString();
             if (state == "scope") return (false, $"当前页面不是达人广场（{r.Value.GetProperty("url").GetString()}）");
-            if (state == "captured") return Keep(r.Value.GetProperty("capture"));
+            if (state == "captured")
+            {
+                // The reload turned the list one page on; it is turned back, and reading starts
+                // at the page shown before it.
+                if (reloaded)
+                {
+                    RequireAuthorization();
+                    var (back, detail) = await ops.NextListPageAsync(default, ClientOps.PreviousPageText);
+                    if (!back) return (false, "重新加载后未能翻回原来的一页：" + detail);
+                }
+                return Keep(r.Value.GetProperty("capture"), reloaded ? 1 : 0);
+            }
             // The page's request may have gone out before the hook; the list is reloaded once.
             if (!reloaded && timer.ElapsedMilliseconds >= 1000)
             {
                 reloaded = true;
                 RequireAuthorization();
                 Progress?.Invoke("重新加载一次列表以取得筛选条件…");
-                var click = await ClientOps.EvalAsync(_cdp, ReloadScript.Replace("__NEXT__",
-                    JsonSerializer.Serialize(ClientOps.NextPageText)), 5000, default);
-                if (click?.GetProperty("state").GetString() != "clicked")
+                if (!(await ops.NextListPageAsync(default)).ok)
                     return (false, "页面还没发出列表请求，也没有可用的“下一页”来重新加载；请在客户端里翻一页或改一次筛选后重试");
                 timer.Restart();
             }
@@ -111,7 +108,7 @@ public sealed class SquareReader(CdpClient cdp)
         }
     }
 
-    private (bool ok, string? rawOrError) Keep(JsonElement capture)
+    private (bool ok, string? rawOrError) Keep(JsonElement capture, int turned)
     {
         var body = capture.GetProperty("body").GetString() ?? "";
         JsonObject? parsed;
@@ -125,13 +122,14 @@ public sealed class SquareReader(CdpClient cdp)
         _headers = capture.GetProperty("headers").EnumerateObject()
             .Where(p => p.Value.ValueKind == JsonValueKind.String).ToDictionary(p => p.Name, p => p.Value.GetString()!);
         _body = parsed;
+        _firstPage = page.GetValue<int>() - turned;
         return (true, body);
     }
 
     /// <summary>
-    /// Reads successive pages from the captured page on. Stops at want, at the answer's total, at
-    /// an empty page, or at a page that brings no creator not seen before (a request whose page
-    /// field the server ignores would otherwise loop).
+    /// Reads successive pages from the page shown when the filter was captured. Stops at want, at
+    /// the answer's total, at an empty page, or at a page that brings no creator not seen before (a
+    /// request whose page field the server ignores would otherwise loop).
     /// </summary>
     public async Task<(List<Talent> talents, int total, string? error)> FetchTalentsAsync(int want)
     {
@@ -139,7 +137,7 @@ public sealed class SquareReader(CdpClient cdp)
         if (_body is null || _url is null) return (list, 0, "还没有取得列表请求，请先停在达人广场页读取筛选条件");
         var seen = new HashSet<string>();
         int total = 0;
-        for (int page = _body[PageNumberField]!.GetValue<int>(); list.Count < want; page++)
+        for (int page = _firstPage; list.Count < want; page++)
         {
             if (list.Count > 0) await Task.Delay(Random.Shared.Next(500, 1200));
             RequireAuthorization();
