@@ -108,7 +108,7 @@ public sealed class SquareTests
     }
 
     /// <summary>A service licensed by the test's own account server answers.</summary>
-    private static async Task<CloudService> Licensed(TempDb temp)
+    internal static async Task<CloudService> Licensed(TempDb temp)
     {
         var until = DateTimeOffset.UtcNow.AddDays(5).ToString("O");
         var http = new HttpClient(new FakeAccountHandler(r => (HttpStatusCode.OK, r.RequestUri!.AbsolutePath == "/api/v1/auth/login"
