@@ -54,7 +54,8 @@ public sealed class AccountStatisticsPanel : UserControl
         {
             if (_binding || _runs.CurrentRow?.DataBoundItem is not RunRow row || row.RunId == _runId) return;
             _runId = row.RunId;
-            _ = RefreshAsync();
+            // The grid is still changing its current cell; it is rebound after that change.
+            BeginInvoke(new Action(() => _ = RefreshAsync()));
         };
 
         _contactsBox.Controls.Add(_contacts);
