@@ -52,7 +52,7 @@ public sealed class AccountStatisticsPanel : UserControl
         Col(_targets, "Updated", "更新时间", 120);
         _runs.SelectionChanged += (_, _) =>
         {
-            if (_binding || _runs.CurrentRow?.DataBoundItem is not RunRow row || row.RunId == _runId) return;
+            if (_binding || !IsHandleCreated || _runs.CurrentRow?.DataBoundItem is not RunRow row || row.RunId == _runId) return;
             _runId = row.RunId;
             // The grid is still changing its current cell; it is rebound after that change.
             BeginInvoke(new Action(() => _ = RefreshAsync()));
