@@ -71,7 +71,7 @@ public sealed class CdpClient : IAsyncDisposable
     /// Runtime.evaluate（等待 Promise，按值返回）。字符串原样返回，其它值为 JSON 文本；
     /// 脚本抛错为 "JS异常:" + 描述。null/undefined、超时或连接断开时返回 null：结果未知，调用方不得当成功。
     /// </summary>
-    public async Task<string> EvaluateAsync(string script, int timeoutMilliseconds)
+    public async Task<string?> EvaluateAsync(string script, int timeoutMilliseconds)
     {
         try
         {
@@ -83,13 +83,13 @@ public sealed class CdpClient : IAsyncDisposable
                 return value.ValueKind switch
                 {
                     JsonValueKind.String => value.GetString()!,
-                    JsonValueKind.Null => null!,
+                    JsonValueKind.Null => null,
                     _ => value.GetRawText(),
                 };
             // NaN, Infinity, -0 and bigint come only as text.
-            return result.TryGetProperty("unserializableValue", out var text) ? text.GetString()! : null!;
+            return result.TryGetProperty("unserializableValue", out var text) ? text.GetString() : null;
         }
-        catch { return null!; }
+        catch { return null; }
     }
 
     public async Task NavigateAsync(string url)

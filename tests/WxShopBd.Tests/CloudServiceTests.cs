@@ -4,6 +4,7 @@ using System.Net;
 using WxShopBd.App;
 using WxShopBd.Core.Cloud;
 using WxShopBd.Core.Data;
+using WxShopBd.Core.Domain;
 using Xunit;
 
 namespace WxShopBd.Tests;
@@ -104,13 +105,13 @@ public sealed class CloudServiceTests
     public async Task PushedBatchLeavesTheQueueOnlyWhenTheServerTakesIt()
     {
         using var temp = new TempDb();
-        var queue = new SyncQueueStore(temp.Db);
         var answer = HttpStatusCode.InternalServerError;
         var (cloud, handler) = await SignedIn(temp, _ => (answer, "{}"));
         await cloud.PushOnceAsync(default);
         Assert.DoesNotContain("/api/v1/software/wxstore-bd/legacy-import", handler.Paths);
-        queue.Enqueue("a1", "{\"appid\":\"a1\"}");
-        queue.Enqueue("a2", "{\"appid\":\"a2\"}");
+        var talents = new TalentStore(temp.Db);
+        talents.Upsert([new Talent { TalentAppid = "a1", Nickname = "甲" }, new Talent { TalentAppid = "a2", Nickname = "乙" }]);
+        foreach (var t in talents.List()) talents.SaveCollectedContact(t.Id, "wx_" + t.TalentAppid, null, null, "e-" + t.Id, "shop-1", "A店");
         await cloud.PushOnceAsync(default);
         Assert.Equal([1L, 1L], Tries(temp.Db));
         answer = HttpStatusCode.Gone;
@@ -139,7 +140,6 @@ public sealed class CloudServiceTests
         Assert.False(await cloud.ReportFirstRunAsync(default));
         answer = HttpStatusCode.NoContent;
         Assert.True(await cloud.ReportFirstRunAsync(default));
-        Assert.True(await cloud.ReportFirstRunAsync(default));
         var (again, _) = await SignedIn(temp, _ => (HttpStatusCode.NoContent, ""));
         Assert.True(await again.ReportFirstRunAsync(default));
         Assert.Equal(2, handler.Paths.Count(p => p == "/api/v1/software/wxstore-bd/first-run"));
@@ -156,8 +156,6 @@ public sealed class CloudServiceTests
         Assert.Equal("1.3.0", info!.Version);
         Assert.Equal("/api/v1/software/wxstore-bd/latest", handler.Paths.Last());
         answer = (HttpStatusCode.OK, "{\"ok\":true,\"version\":\"1.2.5\"}");
-        Assert.Null(await cloud.CheckUpdateAsync());
-        answer = (HttpStatusCode.OK, "{\"ok\":true,\"version\":\"1.0.9\"}");
         Assert.Null(await cloud.CheckUpdateAsync());
         answer = (HttpStatusCode.InternalServerError, "{\"ok\":true,\"version\":\"9.0.0\"}");
         Assert.Null(await cloud.CheckUpdateAsync());

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using WxShopBd.Core.Cloud;
 using WxShopBd.Core.Data;
 using WxShopBd.Core.Domain;
 using WxShopBd.Core.Tasks;
@@ -53,32 +52,6 @@ public sealed class CoreStoreTests
             payload.RootElement.GetProperty("wechatId").GetString()));
         Assert.Throws<InvalidOperationException>(() => stats.RecordCollectedContact(999, "wx", null, null, "e9", "shop-1", "A店", null));
         Assert.Equal(4, Queue(tmp.Db).Count);
-    }
-
-    [Fact]
-    public void UploadQueueHandsOutBatchesAndKeepsWhatThePushDidNotTake()
-    {
-        using var tmp = new TempDb();
-        var queue = new SyncQueueStore(tmp.Db);
-        Assert.Null(queue.NextBatch(10));
-        foreach (var n in new[] { 1, 2, 3 }) queue.Enqueue("a" + n, "{\"n\":" + n + "}");
-        Assert.ThrowsAny<JsonException>(() => queue.Enqueue("a4", "{\"n\":4}{"));
-        var batch = queue.NextBatch(2)!;
-        Assert.Equal(["{\"n\":1}", "{\"n\":2}"], batch.Items.Select(i => i.Payload));
-        Assert.Equal(batch, queue.NextBatch(2), new BatchComparer());
-        queue.Apply(batch, new CloudClient.PushResult(false, "稍后重试", batch.Items.Select(i => i.ClientId).ToArray()));
-        Assert.Equal([("{\"n\":1}", 1L, "稍后重试"), ("{\"n\":2}", 1L, "稍后重试"), ("{\"n\":3}", 0L, null)], Queue(tmp.Db));
-        var next = queue.NextBatch(1)!;
-        Assert.NotEqual(batch.BatchId, next.BatchId);
-        Assert.Equal(["{\"n\":3}"], next.Items.Select(i => i.Payload));
-        queue.Apply(next, new CloudClient.PushResult(true, "ok", next.Items.Select(i => i.ClientId).ToArray()));
-        Assert.Equal(["{\"n\":1}", "{\"n\":2}"], Queue(tmp.Db).Select(q => q.Payload));
-    }
-
-    private sealed class BatchComparer : IEqualityComparer<SyncQueueStore.Batch>
-    {
-        public bool Equals(SyncQueueStore.Batch? a, SyncQueueStore.Batch? b) => a!.BatchId == b!.BatchId && a.Items.SequenceEqual(b.Items);
-        public int GetHashCode(SyncQueueStore.Batch b) => 0;
     }
 
     [Fact]

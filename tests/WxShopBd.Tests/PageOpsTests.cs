@@ -249,38 +249,29 @@ public sealed class PageOpsTests(PageOpsBrowser browser) : IClassFixture<PageOps
 public sealed class ContactFrequencyCooldownTests
 {
     [Fact]
-    public async Task CooldownCountsRoundsResetsOnContactAndGivesUpAfterTen()
+    public async Task CooldownGivesUpAfterTenRoundsInARowAndAStopStillRestoresTheTimeout()
     {
         Assert.True(ContactFrequencyCooldown.IsLimited("联系操作频繁，平台要求稍后再试：操作过于频繁"));
         Assert.False(ContactFrequencyCooldown.IsLimited("CONTACT_FREQUENCY_STOP:联系操作频繁，连续冷却 10 次（每次 3 分钟）后仍未恢复"));
         Assert.False(ContactFrequencyCooldown.IsLimited(null));
-
-        var cooldown = new ContactFrequencyCooldown(8, TimeSpan.FromMilliseconds(30));
         var pauses = new List<bool>();
         var reports = new List<string>();
         var checks = 0;
-        Assert.True(await cooldown.WaitBeforeRetryAsync(() => checks++, pauses.Add, reports.Add, default));
-        Assert.True(await cooldown.WaitBeforeRetryAsync(() => checks++, pauses.Add, reports.Add, default));
-        Assert.Equal(10, cooldown.ConsecutiveWaits);
-        // The per-creator timeout is paused during each wait and restored after it.
-        Assert.Equal(new[] { true, false, true, false }, pauses);
-        Assert.Equal(2, checks);
-        Assert.Contains("第 10/10 次冷却", reports.Last());
-        // The eleventh round in a row is refused at once, without waiting.
-        Assert.False(await cooldown.WaitBeforeRetryAsync(() => checks++, pauses.Add, reports.Add, default));
-        Assert.Equal(4, pauses.Count);
 
-        cooldown.MarkContactConfirmed();
-        Assert.Equal(0, cooldown.ConsecutiveWaits);
+        // The eleventh round in a row is refused at once, without waiting; a contact resets the count.
+        var spent = new ContactFrequencyCooldown(10);
+        Assert.False(await spent.WaitBeforeRetryAsync(() => checks++, pauses.Add, reports.Add, default));
+        Assert.Empty(pauses);
+        spent.MarkContactConfirmed();
+        Assert.Equal(0, spent.ConsecutiveWaits);
 
-        // The program's round is three minutes; a stop during it still restores the timeout.
+        // A round is three minutes; a stop during it restores the per-creator timeout and retries nothing.
         using var stop = new CancellationTokenSource();
-        var program = new ContactFrequencyCooldown(0);
-        pauses.Clear();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => program.WaitBeforeRetryAsync(
+        var last = new ContactFrequencyCooldown(9);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => last.WaitBeforeRetryAsync(
             () => checks++, pauses.Add, m => { reports.Add(m); stop.Cancel(); }, stop.Token));
-        Assert.Contains("第 1/10 次冷却，还剩 3:00", reports.Last());
+        Assert.Equal(["联系操作频繁，第 10/10 次冷却，还剩 3:00"], reports);
         Assert.Equal(new[] { true, false }, pauses);
-        Assert.Equal(2, checks);
+        Assert.Equal(0, checks);
     }
 }

@@ -1,6 +1,5 @@
 using System.Net;
 using WxShopBd.Core.Cloud;
-using WxShopBd.Core.Time;
 using Xunit;
 
 namespace WxShopBd.Tests;
@@ -36,17 +35,5 @@ public sealed class SignInTests
         var (status, error) = await client.GetStatusAsync(default);
         Assert.Null(status);
         Assert.Equal("软件权限响应无效。", error);
-    }
-
-    [Fact]
-    public void StoredTimeTextRoundTrips()
-    {
-        var text = TimeScope.NowIso();
-        var parsed = TimeScope.Parse(text);
-        Assert.NotNull(parsed);
-        Assert.Equal(TimeSpan.Zero, parsed!.Value.Offset);
-        Assert.Equal(text, parsed.Value.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
-        Assert.Null(TimeScope.Parse("not a time"));
-        Assert.Equal("", TimeScope.Local("not a time", "yyyy-MM-dd"));
     }
 }

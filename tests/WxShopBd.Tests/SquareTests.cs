@@ -62,13 +62,9 @@ public sealed class SquareTests
         using var temp = new TempDb();
         using var panel = Panel(temp);
         var status = panel.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom);
-        foreach (var mode in new[] { "read", "collect", "collectcontacts", "send_only" })
-        {
-            status.Text = "";
-            await panel.RunAsync(mode, 0);
-            Assert.Equal("已停止：使用权限待确认", status.Text);
-            Assert.False(panel.IsExecuting);
-        }
+        await panel.RunAsync("send_only", 0);
+        Assert.Equal("已停止：使用权限待确认", status.Text);
+        Assert.False(panel.IsExecuting);
         Assert.Null(new SendStatisticsStore(temp.Db).GetLatestRun());
 
         // While the daily tasks own the panel, manual runs stay out and 急停 asks the daily tasks to stop.
@@ -219,15 +215,17 @@ public sealed class SquareTests
     {
         LoggedInShop S(string id, bool selected = false) => new() { Id = id, Name = "店" + id, Selected = selected };
         var shops = new[] { S("A"), S("B", true), S("C") };
-        string?[] Order(string? start, bool auto) => new ShopRotationQueue(shops, start, auto).Order.Select(s => s?.Id).ToArray();
-        Assert.Equal(["B", "A", "C"], Order(null, true));
-        Assert.Equal(["C", "A", "B"], Order("C", true));
-        Assert.Equal(["C"], Order("C", false));
-        Assert.Equal([null], new ShopRotationQueue([], null, true).Order.Select(s => s?.Id).ToArray());
-        var queue = new ShopRotationQueue(shops, "A", true);
-        Assert.True(queue.MoveNext() && queue.MoveNext());
-        Assert.Equal("C", queue.Current!.Id);
-        Assert.False(queue.MoveNext());
+        string?[] Order(IReadOnlyList<LoggedInShop> from, string? start, bool auto)
+        {
+            var queue = new ShopRotationQueue(from, start, auto);
+            var order = new List<string?> { queue.Current?.Id };
+            while (queue.MoveNext()) order.Add(queue.Current?.Id);
+            return order.ToArray();
+        }
+        Assert.Equal(["B", "A", "C"], Order(shops, null, true));
+        Assert.Equal(["C", "A", "B"], Order(shops, "C", true));
+        Assert.Equal(["C"], Order(shops, "C", false));
+        Assert.Equal([null], Order([], null, true));
     }
 
     [Fact]

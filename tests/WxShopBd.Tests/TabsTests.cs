@@ -153,16 +153,18 @@ public sealed class TabsTests
         Assert.Equal(new[] { flow.Steps[0].Id, flow.Steps[2].Id }, edited.Steps.Select(x => x.Id));
         Assert.Equal(new[] { 1, 2 }, edited.Steps.Select(x => x.StepNo));
 
-        // A script still used by a flow is not deleted, and no question is asked.
+        // Deleting a script asks first, also when a flow uses it.
         Find<ListBox>(panel, "configScripts").SelectedIndex = 0;
+        dialogs.Answer = DialogResult.Yes;
         Click(panel, "话术", "删除");
-        Assert.Single(new ScriptStore(tmp.Db).List());
-        Assert.Single(dialogs.Seen);
+        Assert.Empty(new ScriptStore(tmp.Db).List());
+        Assert.Equal(2, dialogs.Seen.Count);
+        dialogs.Answer = DialogResult.No;
 
         // Picking another flow while the name is edited asks; answering no keeps the edit.
         Find<TextBox>(panel, "configFlowName").Text = "邀约2";
         Click(panel, "发送序列", "新建");
-        Assert.Equal(2, dialogs.Seen.Count);
+        Assert.Equal(3, dialogs.Seen.Count);
         Assert.Equal("邀约2", Find<TextBox>(panel, "configFlowName").Text);
         form.Close();
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using WxShopBd.Core.Data;
 using WxShopBd.Core.Time;
@@ -16,20 +15,10 @@ public sealed class SyncQueueStore
     private readonly AppDatabase _db;
     public SyncQueueStore(AppDatabase db) => _db = db;
 
-    /// <summary>入队一条上传记录；不去重（AppDatabase 的约定）。</summary>
-    public void Enqueue(string appid, string payloadJson)
-    {
-        using var c = _db.OpenConnection();
-        Enqueue(c, null, appid, payloadJson);
-    }
-
-    /// <summary>Lets a store queue the record inside its own transaction.</summary>
+    /// <summary>在调用方的事务里入队一条上传记录；不去重（AppDatabase 的约定）。</summary>
     internal static void Enqueue(SqliteConnection c, SqliteTransaction? tx, string appid, string payloadJson)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(appid);
-        // The push splices the payload in as raw JSON, so anything but one complete value is
-        // refused here instead of breaking every later batch.
-        using (JsonDocument.Parse(payloadJson)) { }
         using var cmd = c.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = "INSERT INTO sync_queue(appid,payload,created_at) VALUES(@a,@p,@t)";
@@ -40,8 +29,8 @@ public sealed class SyncQueueStore
     }
 
     /// <summary>
-    /// 取下一批（最多 max 条）；队列空时为 null。A batch taken but never applied (the program
-    /// closed mid-push) is handed out again first, with the same BatchId.
+    /// 取下一批（最多 max 条）；队列空时为 null。取出后没有应用结果的一批（推送中途程序关闭）
+    /// 带着同一个 BatchId 先再次取出。
     /// </summary>
     public Batch? NextBatch(int max)
     {

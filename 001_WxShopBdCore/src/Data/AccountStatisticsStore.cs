@@ -54,7 +54,8 @@ public sealed class AccountStatisticsStore
             if (!r.Read()) throw new InvalidOperationException("达人记录不存在，联系方式未保存");
             appid = r.GetString(0); nickname = r.GetString(1);
         }
-        // Same rule as TalentStore.UpdateContact: blank values keep what is stored.
+        // TalentStore.UpdateContact's update, run here so that the contact, its event and its
+        // upload record are saved in one transaction.
         Execute("""
             UPDATE talents SET
               wechat_id    = COALESCE(NULLIF(@w,''), wechat_id),

@@ -24,7 +24,7 @@ public sealed record RecoveryResult(bool Recovered, ClientFault Fault, string De
 /// <summary>按错误文本的前缀归类客户端故障。</summary>
 public static class ClientRecovery
 {
-    // The prefixes the client operations write (DESIGN.md, "Error vocabulary").
+    // The prefixes the client operations write.
     private static readonly (string Prefix, ClientFault Fault)[] Prefixes =
     [
         ("CONNECTION_LOST:", ClientFault.ConnectionLost),

@@ -24,7 +24,7 @@ public sealed class DailyTaskCoordinator
     public DailyTaskCoordinator(DailyTaskStore store, Func<DailyWorkItem, CancellationToken, Task<DailyWorkResult>> execute)
         : this(store, execute, SliceLimit, StallLimit, ExitWait) { }
 
-    /// <summary>Tests pass short limits; the program uses the constructor above.</summary>
+    /// <summary>Runs slices under the given limits; the program uses the constructor above.</summary>
     public DailyTaskCoordinator(DailyTaskStore store, Func<DailyWorkItem, CancellationToken, Task<DailyWorkResult>> execute,
         TimeSpan sliceLimit, TimeSpan stallLimit, TimeSpan exitWait)
     {

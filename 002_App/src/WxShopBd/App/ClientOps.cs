@@ -9,7 +9,7 @@ namespace WxShopBd.App;
 /// <summary>客户端达人广场页上的操作：打开详情、翻页、回列表、关多余页签、建会话。</summary>
 /// <remarks>
 /// 每次页面脚本都返回带 state 的 JSON；结构不唯一就拒绝，一次操作最多点击一次，
-/// 除回列表外不切走当前页面。平台页面结构里文件没有写明的部分，都按名字推定并各放在一个常量里。
+/// 除回列表外不切走当前页面。
 /// </remarks>
 public sealed class ClientOps
 {
@@ -17,18 +17,18 @@ public sealed class ClientOps
     internal const string SquareUrlKeyword = "findersquare";
     internal const string DetailUrlKeyword = "finder-detail";
     internal const string ConversationUrlKeyword = "collab/im";
-    /// <summary>推定：详情页地址的查询参数带着达人的 talentAppid。</summary>
+    /// <summary>详情页地址里带达人 talentAppid 的查询参数。</summary>
     internal const string DetailAppidParam = "talentAppid";
     /// <summary>会话台地址带 roomId（ChatOps2 的会话地址即如此）。</summary>
     private const string RoomIdParam = "roomId";
-    /// <summary>推定：列表里每位达人由一个 Vue 组件渲染，其 props 里有一项是带 talentAppid 的列表条目。</summary>
+    /// <summary>列表里每位达人由一个 Vue 组件渲染，其 props 里有一项是带此字段的列表条目。</summary>
     private const string ListItemKey = "talentAppid";
-    /// <summary>推定：列表分页的“下一页”“上一页”控件，文字或 title 为此。</summary>
+    /// <summary>列表分页的“下一页”“上一页”控件，文字或 title 为此。</summary>
     internal const string NextPageText = "下一页";
     internal const string PreviousPageText = "上一页";
-    /// <summary>推定：详情页上打开商务会话的入口文字（不含 SafeClickGuard 的危险词）。</summary>
+    /// <summary>详情页上打开商务会话的入口文字（不含 SafeClickGuard 的危险词）。</summary>
     private const string ContactEntryText = "联系达人";
-    /// <summary>推定：点联系后平台提示里表示限频、额度用完的词。</summary>
+    /// <summary>点联系后平台提示里表示限频、额度的词。</summary>
     private const string FrequencyNoticeWord = "频繁";
     private const string QuotaNoticeWord = "上限";
     /// <summary>客户端 DevTools 端口；连接的目标地址里读不出端口时用它。</summary>

@@ -8,13 +8,7 @@ namespace WxShopBd.App;
 /// <summary>「客户端」页：连接官方客户端（DevTools 端口 9333）并显示连接状态。</summary>
 public sealed class ClientPanel : UserControl
 {
-    private const string SquareKeyword = "findersquare";
-    private const string DetailKeyword = "finder-detail";
-
-    private readonly TalentStore _talents;
     private readonly OpLogStore _log;
-    private readonly CloudService _cloud;
-    private readonly SettingsStore _settings;
     private readonly Button _connect = new() { Name = "clientConnect", Text = "连接客户端", AutoSize = true };
     private readonly Label _status = new() { Name = "clientStatus", AutoSize = true, Text = "未连接" };
     // Timers, the Shown handler and runs may all ask to connect at once; one connect at a time.
@@ -23,7 +17,7 @@ public sealed class ClientPanel : UserControl
 
     public ClientPanel(TalentStore talents, OpLogStore log, CloudService cloud, SettingsStore settings)
     {
-        _talents = talents; _log = log; _cloud = cloud; _settings = settings;
+        _log = log;
         var bar = new FlowLayoutPanel
         {
             Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
@@ -87,7 +81,7 @@ public sealed class ClientPanel : UserControl
         var cdp = Cdp!;
         if (cdp.IsConnected && squares.Any(t => t.WsUrl == cdp.CurrentTarget?.WsUrl)) return (true, "已固定在达人广场页", squares.Count);
         if (squares.Count > 1) return (false, $"NEEDS_SHOP_OPEN:客户端里有 {squares.Count} 个达人广场页，无法确定用哪一个", squares.Count);
-        var (ok, msg) = await SwitchToTargetAsync(SquareKeyword, DetailKeyword, ct);
+        var (ok, msg) = await SwitchToTargetAsync(ClientOps.SquareUrlKeyword, ClientOps.DetailUrlKeyword, ct);
         return (ok, ok ? "已固定在达人广场页" : msg, squares.Count);
     }
 
@@ -108,7 +102,7 @@ public sealed class ClientPanel : UserControl
     public async Task<RecoveryResult> EnsureSquareReadyAsync(CancellationToken ct)
     {
         var (ok, msg, _) = await PinSquareTargetAsync(ct);
-        if (!ok) return new RecoveryResult(false, FaultOf(msg), msg, 1);
+        if (!ok) return new RecoveryResult(false, ClientRecovery.Classify(msg), msg, 1);
         return await ClientOps.CheckSquareHealthAsync(Cdp!, ct);
     }
 
@@ -224,12 +218,9 @@ public sealed class ClientPanel : UserControl
         _status.Text = text;
     }
 
-    private static ClientFault FaultOf(string text) =>
-        text.StartsWith("CONNECTION_LOST:", StringComparison.Ordinal) ? ClientFault.ConnectionLost : ClientFault.NeedsShopOpen;
-
     private static bool Holds(CdpTarget t, string keyword) => t.Url.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0;
 
-    private static bool IsSquare(CdpTarget t) => Holds(t, SquareKeyword) && !Holds(t, DetailKeyword);
+    private static bool IsSquare(CdpTarget t) => Holds(t, ClientOps.SquareUrlKeyword) && !Holds(t, ClientOps.DetailUrlKeyword);
 
     private static bool IsShopPage(CdpTarget t) => t.Url.StartsWith("https://store.weixin.qq.com/", StringComparison.OrdinalIgnoreCase);
 }

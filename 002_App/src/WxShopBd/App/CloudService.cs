@@ -32,14 +32,13 @@ public sealed class CloudService
     private static readonly HttpClient DefaultHttp = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     private readonly AppDatabase _db;
-    private readonly TalentStore _talents;
     private readonly SoftwareAccountClient? _account;
     private readonly HttpClient _http;
 
     public CloudService(AppDatabase db, TalentStore talents, string appVersion, SoftwareAccountClient? account,
         HttpClient? http = null)
     {
-        _db = db; _talents = talents; AppVersion = appVersion; _account = account; _http = http ?? DefaultHttp;
+        _db = db; AppVersion = appVersion; _account = account; _http = http ?? DefaultHttp;
     }
 
     public event Action? StateChanged;

@@ -135,7 +135,6 @@ public sealed class ConfigPanel : UserControl
     private void DeleteScript()
     {
         if (_scriptId is not { } id) { _status.Text = "请先在左侧选择要删除的话术。"; return; }
-        if (UsedBy(SendStepKind.Text, id) is { } flows) { _status.Text = $"话术正被发送序列{flows}使用，请先从序列中去掉这一步。"; return; }
         if (!Ask($"删除话术「{_scriptTitle.Text}」？")) return;
         _scripts.Delete(id);
         ShowScript(null);
@@ -189,7 +188,6 @@ public sealed class ConfigPanel : UserControl
     private void DeleteMaterial()
     {
         if (_materialId is not { } id) { _status.Text = "请先在左侧选择要删除的文件素材。"; return; }
-        if (UsedBy(SendStepKind.File, id) is { } flows) { _status.Text = $"文件素材正被发送序列{flows}使用，请先从序列中去掉这一步。"; return; }
         if (!Ask($"删除文件素材「{_materialTitle.Text}」？（只删记录，不删文件）")) return;
         _materials.Delete(id);
         ShowMaterial(null);
@@ -302,13 +300,6 @@ public sealed class ConfigPanel : UserControl
         ShowFlow(null);
         ReloadData();
         _status.Text = "发送序列已删除。";
-    }
-
-    /// <summary>引用该话术 / 素材的序列名（「甲」「乙」），没有则为 null。</summary>
-    private string? UsedBy(SendStepKind kind, long id)
-    {
-        var names = _flows.List().Where(f => f.Steps.Any(s => s.Kind == kind && s.RefId == id)).Select(f => $"「{f.Name}」").ToList();
-        return names.Count == 0 ? null : string.Concat(names);
     }
 
     // ---- 黑名单 ----

@@ -1,11 +1,10 @@
 namespace WxShopBd.App;
 
 /// <summary>建会话遇到“操作频繁”时的冷却：每轮 3 分钟，连续 10 轮后放弃。</summary>
-/// <param name="roundLength">每轮时长；只有测试传入更短的值，程序一律用 3 分钟。</param>
-public sealed class ContactFrequencyCooldown(int consecutiveWaits, TimeSpan? roundLength = null)
+public sealed class ContactFrequencyCooldown(int consecutiveWaits)
 {
     private const int MaxRounds = 10;
-    private readonly TimeSpan _round = roundLength ?? TimeSpan.FromMinutes(3);
+    private static readonly TimeSpan Round = TimeSpan.FromMinutes(3);
 
     public int ConsecutiveWaits { get; private set; } = consecutiveWaits;
 
@@ -25,11 +24,11 @@ public sealed class ContactFrequencyCooldown(int consecutiveWaits, TimeSpan? rou
     {
         if (ConsecutiveWaits >= MaxRounds) return false;
         ConsecutiveWaits++;
-        var end = DateTime.UtcNow + _round;
+        var end = DateTime.UtcNow + Round;
         pauseTimeout(true);
         try
         {
-            for (var left = _round; left > TimeSpan.Zero; left = end - DateTime.UtcNow)
+            for (var left = Round; left > TimeSpan.Zero; left = end - DateTime.UtcNow)
             {
                 report($"联系操作频繁，第 {ConsecutiveWaits}/{MaxRounds} 次冷却，还剩 {(int)left.TotalMinutes}:{left.Seconds:00}");
                 // Reports every 10 s; the last slice ends exactly at the round's end.

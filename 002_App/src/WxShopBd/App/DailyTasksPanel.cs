@@ -275,7 +275,7 @@ public sealed class DailyTasksPanel : UserControl
         DailyTaskState.Completed => "已完成", DailyTaskState.WaitingRetry => "等待重试",
         DailyTaskState.QuotaExhausted => "平台额度已用完", DailyTaskState.FrequencyStopped => "连续限频已停止",
         DailyTaskState.NeedsAttention => "需要处理", DailyTaskState.Stopped => "已停止",
-        DailyTaskState.LocalViewLimit => "已达本轮查看上限", _ => "未知"
+        DailyTaskState.LocalViewLimit => "已达本机查看上限", _ => "未知"
     };
 
     private static DataGridViewTextBoxColumn NumberColumn(string header) =>

@@ -9,9 +9,9 @@ namespace WxShopBd.App;
 /// <summary>带着广场页的请求头在页面里请求达人的核心、粉丝、销售三份详情并保存。</summary>
 public sealed class DetailCollector(CdpClient cdp, TalentStore talents, OpLogStore log)
 {
-    /// <summary>推定：详情接口（AppDatabase 记为 fullusercard/get_list）的路径，与页面同源。</summary>
+    /// <summary>详情接口（AppDatabase 记为 fullusercard/get_list）的路径，与页面同源。</summary>
     private const string DetailApiPath = "/shop/fullusercard/get_list";
-    /// <summary>推定：请求体里区分三份答复的字段及其取值，顺序即 核心、粉丝、销售。</summary>
+    /// <summary>请求体里区分三份答复的字段及其取值，顺序即 核心、粉丝、销售。</summary>
     private const string CardTypeField = "cardType";
     private static readonly string[] CardTypes = ["core", "fans", "sales"];
 

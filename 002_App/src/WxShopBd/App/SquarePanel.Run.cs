@@ -403,7 +403,7 @@ public sealed partial class SquarePanel
     }
 
     private bool HasLocalContact(Talent talent) => _talents.GetByAppid(talent.TalentAppid) is { } t &&
-        !(string.IsNullOrWhiteSpace(t.WechatId) && string.IsNullOrWhiteSpace(t.Phone) && string.IsNullOrWhiteSpace(t.ContactNote));
+        !(string.IsNullOrEmpty(t.WechatId) && string.IsNullOrEmpty(t.Phone) && string.IsNullOrEmpty(t.ContactNote));
 
     /// <summary>服务器去重：账号服务器已有联系方式的达人。</summary>
     private async Task<HashSet<string>> ServerKnownContactsAsync(SquareFilterOptions options, List<Talent> read, CancellationToken ct)
@@ -471,7 +471,7 @@ public sealed partial class SquarePanel
         _talents.UpdateRoomId(talent.Id, room);
         if (_switchTarget is not null)
         {
-            var (ok, message) = await _switchTarget("collab/im", null!, ct);
+            var (ok, message) = await _switchTarget(ClientOps.ConversationUrlKeyword, null!, ct);
             if (!ok) return new(false, false, Stop: ClientRecovery.Classify(message) is ClientFault.None or ClientFault.CanvasUnknown
                 ? "CONNECTION_LOST:切到会话台目标失败：" + message : message);
         }

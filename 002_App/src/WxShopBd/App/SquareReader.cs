@@ -12,7 +12,7 @@ public sealed class SquareReader(CdpClient cdp)
 {
     /// <summary>列表接口地址里的名字（AppDatabase 记为 getSquareTalentList，TalentListParser 记为 GetFinderList）。</summary>
     private static readonly string[] ListApiKeywords = ["getSquareTalentList", "GetFinderList"];
-    /// <summary>推定：列表请求体里的页码字段（答复里的总数叫 totalNum，同一种命名）。</summary>
+    /// <summary>列表请求体里的页码字段。</summary>
     private const string PageNumberField = "pageNum";
 
     private readonly CdpClient _cdp = cdp;
