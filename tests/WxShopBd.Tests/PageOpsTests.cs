@@ -18,13 +18,26 @@ namespace WxShopBd.Tests;
 /// </summary>
 public sealed class PageOpsBrowser : IDisposable
 {
-    private const string SquarePage = """
-        <!doctype html><meta charset="utf-8"><button id="next">下一页</button><script>
-        var page=1;
+    /// <summary>
+    /// The square: its list request, and the creators of the page shown rendered as the client's
+    /// Vue 3 components (one per creator, its list entry in props) under #app, with 上一页 and
+    /// 下一页. It asks for its list when it loads and then every 300 ms, as a list that refreshes
+    /// itself; with "once" in its query it asks only when it loads or turns a page.
+    /// </summary>
+    internal const string SquarePage = """
+        <!doctype html><meta charset="utf-8"><div id="app"></div><button>上一页</button><button>下一页</button><script>
+        var page=1,app=document.getElementById('app'),turn=document.querySelectorAll('button');
         function load(){fetch('/api/getSquareTalentList',{method:'POST',headers:{'Content-Type':'application/json','X-Token':'t-1'},
-          body:JSON.stringify({pageNum:page,pageSize:20,filter:{cat:'美妆'}})});}
-        document.getElementById('next').onclick=function(){page++;load();};
+          body:JSON.stringify({pageNum:page,pageSize:20,filter:{cat:'美妆'}})}).then(function(r){return r.json();}).then(function(a){
+          app.innerHTML='';
+          app._vnode={children:(a.list||[]).map(function(t){
+            var el=app.appendChild(document.createElement('div'));el.dataset.appid=t.talentAppid;
+            el.appendChild(document.createElement('span')).textContent=t.finderInfo.nickname;
+            return {component:{props:{item:t},subTree:{el:el}}};})};});}
+        turn[0].onclick=function(){page--;load();};
+        turn[1].onclick=function(){page++;load();};
         load();
+        if(!/once/.test(location.search))setInterval(load,300);
         </script>
         """;
     private readonly TestChromium _chromium = new();
@@ -115,25 +128,25 @@ public sealed class PageOpsTests(PageOpsBrowser browser) : IClassFixture<PageOps
     public async Task ReaderReissuesThePagesOwnRequestPageByPageUntilAStopRule()
     {
         browser.ListAnswer = page => List(page, 45);
-        await using var cdp = await browser.OpenAsync(browser.Origin + "/findersquare");
+        await using var cdp = await browser.OpenAsync(browser.Origin + "/findersquare?once");
         var checks = 0;
         var reader = new SquareReader(cdp) { CheckAuthorization = () => checks++ };
         // The page's first request went out before the capture, so the list is reloaded once
-        // (its next page) and that request is the one kept.
+        // (its next page), that request is the one kept, and the list is turned back.
         var (ok, raw) = await reader.CaptureFilterAsync();
         Assert.True(ok, raw);
         Assert.Contains("\"pageNum\":2", raw);
         Assert.Equal("t-1", reader.Headers["X-Token"]);
-        for (var sw = Stopwatch.StartNew(); !browser.PagesAsked().Contains(2); await Task.Delay(50))
-            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(10));
+        Assert.EndsWith("2,1", string.Join(",", browser.PagesAsked()));
 
+        // Reading starts at the page shown before the reload.
         lock (browser.Requests) browser.Requests.Clear();
         var checksBefore = checks;
         var (some, total, error) = await reader.FetchTalentsAsync(22);
         Assert.Null(error);
         Assert.Equal(45, total);
-        Assert.Equal(Enumerable.Range(21, 22).Select(n => "a" + n), some.Select(t => t.TalentAppid));
-        Assert.Equal(new[] { 2, 3 }, browser.PagesAsked());
+        Assert.Equal(Enumerable.Range(1, 22).Select(n => "a" + n), some.Select(t => t.TalentAppid));
+        Assert.Equal(new[] { 1, 2 }, browser.PagesAsked());
         // Each re-issued request is the page's own: its filter, its header, only the page changed.
         Assert.All(browser.Requests, r =>
         {
@@ -142,24 +155,29 @@ public sealed class PageOpsTests(PageOpsBrowser browser) : IClassFixture<PageOps
         });
         Assert.Equal(2, checks - checksBefore);
 
-        // An empty page ends the reading.
+        // The answer's total ends the reading; without a total, an empty page does.
         lock (browser.Requests) browser.Requests.Clear();
         var (all, _, _) = await reader.FetchTalentsAsync(100);
-        Assert.Equal(25, all.Count);
-        Assert.Equal(new[] { 2, 3, 4 }, browser.PagesAsked());
+        Assert.Equal(45, all.Count);
+        Assert.Equal(new[] { 1, 2, 3 }, browser.PagesAsked());
+        browser.ListAnswer = page => List(page, 45).Replace("\"totalNum\":45", "\"totalNum\":0");
+        lock (browser.Requests) browser.Requests.Clear();
+        (all, _, _) = await reader.FetchTalentsAsync(100);
+        Assert.Equal(45, all.Count);
+        Assert.Equal(new[] { 1, 2, 3, 4 }, browser.PagesAsked());
 
         // A server that ignores the page number brings nobody new on the second page.
         browser.ListAnswer = _ => List(1, 45);
         lock (browser.Requests) browser.Requests.Clear();
         (all, _, _) = await reader.FetchTalentsAsync(100);
         Assert.Equal(20, all.Count);
-        Assert.Equal(new[] { 2, 3 }, browser.PagesAsked());
+        Assert.Equal(new[] { 1, 2 }, browser.PagesAsked());
 
         // An answer that is not a list stops with an error and keeps what was read.
-        browser.ListAnswer = page => page == 2 ? List(2, 45) : """{"errcode":-1}""";
+        browser.ListAnswer = page => page == 1 ? List(1, 45) : """{"errcode":-1}""";
         (all, _, error) = await reader.FetchTalentsAsync(100);
         Assert.Equal(20, all.Count);
-        Assert.StartsWith("第 3 页答复不是达人列表", error);
+        Assert.StartsWith("第 2 页答复不是达人列表", error);
     }
 
     [Fact]
