@@ -68,19 +68,22 @@ public static class UiThread
     }
 }
 
-/// <summary>A headless Chromium on a free loopback DevTools port with a fresh profile; stopped and removed on Dispose.</summary>
+/// <summary>
+/// A headless Chromium on a free loopback DevTools port with a fresh profile, started with the
+/// given extra arguments; stopped and removed on Dispose.
+/// </summary>
 public sealed class TestChromium : IDisposable
 {
     private readonly System.Diagnostics.Process _process;
     private readonly string _profile = Path.Combine(Path.GetTempPath(), "wxshopbd-chromium-" + Guid.NewGuid().ToString("N"));
     public int Port { get; }
 
-    public TestChromium()
+    public TestChromium(string extraArguments = "")
     {
         Directory.CreateDirectory(_profile);
         _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/chromium",
             "--headless --remote-debugging-address=127.0.0.1 --remote-debugging-port=0 --no-sandbox --disable-gpu --disable-quic " +
-            $"--no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir={_profile} about:blank")
+            $"--no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir={_profile} {extraArguments} about:blank")
         { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
         _process.BeginErrorReadLine();
         _process.BeginOutputReadLine();
