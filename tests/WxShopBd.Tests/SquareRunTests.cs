@@ -298,9 +298,11 @@ public sealed class SquareRunTests
             using (client)
             using (panel)
             {
-                // The connection starts on 乙店's square; 甲店 is the shop selected in the client.
-                Assert.True(await client.EnsureConnectedAsync());
-                Assert.Equal(shop.Squares["shop-b"], client.Cdp!.CurrentTarget!.Id);
+                // 连接客户端 connects to 乙店's square; 甲店 is the shop selected in the client.
+                Find<Button>(client, "clientConnect").PerformClick();
+                for (var sw = Stopwatch.StartNew(); client.Cdp?.CurrentTarget is null; await Task.Delay(100))
+                    Assert.True(sw.Elapsed < TimeSpan.FromSeconds(15));
+                Assert.Equal(shop.Squares["shop-b"], client.Cdp.CurrentTarget.Id);
                 await ReadShopsAsync(panel);
                 Find<NumericUpDown>(panel, "squareMaximumCount").Value = 2;
                 await panel.RunAsync("collectcontacts", 0);
