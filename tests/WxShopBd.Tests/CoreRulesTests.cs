@@ -63,11 +63,13 @@ public sealed class CoreRulesTests
     }
 
     [Fact]
-    public void OnlyAnExplicitUsedUpDailyViewNoticeIsAQuota()
+    public void OnlyAnExplicitUsedUpDailyViewOrContactNoticeIsAQuota()
     {
         Assert.True(ContactSessionResponse.ExplicitContactQuota("今日查看联系方式次数已达上限，请明日再试"));
         Assert.True(ContactSessionResponse.ExplicitContactQuota("今天的查看次数已用完"));
-        foreach (var notice in new[] { null, "", "今日剩余查看次数 3 次", "今日查看次数未达上限", "操作频繁，请稍后再试", "联系方式已达上限" })
+        Assert.True(ContactSessionResponse.ExplicitContactQuota("今日联系达人次数已达上限，请明日再试"));
+        foreach (var notice in new[] { null, "", "今日剩余查看次数 3 次", "今日查看次数未达上限", "操作频繁，请稍后再试", "联系方式已达上限",
+                     "今日联系达人次数未达上限，还可联系 19 位" })
             Assert.False(ContactSessionResponse.ExplicitContactQuota(notice));
     }
 

@@ -22,9 +22,9 @@ namespace WxShopBd.Tests;
 /// shop tabs, 甲店 selected, and their KF views; each shop's pages, its KF page and its square, are
 /// in a browser context of their own, under the client's origin, served by the test's https
 /// listener. The square lists three creators, two to a page, and asks for its list once when it
-/// loads; a creator's card opens the detail page, whose 联系达人 shows the platform's notice and
-/// then opens the conversation in the shop's own KF page. What the pages asked is recorded as
-/// "shop what detail".
+/// loads; a creator's card opens the detail page, whose 联系达人 shows the platform's notice and,
+/// while the shop has contacts left today, opens the conversation in the shop's own KF page. What
+/// the pages asked is recorded as "shop what detail".
 /// </summary>
 public sealed class FakeShopClient : IDisposable
 {
@@ -47,7 +47,7 @@ public sealed class FakeShopClient : IDisposable
         <!doctype html><meta charset="utf-8"><button>联系达人</button><p></p><script>
         document.querySelector('button').onclick=function(){fetch('/api/contact'+location.search).then(function(r){return r.json();}).then(function(a){
           document.querySelector('p').textContent=a.notice;
-          setTimeout(function(){new BroadcastChannel('kf').postMessage(a.roomId);},1500);});};
+          if(a.roomId)setTimeout(function(){new BroadcastChannel('kf').postMessage(a.roomId);},1500);});};
         </script>
         """;
     /// <summary>The business conversation of one room: its list row, title, editor, file input, creator card with the contact popover, upload dialog.</summary>
@@ -77,12 +77,15 @@ public sealed class FakeShopClient : IDisposable
     private readonly List<(string Room, string Json)> _messages = [];
     private X509Certificate2? _certificate;
     private TestChromium? _chromium;
-    private int _calls, _contacts;
+    private readonly Dictionary<string, int> _contacts = [];
+    private int _calls;
 
     public int Port => _chromium!.Port;
     /// <summary>Each shop's square page, by shop id.</summary>
     public Dictionary<string, string> Squares { get; } = [];
     public List<string> Asked { get; } = [];
+    /// <summary>How many creators each shop may contact today.</summary>
+    public int ContactsPerShop { get; set; } = 20;
 
     public FakeShopClient()
     {
@@ -225,8 +228,10 @@ public sealed class FakeShopClient : IDisposable
                     .Select(c => new { talentAppid = c.Appid, finderInfo = new { nickname = c.Nick } }) }));
             case "/api/contact":
                 Record($"{shop} contact {appid}");
-                return (json, JsonSerializer.Serialize(new { roomId = "room-" + appid,
-                    notice = $"今日联系达人次数未达上限，还可联系 {20 - Interlocked.Increment(ref _contacts)} 位" }));
+                int left;
+                lock (_contacts) left = ContactsPerShop - (_contacts[shop] = _contacts.TryGetValue(shop, out var used) ? used + 1 : 1);
+                return (json, left < 0 ? "{\"notice\":\"今日联系达人次数已达上限，请明日再试\"}"
+                    : JsonSerializer.Serialize(new { roomId = "room-" + appid, notice = $"今日联系达人次数未达上限，还可联系 {left} 位" }));
             case "/api/view":
                 Record($"{shop} view {appid}");
                 return (json, JsonSerializer.Serialize(new[] { "wx_" + appid, "1380000000" + appid.Substring(1) }));
@@ -322,12 +327,13 @@ public sealed class SquareRunTests
     }
 
     [Fact]
-    public async Task TrueSendDeliversEachStepOfTheFlowToEachCreatorAndConfirmsIt()
+    public async Task TrueSendDeliversEachStepOfTheFlowToEachCreatorAndMovesToTheNextShopOnAnExplicitContactQuota()
     {
         using var temp = new TempDb();
-        using var shop = new FakeShopClient();
-        // The third creator, on the square's second page, is blacklisted.
-        new BlacklistStore(temp.Db).Add(BlacklistKind.Appid, "c3");
+        // Each shop may contact one creator today; the second creator is blacklisted, so the third,
+        // on the square's second page, is the next one.
+        using var shop = new FakeShopClient { ContactsPerShop = 1 };
+        new BlacklistStore(temp.Db).Add(BlacklistKind.Appid, "c2");
         var file = Path.Combine(temp.Folder, "报价单.pdf");
         File.WriteAllText(file, "%PDF-1.4");
         new SendFlowStore(temp.Db).Add("开场+报价", [
@@ -348,13 +354,17 @@ public sealed class SquareRunTests
                 strip.TextChanged += (_, _) => counts.Add(Regex.Match(strip.Text, @"本轮 \d+ 个账号 \d+ 条消息").Value);
                 await panel.RunAsync("send_only", 0);
                 Assert.Equal("本轮合计：处理 2 位｜联系方式 0｜建会话 2｜发送 2｜失败 0", Status(panel));
-                // The strip counted each message as it was confirmed; a run without a maximum shows no "/0".
+                // The strip counted each message as it was confirmed and the third creator once in each shop; a
+                // run without a maximum shows no "/0".
                 Assert.Equal(["本轮 0 个账号 0 条消息", "本轮 1 个账号 1 条消息", "本轮 1 个账号 2 条消息", "本轮 2 个账号 3 条消息", "本轮 2 个账号 4 条消息"],
                     counts.Distinct());
-                Assert.Matches(@"^执行「开场\+报价」已完成 [^｜]*｜已处理 2 · 失败 0 · 待核验 0 · 跳过 0\r\n", strip.Text);
+                Assert.Matches(@"^执行「开场\+报价」已完成 [^｜]*｜已处理 3 · 失败 0 · 待核验 0 · 跳过 0\r\n", strip.Text);
+                // A second run starts again in 甲店, whose KF page the first run kept, and skips the sent creators.
+                await panel.RunAsync("send_only", 0);
+                Assert.Equal("本轮合计：处理 0 位｜联系方式 0｜建会话 0｜发送 0｜失败 0", Status(panel));
             }
         });
-        Assert.Equal(["shop-a text room-c1 你好，达人一", "shop-a file room-c1 报价单.pdf", "shop-a text room-c2 你好，达人二", "shop-a file room-c2 报价单.pdf"],
+        Assert.Equal(["shop-a text room-c1 你好，达人一", "shop-a file room-c1 报价单.pdf", "shop-b text room-c3 你好，达人三", "shop-b file room-c3 报价单.pdf"],
             shop.Asked.Where(a => Regex.IsMatch(a, " (text|file) ")));
     }
 }

@@ -217,10 +217,9 @@ public sealed class ClientOps
         List<CdpTarget> targets;
         try { targets = await CdpClient.ListTargetsAsync(port, ct); }
         catch (Exception e) when (!ct.IsCancellationRequested) { return "★无法读取客户端页签：" + e.Message; }
-        // The client's shell window is not a tab. The bound shop's own KF page is never closed.
+        // The client's shell window is not a tab. No shop's KF page is ever closed.
         var tabs = targets.Where(t => t.Type is "page" or "webview" && !ShopTargetScope.IsShell(t)).ToList();
-        var kf = ShopTargetScope.Get(cdp)?.KfWs;
-        var extra = tabs.Where(t => (t.Url.Contains(DetailUrlKeyword) || t.Url.Contains(ConversationUrlKeyword)) && t.WsUrl != kf)
+        var extra = tabs.Where(t => (t.Url.Contains(DetailUrlKeyword) || t.Url.Contains(ConversationUrlKeyword)) && !ShopTargetScope.IsKf(t))
             .OrderBy(t => t.Url.Contains(DetailUrlKeyword) ? 0 : 1).Take(Math.Max(0, tabs.Count - baseline)).ToList();
         if (extra.Count == 0) return $"无需清理：{tabs.Count} 个页签（保留 {baseline} 个）";
         var failed = new List<string>();

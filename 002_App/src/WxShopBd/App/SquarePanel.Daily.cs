@@ -235,7 +235,7 @@ public sealed partial class SquarePanel
         BdRunner.RunResult? result = null;
         try
         {
-            result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), true, flow, false, ct);
+            result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), true, flow, false, ct, autoPaginate: true);
             state = ct.IsCancellationRequested ? SendRunState.Stopped : SendRunState.Completed;
         }
         finally

@@ -253,7 +253,7 @@ public sealed partial class SquarePanel
         var candidates = ShowCandidates(read, offset, options, options.Want);
         var runner = NewRunner(candidates);
         runner.DetailHeaders = _lastHeaders;
-        var result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), false, null, false, ct);
+        var result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), false, null, false, ct, autoPaginate: true);
         _consumed = Consumed(candidates, result.ProcessedAppids, offset);
         ShowStatus(Flat(result.Summary));
         if (result.AbortReason is not null) throw new RunStopException(result.AbortReason);
@@ -317,7 +317,7 @@ public sealed partial class SquarePanel
                 statistics.ShopId = boundShop;
                 var runner = NewRunner(candidates, new SendStepStore(_db), statistics.RunId, boundShop, cooldown);
                 statistics.Attach(runner);
-                var result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), true, flow, false, ct);
+                var result = await runner.RunAsync(candidates.Select(c => c.Talent).ToList(), true, flow, false, ct, autoPaginate: true);
                 ShowStatus(Flat(result.Summary));
                 (done, contacts, sessions, sent, failed) = (done + result.Done, contacts + result.ContactGot,
                     sessions + result.SessionMade, sent + result.Sent, failed + result.Failed);
