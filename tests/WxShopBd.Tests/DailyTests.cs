@@ -32,6 +32,8 @@ public sealed class DailyTests
     {
         using var temp = new TempDb();
         var store = Plans(temp, new DailyShopPlan("B店", 1, 0, 50, true, "{}"), new DailyShopPlan("A店", 3, 2, 50, true, "{}"));
+        // A frequency resume time stored for yesterday does not hold back today's work.
+        store.SetFrequencyResumeAt("A店", DailyTaskClock.Day(DateTimeOffset.UtcNow).AddDays(-1), DateTimeOffset.UtcNow.AddHours(1));
         var seen = new List<string>();
         var coordinator = new DailyTaskCoordinator(store, (work, _) =>
         {

@@ -462,7 +462,7 @@ FROM bd_daily_progress WHERE shop_name=$shop AND day=$day AND kind=$kind
     }
     private static int Frequency(SqliteConnection c,SqliteTransaction? tx,string shop,DateOnly day)=>checked((int)Scalar(c,tx,"SELECT COALESCE(MAX(waits),0) FROM bd_daily_frequency WHERE shop_name=$shop AND day=$day",("$shop",shop),("$day",Day(day))));
     private static DateTimeOffset? FrequencyResume(SqliteConnection c,SqliteTransaction? tx,string shop,DateOnly day)
-    {using var cmd=Command(c,tx,"SELECT resume_at_utc FROM bd_daily_frequency_resume WHERE shop_name=$shop\nORDER BY bd_daily_ticks(resume_at_utc) DESC LIMIT 1",("$shop",shop));return cmd.ExecuteScalar() is string resume?DateTimeOffset.Parse(resume,CultureInfo.InvariantCulture):null;}
+    {using var cmd=Command(c,tx,"SELECT resume_at_utc FROM bd_daily_frequency_resume WHERE shop_name=$shop AND day=$day\nORDER BY bd_daily_ticks(resume_at_utc) DESC LIMIT 1",("$shop",shop),("$day",Day(day)));return cmd.ExecuteScalar() is string resume?DateTimeOffset.Parse(resume,CultureInfo.InvariantCulture):null;}
     private static bool HasRunning(SqliteConnection c,SqliteTransaction? tx)=>Scalar(c,tx,"SELECT COUNT(*) FROM bd_daily_progress WHERE state=$running",("$running",(int)DailyTaskState.Running))>0;
     /// <summary>
     /// Due means a positive target, Pending or WaitingRetry, and no retry time or one already
