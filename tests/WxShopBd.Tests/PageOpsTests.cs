@@ -40,6 +40,11 @@ public sealed class PageOpsBrowser : IDisposable
         if(!/once/.test(location.search))setInterval(load,300);
         </script>
         """;
+    /// <summary>A creator's card opens the detail in the same tab; there 联系达人 is disabled.</summary>
+    private const string SameTabDetail = """
+        <script>app.onclick=function(e){var c=e.target.closest('[data-appid]');
+        if(c)location.href='/findersquare/finder-detail?talentAppid='+c.dataset.appid;};</script>
+        """;
     private readonly TestChromium _chromium = new();
     private readonly HttpListener _http = new();
     private readonly string _pageId;
@@ -96,7 +101,8 @@ public sealed class PageOpsBrowser : IDisposable
                 // Without the page's token the server refuses, as the platform would.
                 "/shop/fullusercard/get_list" => ("application/json", token != "t-1" ? """{"code":403}"""
                     : DetailAnswer(body.GetProperty("talentAppid").GetString()!, body.GetProperty("cardType").GetString()!)),
-                "/findersquare" => ("text/html; charset=utf-8", SquarePage),
+                "/findersquare" => ("text/html; charset=utf-8", SquarePage + SameTabDetail),
+                "/findersquare/finder-detail" => ("text/html; charset=utf-8", "<!doctype html><meta charset=\"utf-8\"><button disabled>联系达人</button>"),
                 _ => ("text/html; charset=utf-8", "<!doctype html><title>page</title>"),
             };
             var bytes = Encoding.UTF8.GetBytes(answer);
@@ -240,6 +246,33 @@ public sealed class PageOpsTests(PageOpsBrowser browser) : IClassFixture<PageOps
         Assert.StartsWith("NEEDS_SHOP_OPEN:", await lost.BackToSquareAsync(default));
         Assert.StartsWith("CONNECTION_LOST:", (await lost.CreateSessionAndGetRoomIdAsync(true, default, "a1")).error);
         Assert.Equal(ClientFault.ConnectionLost, (await ClientOps.CheckSquareHealthAsync(new CdpClient(), default)).Fault);
+    }
+
+    [Fact]
+    public async Task AStopDuringTheCooldownAfterFiveFailuresInARowEndsTheRunWithItsSummary()
+    {
+        browser.ListAnswer = page => List(page, 6);
+        var square = browser.Origin + "/findersquare";
+        await using var cdp = await browser.OpenAsync(square);
+        using var temp = new TempDb();
+        using var stop = new CancellationTokenSource();
+        async Task<(bool, string)> BackToSquare(string keyword, string? exclude, CancellationToken ct)
+        {
+            await cdp.NavigateAsync(square);
+            while (await cdp.EvaluateAsync("location.href+' '+document.readyState", 3000) != square + " complete") await Task.Delay(100, ct);
+            return (true, "");
+        }
+        var runner = new BdRunner(() => cdp, new TalentStore(temp.Db), new OpLogStore(temp.Db), new ScriptStore(temp.Db),
+            new MaterialStore(temp.Db), switchTarget: BackToSquare) { CheckAuthorization = () => { } };
+        var finished = new List<SendTargetState>();
+        runner.TargetFinished += (_, _, state, _) => finished.Add(state);
+        runner.Progress += m => { if (m.StartsWith("连续 5 位失败")) stop.Cancel(); };
+
+        // Each creator's 联系达人 is disabled, so five fail in a row and the user stops the sixth's cooldown.
+        var result = await runner.RunAsync(Enumerable.Range(1, 6).Select(n => new Talent { TalentAppid = "a" + n, Nickname = "达人" + n }).ToList(),
+            true, null, false, stop.Token);
+        Assert.StartsWith("处理 0 位｜联系方式 0｜建会话 0｜发送 0｜失败 5", result.Summary);
+        Assert.Equal([.. Enumerable.Repeat(SendTargetState.Failed, 5), SendTargetState.Interrupted], finished);
     }
 
     [Fact]

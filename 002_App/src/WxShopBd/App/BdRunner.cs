@@ -247,21 +247,34 @@ public sealed class BdRunner
             }
             // After 5 failures in a row, the run waits 10 s, goes back to the square and checks
             // the list's health. If either step fails, the run stops. A None or CanvasUnknown
-            // result becomes ListChanged so the caller realigns the filter.
+            // result becomes ListChanged so the caller realigns the filter. A stop during these
+            // steps ends the run with this talent reported as interrupted.
             if (consecutiveFailures >= 5)
             {
                 Progress?.Invoke($"连续 {consecutiveFailures} 位失败，冷却 10 秒后检查列表并继续…");
                 _log.Add("BD", null, false, $"连续失败冷却；最后原因：{consecutiveFailureText}");
-                await Task.Delay(TimeSpan.FromSeconds(10), ct);
-                RequireAuthorization();
-                var replacementNavigation = await new ClientOps(c, _switchTarget, _getCdp)
-                    .BackToSquareAsync(ct);
-                var healthCdp = _getCdp();
-                var recovery = healthCdp is { IsConnected: true }
-                    ? await ClientOps.CheckSquareHealthAsync(healthCdp, ct)
-                    : new WxShopBd.Core.Recovery.RecoveryResult(
-                        false, WxShopBd.Core.Recovery.ClientFault.ConnectionLost,
-                        "CONNECTION_LOST:冷却后连接未恢复", 0);
+                string? replacementNavigation;
+                CdpClient? healthCdp;
+                WxShopBd.Core.Recovery.RecoveryResult recovery;
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(10), ct);
+                    RequireAuthorization();
+                    replacementNavigation = await new ClientOps(c, _switchTarget, _getCdp)
+                        .BackToSquareAsync(ct);
+                    healthCdp = _getCdp();
+                    recovery = healthCdp is { IsConnected: true }
+                        ? await ClientOps.CheckSquareHealthAsync(healthCdp, ct)
+                        : new WxShopBd.Core.Recovery.RecoveryResult(
+                            false, WxShopBd.Core.Recovery.ClientFault.ConnectionLost,
+                            "CONNECTION_LOST:冷却后连接未恢复", 0);
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    if (announceTarget) NotifyStatistics(TargetFinished,
+                        observer => observer(targetIndex, t, SendTargetState.Interrupted, "用户已停止本次执行"));
+                    break;
+                }
                 if (replacementNavigation is not null || !recovery.Recovered)
                 {
                     abortReason = replacementNavigation ?? recovery.Detail;
