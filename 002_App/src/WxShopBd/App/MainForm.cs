@@ -1065,7 +1065,8 @@ public sealed class MainForm : Form
 
                     // 打开详情页；不在当前页时自动翻页重试，并校验 talentAppid。
                     var ops = new ClientOps(cdp, (kw, ex, ct) => _clientPanel.SwitchToTargetAsync(kw, ex, ct), () => _clientPanel.Cdp);
-                    var navCt = new CancellationTokenSource(TimeSpan.FromMinutes(3)).Token;
+                    using var navCts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
+                    var navCt = navCts.Token;
                     lines.Add("→ 打开详情页…");
                     var navErr = await ops.OpenTalentDetailByClickAsync(target.Nickname, target.TalentAppid, navCt);
                     if (navErr is not null && navErr.Contains("不在客户端当前这一页"))
@@ -1091,7 +1092,8 @@ public sealed class MainForm : Form
                     // 回广场（真发前置）
                     lines.Add("→ 点回达人广场列表…");
                     // The panel returns to the square list even when opening the detail failed.
-                    var backErr = await ops.BackToSquareAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+                    using var backCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                    var backErr = await ops.BackToSquareAsync(backCts.Token);
                     lines.Add("回列表：" + (backErr is null ? "✅" : "✗ " + backErr));
                 }
             }

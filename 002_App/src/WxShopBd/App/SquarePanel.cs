@@ -231,7 +231,7 @@ public sealed partial class SquarePanel : UserControl
         });
         _platformContactBox.SelectedIndex = 0;
         contactSection.Controls.Add(_platformContactBox);
-        new ToolTip().SetToolTip(_platformContactBox,
+        _categoryTip.SetToolTip(_platformContactBox,
             "平台是否标记有联系方式，与服务器是否已经采到不同；未知状态不纳入“有”或“无”。");
         _editableControls.Add(contactSection);
         panel.Controls.Add(contactSection, 0, 1);
