@@ -252,7 +252,7 @@ public sealed class PageOpsTests(PageOpsBrowser browser) : IClassFixture<PageOps
     public async Task AStopDuringTheCooldownAfterFiveFailuresInARowEndsTheRunWithItsSummary()
     {
         browser.ListAnswer = page => List(page, 6);
-        var square = browser.Origin + "/findersquare";
+        var square = browser.Origin + "/findersquare?once";
         await using var cdp = await browser.OpenAsync(square);
         using var temp = new TempDb();
         using var stop = new CancellationTokenSource();
