@@ -17,7 +17,7 @@ public sealed class BlacklistStore
     /// Any kind other than Appid or Nickname is stored as KEYWORD. ParseKind also maps unknown
     /// stored text back to Keyword, so the round trip never throws.
     /// </summary>
-    private static string K(BlacklistKind k) => k switch
+    private static string KindText(BlacklistKind kind) => kind switch
     {
         BlacklistKind.Appid => "APPID",
         BlacklistKind.Nickname => "NICK",
@@ -41,7 +41,7 @@ public sealed class BlacklistStore
         using var c = _db.OpenConnection();
         using var cmd = c.CreateCommand();
         cmd.CommandText = "INSERT OR IGNORE INTO blacklist (kind, value, note, created_at) VALUES (@k,@v,@n,@t)";
-        cmd.Parameters.AddWithValue("@k", K(kind));
+        cmd.Parameters.AddWithValue("@k", KindText(kind));
         cmd.Parameters.AddWithValue("@v", value);
         cmd.Parameters.AddWithValue("@n", (object?)note ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@t", WxShopBd.Core.Time.TimeScope.NowIso());
