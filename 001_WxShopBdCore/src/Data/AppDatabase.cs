@@ -176,7 +176,7 @@ public sealed class AppDatabase
         EnsureColumn(c, "talents", "pay_uv", "TEXT");
         EnsureColumn(c, "talents", "repeat_customer_uv", "TEXT");
 
-        // 【第二批·2026-07-19】焦点号详情字段（fullusercard/get_list 实测）。
+        // 焦点号详情字段（fullusercard/get_list 实测）。
         // 达人画像 fans_sex_distr 等以 JSON 存原文。
         EnsureColumn(c, "talents", "fans_sex", "TEXT");
         EnsureColumn(c, "talents", "fans_age", "TEXT");
@@ -188,14 +188,14 @@ public sealed class AppDatabase
         EnsureColumn(c, "talents", "live_avg_uv", "TEXT");
         EnsureColumn(c, "talents", "live_cnt", "TEXT");
         EnsureColumn(c, "talents", "video_cnt", "TEXT");
-        // 【第三批·2026-07-19】详情接口原样响应（自己库成立，不做聚合）。
+        // 详情接口原样响应（自己库成立，不做聚合）。
         EnsureColumn(c, "talents", "detail_core_json", "TEXT");
         EnsureColumn(c, "talents", "detail_fans_json", "TEXT");
         EnsureColumn(c, "talents", "detail_sales_json", "TEXT");
         EnsureColumn(c, "talents", "detail_collected_at", "TEXT");
-        // 【黑名单·2026-07-25】达人行上的拉黑标记。
+        // 达人行上的拉黑标记。
         EnsureColumn(c, "talents", "blacklisted", "INTEGER NOT NULL DEFAULT 0");
-        // 【私信·2026-07-26】发送时间。
+        // 私信发送时间。
         EnsureColumn(c, "talents", "sent_at", "TEXT");
         // 上传批次。
         EnsureColumn(c, "sync_queue", "batch_id", "TEXT");

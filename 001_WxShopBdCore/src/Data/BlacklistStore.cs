@@ -3,7 +3,7 @@ using WxShopBd.Core.Text;
 namespace WxShopBd.Core.Data;
 
 /// <summary>
-/// 黑名单规则库（2026-07-25 用户要求：要能【提前】设黑名单，而不是只能对已出现的达人右键拉黑）。
+/// 黑名单规则库（用户要求：要能【提前】设黑名单，而不是只能对已出现的达人右键拉黑）。
 ///
 /// 独立成表而不是只改 talents.blacklisted：提前设黑名单时达人往往还没被采集过，
 /// 只有一条规则，不可能去碰 talents 行。
