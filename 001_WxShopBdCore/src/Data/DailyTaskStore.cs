@@ -423,8 +423,8 @@ WHERE n.shop_name=$shop COLLATE BINARY
         // updated_at window. Reserved ones are counted below by reservation shop and day, so no
         // step is counted twice.
         if(hasSteps && HasShopColumn(c,tx))
-        using(var leaf=Command(c,tx,"SELECT COUNT(CASE WHEN s.state='Confirmed' THEN 1 END),COUNT(CASE WHEN s.state='InFlight' THEN 1 END)\nFROM bd_send_steps s JOIN bd_daily_identities n ON n.shop_id=s.shop_id\nWHERE n.shop_name=$shop COLLATE BINARY\n AND bd_daily_ticks(s.updated_at)>=$start AND bd_daily_ticks(s.updated_at)<$end\n AND NOT EXISTS(SELECT 1 FROM bd_daily_messages m WHERE m.step_key=s.step_key)",args))
-        using(var r=leaf.ExecuteReader()){r.Read();messages=r.GetInt64(0);pending=r.GetInt64(1);}
+        using(var unreserved=Command(c,tx,"SELECT COUNT(CASE WHEN s.state='Confirmed' THEN 1 END),COUNT(CASE WHEN s.state='InFlight' THEN 1 END)\nFROM bd_send_steps s JOIN bd_daily_identities n ON n.shop_id=s.shop_id\nWHERE n.shop_name=$shop COLLATE BINARY\n AND bd_daily_ticks(s.updated_at)>=$start AND bd_daily_ticks(s.updated_at)<$end\n AND NOT EXISTS(SELECT 1 FROM bd_daily_messages m WHERE m.step_key=s.step_key)",args))
+        using(var r=unreserved.ExecuteReader()){r.Read();messages=r.GetInt64(0);pending=r.GetInt64(1);}
         // A reservation with no matching step, or with a step not yet Confirmed, counts as pending
         // against the message target.
         if(hasSteps){using var cmd=Command(c,tx,"SELECT COUNT(CASE WHEN s.state='Confirmed' THEN 1 END),\n COUNT(CASE WHEN s.step_key IS NULL OR s.state<>'Confirmed' THEN 1 END)\nFROM bd_daily_messages m LEFT JOIN bd_send_steps s ON s.step_key=m.step_key\nWHERE m.shop_name=$shop AND m.day=$day",("$shop",shop),("$day",Day(day)));using var r=cmd.ExecuteReader();r.Read();messages+=r.GetInt64(0);pending+=r.GetInt64(1);}
