@@ -79,7 +79,7 @@ public sealed class MainForm : Form
     private NotifyIcon? _tray;
     private bool _reallyExit;
     private bool _forceExit;
-    private bool _phaseBTesting;
+    private bool _existingSessionTesting;
     private bool _pagedTesting;
     private bool _tabCleanTesting;
     private bool _seqChecking;
@@ -291,7 +291,7 @@ public sealed class MainForm : Form
                 // trigger file, so a file is acted on once.
                 await CheckSelfTestTrigger();
                 await CheckDetailTrigger();
-                await CheckPhaseBTrigger();
+                await CheckExistingSessionTrigger();
                 await CheckNavTrigger();
                 await CheckTabTestTrigger();
                 await CheckPagedTrigger();
@@ -830,13 +830,13 @@ public sealed class MainForm : Form
         _forceExit = true; _reallyExit = true; Close();
     }
 
-    private async Task CheckPhaseBTrigger()
+    private async Task CheckExistingSessionTrigger()
     {
-        if (_phaseBTesting) return;
+        if (_existingSessionTesting) return;
         var dir = Path.Combine(AppContext.BaseDirectory, "_probe_captures");
         var trig = Path.Combine(dir, "phaseb.trigger");
         if (!File.Exists(trig)) return;
-        _phaseBTesting = true;
+        _existingSessionTesting = true;
         try
         {
             var take = 5;
@@ -876,7 +876,7 @@ public sealed class MainForm : Form
             catch (Exception ex) { lines.Add("异常：" + ex); }
             try { File.WriteAllText(Path.Combine(dir, "phaseb.log"), string.Join("\r\n", lines), Encoding.UTF8); } catch { }
         }
-        finally { _phaseBTesting = false; }
+        finally { _existingSessionTesting = false; }
     }
 
     private async Task CheckPagedTrigger()
