@@ -966,7 +966,7 @@ public sealed class MainForm : Form
                     {
                         // Every 3 s the sampler counts targets whose URL contains "collab/im" and
                         // keeps the peak.
-                        var n = (await CdpClient.ListTargetsAsync(9333, monCts.Token))
+                        var n = (await CdpClient.ListTargetsAsync(_clientPanel.Port, monCts.Token))
                             .Count(x => x.Url.Contains("collab/im"));
                         maxSessionTabs = Math.Max(maxSessionTabs, n);
                         samples.Add(n);
@@ -1072,7 +1072,7 @@ public sealed class MainForm : Form
                     if (navErr is not null && navErr.Contains("不在客户端当前这一页"))
                     {
                         // 按已读数量估算最多翻页次数
-                        var maxAdvance = Math.Max(3, list.Count / 20 + 2);
+                        var maxAdvance = Math.Max(3, list.Count / SquareSendStatistics.PageSize + 2);
                         for (var adv = 0; adv < maxAdvance; adv++)
                         {
                             // The licence is checked before every page turn.
