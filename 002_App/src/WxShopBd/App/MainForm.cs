@@ -1263,8 +1263,8 @@ public sealed class MainForm : Form
             foreach (var plan in edited.Where(p => p.Enabled && p.MessageTarget > 0))
                 DailyExecutionSnapshot.Parse(plan.ExecutionJson).ValidateFlow(_db, true);
             _dailyStore.SavePlans(edited);
-            // Saving writes false as the first configuration value, and only a manual start at
-            // 1233 writes true. ResumeDailyTasksAtStartupAsync reads ReadConfiguration().Enabled,
+            // Saving writes false as the first configuration value, and only a manual start in
+            // StartDailyTasksAsync writes true. ResumeDailyTasksAtStartupAsync reads ReadConfiguration().Enabled,
             // so the two writes must stay paired.
             _dailyStore.SetConfiguration(false, _dailyTasksPanel.RepeatDaily, DateTimeOffset.UtcNow);
             _dailyTasksPanel.LoadPlans(_dailyStore.ReadPlans(), _dailyStore.ReadProgress(DateTimeOffset.UtcNow),
@@ -1398,7 +1398,7 @@ public sealed class MainForm : Form
     {
         try
         {
-            // A user stop passes true and the exit path at 1370 passes false. Per the status
+            // A user stop passes true and the exit path in SuspendDailyTasksForExit passes false. Per the status
             // texts, a user stop turns off automatic resume, while a normal exit keeps it for the
             // next launch.
             _dailyCoordinator.Stop(true);
