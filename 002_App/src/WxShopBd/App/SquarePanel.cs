@@ -161,8 +161,6 @@ public sealed partial class SquarePanel : UserControl
 
     private Control BuildToolbar()
     {
-        FlowLayoutPanel actions, runOptions, shops;
-        Control dedupField, flowField;
         var panel = new TableLayoutPanel
         {
             Name = "squareSmartToolbar", Dock = DockStyle.Top, AutoSize = true,
@@ -235,7 +233,7 @@ public sealed partial class SquarePanel : UserControl
             "平台是否标记有联系方式，与服务器是否已经采到不同；未知状态不纳入“有”或“无”。");
         _editableControls.Add(contactSection);
         panel.Controls.Add(contactSection, 0, 1);
-        actions = Section("squareActionSection", "执行动作");
+        var actions = Section("squareActionSection", "执行动作");
         PrimaryAction("squareStop", "■ 急停",
             "取消当前任务；已保存的数据保留。",
             Color.FromArgb(150, 30, 30),
@@ -255,7 +253,7 @@ public sealed partial class SquarePanel : UserControl
                 + "操作频繁按3分钟冷却处理。", Color.FromArgb(190, 30, 30),
             (_, _) => TryHold(() => _ = RunAsync("send_only", 0)));
         panel.Controls.Add(actions, 0, 2);
-        FlowLayoutPanel optionsSection = runOptions = Section("squareRunOptions", "本次执行");
+        var optionsSection = Section("squareRunOptions", "本次执行");
         optionsSection.Controls.Add(TextChip("最多"));
         _want.Name = "squareMaximumCount";
         optionsSection.Controls.Add(_want);
@@ -273,11 +271,11 @@ public sealed partial class SquarePanel : UserControl
             new Choice<ContactDedupMode>(ContactDedupMode.Server, "服务器去重")
         });
         _contactDedupBox.SelectedIndex = 0;
-        dedupField = Field("", _contactDedupBox);
+        Field("", _contactDedupBox);
         _flowBox.Name = "squareSendFlow";
         _flowBox.Width = Ui.Px(220);
         _flowBox.DropDownStyle = ComboBoxStyle.DropDownList;
-        flowField = Field("", _flowBox);
+        Field("", _flowBox);
         _flowBox.DropDownWidth = Ui.Px(220);
         optionsSection.SizeChanged += (_, _) => AdjustContactControlWidths();
         var sentSkipField = new FlowLayoutPanel
@@ -312,7 +310,7 @@ public sealed partial class SquarePanel : UserControl
         optionsSection.Controls.Add(sentSkipField);
         _editableControls.Add(optionsSection);
         panel.Controls.Add(optionsSection, 0, 3);
-        FlowLayoutPanel shopSection = shops = Section("squareShopQueueSection", "店铺队列");
+        var shopSection = Section("squareShopQueueSection", "店铺队列");
         var startField = new FlowLayoutPanel
         {
             Name = "squareStartShopField", AutoSize = true,
