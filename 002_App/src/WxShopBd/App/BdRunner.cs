@@ -561,7 +561,7 @@ public sealed class BdRunner
                             _log.Add("BD", t.Nickname, false, abortReason); break;
                         }
                     }
-                    var chat = new ChatOps2(c); chat.Progress += m => { Progress?.Invoke("  " + t.Nickname + "：" + m); };
+                    var chat = new ChatOps(c); chat.Progress += m => { Progress?.Invoke("  " + t.Nickname + "：" + m); };
                     var chatNotReady = await chat.EnsureBusinessTabAsync(ptToken);
                     if (chatNotReady is not null)
                     {
@@ -834,7 +834,7 @@ public sealed class BdRunner
         // A real send needs the step ledger. Without it, nothing would prevent a repeat send.
         if (!dryRun && _sendSteps is null)
             return (false, "发送步骤记账未初始化，已停止真发");
-        var chat = new ChatOps2(cdp); chat.Progress += s => Progress?.Invoke($"  {t.Nickname}：{s}");
+        var chat = new ChatOps(cdp); chat.Progress += s => Progress?.Invoke($"  {t.Nickname}：{s}");
         var (sOk, sMsg) = await chat.SwitchToRoomAsync(roomId, t.Nickname, ct, t.TalentAppid);
         if (!sOk)
             return (false, WxShopBd.Core.Recovery.ClientRecovery.IsTerminalFault(

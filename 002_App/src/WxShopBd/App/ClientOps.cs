@@ -19,7 +19,7 @@ public sealed class ClientOps
     internal const string ConversationUrlKeyword = "collab/im";
     /// <summary>详情页地址里带达人 talentAppid 的查询参数。</summary>
     internal const string DetailAppidParam = "talentAppid";
-    /// <summary>会话台地址带 roomId（ChatOps2 的会话地址即如此）。</summary>
+    /// <summary>会话台地址带 roomId（ChatOps 的会话地址即如此）。</summary>
     private const string RoomIdParam = "roomId";
     /// <summary>列表里每位达人由一个 Vue 组件渲染，其 props 里有一项是带此字段的列表条目。</summary>
     private const string ListItemKey = "talentAppid";

@@ -476,7 +476,7 @@ public sealed partial class SquarePanel
                 ? "CONNECTION_LOST:切到会话台目标失败：" + message : message);
         }
         if (_getCdp() is not { IsConnected: true } chatCdp) return new(false, false, Stop: "CONNECTION_LOST:会话台连接断开");
-        var chat = new ChatOps2(chatCdp);
+        var chat = new ChatOps(chatCdp);
         chat.Progress += m => ShowStatus($"  {t.Nickname}：{m}");
         if (await chat.EnsureBusinessTabAsync(ct) is { } notReady) return Failed(candidate, "会话列表", notReady);
         var (switched, switchError) = await chat.SwitchToRoomAsync(room, t.Nickname, ct, t.TalentAppid);

@@ -16,7 +16,7 @@ namespace WxShopBd.App;
 /// 会话页内的消息发送：切换并确认会话、读取联系方式、写入文字按 Enter 发送、发送文件，
 /// 每次发送都以平台会话消息接口的读回作为送达凭据。
 /// </summary>
-public sealed class ChatOps2(CdpClient cdp)
+public sealed class ChatOps(CdpClient cdp)
 {
     // 会话工作区、左侧状态页签和「查看联系方式」都由托管页异步渲染。没有真人可见点击源时
     // 绝不调用 Vue 方法；目标行的原生点击只做一次，之后只等待异步渲染。
