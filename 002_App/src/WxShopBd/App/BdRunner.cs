@@ -815,7 +815,7 @@ public sealed class BdRunner
         // abort with fault None.
         if (fault == WxShopBd.Core.Recovery.ClientFault.None && abortReason is not null)
             fault = WxShopBd.Core.Recovery.ClientFault.CanvasUnknown;
-        var resultValue = new RunResult(done, contacts, sessions, sent, fail, summary)
+        return new RunResult(done, contacts, sessions, sent, fail, summary)
         {
             ProcessedAppids = processed.ToArray(),
             AbortReason = abortReason,
@@ -823,7 +823,6 @@ public sealed class BdRunner
             PendingReviewCount = pendingReviews,
             DailyResult = dailyResult
         };
-        return resultValue;
     }
 
     /// <summary>切会话 → 依次发送序列的每一步。返回 (成功, 摘要)。</summary>

@@ -563,9 +563,8 @@ public sealed class ChatOps(CdpClient cdp)
                     // onViewAttempted runs before each armed evaluation, before it is known
                     // whether the page actually clicked.
                     if (arm) onViewAttempted?.Invoke();
-                    Task<string> terminalTask = evaluate(loadScript.Replace("__ALLOW_VIEW_CLICK__", arm ? "true" : "false"),
+                    string? raw = await evaluate(loadScript.Replace("__ALLOW_VIEW_CLICK__", arm ? "true" : "false"),
                         (int)Math.Max(1, Math.Min(4000, timeoutMilliseconds - timer.ElapsedMilliseconds)), ct);
-                    string? raw = await terminalTask;
                     if (raw is null || raw.StartsWith("JS异常:"))
                         return (null, null, null, "CONNECTION_LOST:查看联系方式回执未知，不重复点击");
                     using JsonDocument doc = JsonDocument.Parse(raw);
