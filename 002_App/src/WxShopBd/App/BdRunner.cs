@@ -345,7 +345,7 @@ public sealed class BdRunner
                         // talents allow 7 page turns and 20 talents allow 3.
                         if (autoPaginate && open is not null && open.Contains("不在客户端当前这一页"))
                         {
-                            int maxExtra = Math.Max(3, talents.Count / 20 + 2);
+                            int maxExtra = Math.Max(3, talents.Count / SquareSendStatistics.PageSize + 2);
                             for (int extra = 0; extra < maxExtra && !ptToken.IsCancellationRequested; extra++)
                             {
                                 Progress?.Invoke($"[{i + 1}/{talents.Count}] {t.Nickname}：翻到下一页找…");
