@@ -873,17 +873,17 @@ $@"
             // Waits up to 6 s for the receipt, then clicks this room's row and waits up to 12 s
             // more, for about 18 s in all. A cancelled delay wins WhenAny, and the following throw
             // ends in the UNKNOWN cancelled result.
-            Task delay = await Task.WhenAny(receipt, Task.Delay(6000, ct));
-            if (!ReferenceEquals(delay, receipt))
+            Task first = await Task.WhenAny(receipt, Task.Delay(6000, ct));
+            if (!ReferenceEquals(first, receipt))
             {
                 ct.ThrowIfCancellationRequested();
                 await PokeRefreshAsync(roomId);
-                delay = await Task.WhenAny(receipt, Task.Delay(12000, ct));
+                first = await Task.WhenAny(receipt, Task.Delay(12000, ct));
             }
             ct.ThrowIfCancellationRequested();
             // The watch completes only with success=true, so a completed receipt means either
             // delivered or delivered with the platform's fail flag set.
-            if (ReferenceEquals(delay, receipt))
+            if (ReferenceEquals(first, receipt))
             {
                 var (success, failed, note) = await receipt;
                 if (success && !failed) return (true, null);
@@ -1093,15 +1093,15 @@ $@"
                 // Waits in slices of at most 15 s. After each empty slice it reports progress and
                 // clicks this room's row before waiting again.
                 int waitMs = Math.Min(15000, budgetMs - (int)sw.ElapsedMilliseconds);
-                Task delay = await Task.WhenAny(receipt, Task.Delay(waitMs, ct));
-                if (ReferenceEquals(delay, receipt))
+                Task first = await Task.WhenAny(receipt, Task.Delay(waitMs, ct));
+                if (ReferenceEquals(first, receipt))
                 {
                     var (success, failed, note) = await receipt;
                     if (success && !failed) return (true, null);
                     if (success && failed) return (false, "文件发送未成功：" + note);
                     break;
                 }
-                if (delay.IsCanceled || ct.IsCancellationRequested)
+                if (first.IsCanceled || ct.IsCancellationRequested)
                     return (false, "UNKNOWN:文件发送后核验被取消");
 
                 long sec = sw.ElapsedMilliseconds / 1000;
